@@ -1,0 +1,36 @@
+using System.IO;
+using HarmonyLib;
+using Xunit;
+
+namespace BifrostBreakout.Tests
+{
+    public class PluginStartTests
+    {
+        [Fact]
+        public void FirstStartLogsFromItsOwnSourceAndStopUnpatches()
+        {
+            using var host = new TestHost();
+            Assert.Contains("[Info:Bifrost Breakout] Bifrost Breakout", host.Log);
+            host.Stop();
+            Assert.False(Harmony.HasAnyPatches(TestHost.Guid));
+        }
+
+        [Fact]
+        public void PresentConfigIsLeftAsItIs()
+        {
+            const string text = "[Custom]\n\nKept = yes\n";
+            using var host = new TestHost(dir => File.WriteAllText(Path.Combine(dir, TestHost.Guid + ".cfg"), text));
+            Assert.DoesNotContain("Migrated existing Bifrost settings", host.Log);
+            Assert.Contains("Kept = yes", File.ReadAllText(host.ConfigFile));
+        }
+
+        [Fact]
+        public void FirstStartWithoutAMatchingOlderFileCopiesNothing()
+        {
+            const string other = "[Other]\n\nMarker = 7\n";
+            using var host = new TestHost(dir => File.WriteAllText(Path.Combine(dir, "Some.Other.Plugin.cfg"), other));
+            Assert.DoesNotContain("Migrated existing Bifrost settings", host.Log);
+            Assert.True(!File.Exists(host.ConfigFile) || !File.ReadAllText(host.ConfigFile).Contains("Marker = 7"));
+        }
+    }
+}

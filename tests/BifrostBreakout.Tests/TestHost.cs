@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BifrostBreakout.Tests
+{
+    /// <summary>Starts the plug-in the way the loader does, in a fresh world, and stops it again.</summary>
+    internal sealed class TestHost : IDisposable
+    {
+        public const string Guid = "EvdeZo.BifrostBreakout";
+        public static readonly string PluginPath = Path.Combine(AppContext.BaseDirectory, "BifrostBreakout.dll");
+
+        public TestHost(Action<string> prepareConfig = null)
+        {
+            EngineLoop.Reset();
+            BepInEx.Logging.Logger.Lines.Clear();
+            ConfigDirectory = Path.Combine(Path.GetTempPath(), "bifrost-tests", System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ConfigDirectory);
+            prepareConfig?.Invoke(ConfigDirectory);
+            Chainloader.Start(ConfigDirectory, PluginPath);
+        }
+
+        public string ConfigDirectory { get; }
+        public string ConfigFile => Path.Combine(ConfigDirectory, Guid + ".cfg");
+        public string Log => string.Join("\n", BepInEx.Logging.Logger.Lines);
+
+        public Player LoadWorld(Vector3 playerPosition) => GameWorld.Load(playerPosition);
+
+        public void Stop()
+        {
+            if (Chainloader.ManagerObject != null)
+                UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject);
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            EngineLoop.Reset();
+            try { Directory.Delete(ConfigDirectory, true); } catch (IOException) { }
+        }
+    }
+}
