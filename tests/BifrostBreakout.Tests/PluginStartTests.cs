@@ -7,10 +7,14 @@ namespace BifrostBreakout.Tests
     public class PluginStartTests
     {
         [Fact]
-        public void FirstStartLogsFromItsOwnSourceAndStopUnpatches()
+        public void FirstStartWritesTheSettingsAndPatchesAndStopUnpatches()
         {
             using var host = new TestHost();
             Assert.Contains("[Info:Bifrost Breakout] Bifrost Breakout", host.Log);
+            string config = File.ReadAllText(host.ConfigFile);
+            Assert.Contains("[Mountain Strongholds]", config);
+            Assert.Contains("QuantityPerVariant = 20", config);
+            Assert.True(Harmony.HasAnyPatches(TestHost.Guid));
             host.Stop();
             Assert.False(Harmony.HasAnyPatches(TestHost.Guid));
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -28,7 +30,14 @@ namespace BifrostBreakout.Tests
         public string ConfigFile => Path.Combine(ConfigDirectory, Guid + ".cfg");
         public string Log => string.Join("\n", BepInEx.Logging.Logger.Lines);
 
-        public Player LoadWorld(Vector3 playerPosition) => GameWorld.Load(playerPosition);
+        public Player LoadWorld(Vector3 playerPosition, Func<float, float, Heightmap.Biome> biomes = null, Func<float, float, float> heights = null) =>
+            GameWorld.Load(playerPosition, biomes, heights);
+
+        /// <summary>Writes the plug-in's config file before the start, as a player would edit it.</summary>
+        public static Action<string> Settings(string text) => dir => File.WriteAllText(Path.Combine(dir, Guid + ".cfg"), text);
+
+        public static List<GameObject> Active(string name) =>
+            UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == name).Select(t => t.gameObject).ToList();
 
         public void Stop()
         {

@@ -1,4 +1,5 @@
 using BepInEx;
+using BepInEx.Configuration;
 using HarmonyLib;
 
 namespace EvdeZo.BifrostBreakout
@@ -17,6 +18,14 @@ namespace EvdeZo.BifrostBreakout
             // Runs before any Bind: a Bind writes the config file, and the migration then skips.
             PublicIdentityMigration.MigrateConfig(Config, Logger);
 
+            MountainStrongholdSystem.Initialize(
+                Logger,
+                Config.Bind("Mountain Strongholds", "Enabled", true, "Register three Dvergr guard-tower outposts in the Mountain for newly generated locations."),
+                Config.Bind("Mountain Strongholds", "QuantityPerVariant", 20, "Placement requests per guard-tower variant (1-500)."),
+                Config.Bind("Mountain Strongholds", "MinimumSeparation", 300f, "Minimum distance in metres between any two outposts (128-1000)."));
+            MistTornadoSystem.Initialize(this, Logger);
+            VillagePopulationSystem.Initialize(Logger);
+
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll();
             Logger.LogInfo(PluginName + " " + PluginVersion + " loaded.");
@@ -26,6 +35,20 @@ namespace EvdeZo.BifrostBreakout
         {
             _harmony?.UnpatchAll(PluginGuid);
             _harmony = null;
+            VillagePopulationSystem.Shutdown();
+            MistTornadoSystem.Shutdown();
+            MountainStrongholdSystem.Shutdown();
+        }
+    }
+
+    /// <summary>Registrations that extend the location list once the game has set it up.</summary>
+    [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.SetupLocations))]
+    internal static class ZoneSystemSetupLocationsBifrostPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(ZoneSystem __instance)
+        {
+            VillagePopulationSystem.Register(__instance);
         }
     }
 }

@@ -1,4 +1,5 @@
 using HarmonyLib;
+using EvdeZo.BifrostBreakout;
 using UnityEngine;
 
 namespace Sollavik.Calmenix

@@ -1,0 +1,193 @@
+// Stand-in for the game's zone system: the location list and its setup, world generation that
+// places each enabled location up to its quantity (by biome, altitude, CountNrOfLocation and
+// HaveLocationInRange), the placed-location list, ground heights and the global keys.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ZoneSystem : MonoBehaviour
+{
+    public const float c_ZoneSize = 64f;
+
+    public static ZoneSystem instance;
+
+    [Serializable]
+    public class ZoneLocation
+    {
+        public bool m_enable = true;
+        public string m_name = "";
+        public string m_prefabName = "";
+        public Heightmap.Biome m_biome;
+        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
+        public int m_quantity;
+        public bool m_prioritized;
+        public bool m_centerFirst;
+        public bool m_unique;
+        public string m_group = "";
+        public float m_minDistanceFromSimilar;
+        public string m_groupMax = "";
+        public float m_maxDistanceFromSimilar;
+        public bool m_inForest;
+        public float m_minDistance;
+        public float m_maxDistance;
+        public float m_minDistanceFromCenter;
+        public float m_maxDistanceFromCenter;
+        public float m_minAltitude = -1000f;
+        public float m_maxAltitude = 1000f;
+
+        public int Hash => m_prefabName.GetStableHashCode();
+
+        public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
+    }
+
+    public struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+    public Dictionary<int, ZoneLocation> m_locationsByHash = new Dictionary<int, ZoneLocation>();
+    public float m_waterLevel = 30f;
+    public event Action GenerateLocationsCompleted;
+
+    private readonly Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+    private readonly Dictionary<string, string> m_globalKeys = new Dictionary<string, string>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        instance = this;
+        if (m_locations.Count == 0)
+            m_locations.AddRange(GameContent.Locations());
+        SetupLocations();
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+            instance = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupLocations()
+    {
+        m_locationsByHash.Clear();
+        foreach (ZoneLocation location in m_locations)
+            if (location.m_enable)
+                m_locationsByHash[location.Hash] = location;
+    }
+
+    /// <summary>Places every enabled location up to its quantity, then raises GenerateLocationsCompleted.</summary>
+    public void GenerateLocations()
+    {
+        float radius = WorldGenerator.instance.m_worldRadius;
+        foreach (ZoneLocation location in m_locations.Where(l => l.m_enable && l.m_quantity > 0).OrderByDescending(l => l.m_prioritized).ToList())
+        {
+            int attempts = Math.Min(location.m_quantity * 50, 20000);
+            for (int i = 0; i < attempts && CountNrOfLocation(location) < location.m_quantity; i++)
+            {
+                Vector2 p = UnityEngine.Random.insideUnitCircle * radius;
+                var point = new Vector3(p.x, 0f, p.y);
+                Vector2i zone = GetZone(point);
+                if (m_locationInstances.ContainsKey(zone))
+                    continue;
+                point = GetZonePos(zone) + new Vector3(UnityEngine.Random.Range(-16f, 16f), 0f, UnityEngine.Random.Range(-16f, 16f));
+                if ((WorldGenerator.instance.GetBiome(point) & location.m_biome) == Heightmap.Biome.None)
+                    continue;
+                float altitude = GetGroundHeight(point) - m_waterLevel;
+                if (altitude < location.m_minAltitude || altitude > location.m_maxAltitude)
+                    continue;
+                float fromCenter = new Vector2(point.x, point.z).magnitude;
+                if (fromCenter < location.m_minDistance || (location.m_maxDistance > 0f && fromCenter > location.m_maxDistance))
+                    continue;
+                if (location.m_minDistanceFromSimilar > 0f && HaveLocationInRange(location.m_prefabName, location.m_group, point, location.m_minDistanceFromSimilar, false))
+                    continue;
+                point.y = GetGroundHeight(point);
+                RegisterLocation(location, point, false);
+            }
+        }
+
+        GenerateLocationsCompleted?.Invoke();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int CountNrOfLocation(ZoneLocation location) =>
+        m_locationInstances.Values.Count(i => i.m_location.m_prefabName == location.m_prefabName);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveLocationInRange(string prefabName, string group, Vector3 p, float radius, bool maxGroup)
+    {
+        foreach (LocationInstance i in m_locationInstances.Values)
+        {
+            bool similar = i.m_location.m_prefabName == prefabName || (!string.IsNullOrEmpty(group) && i.m_location.m_group == group);
+            if (similar && Vector3.Distance(i.m_position, p) < radius)
+                return true;
+        }
+
+        return false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
+    {
+        m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
+    }
+
+    public List<LocationInstance> GetLocationList() => m_locationInstances.Values.ToList();
+
+    public static Vector2i GetZone(Vector3 point) =>
+        new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
+
+    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+
+    /// <summary>A zone is loaded while a player is within two zones of it.</summary>
+    public bool IsZoneLoaded(Vector3 point)
+    {
+        Vector2i zone = GetZone(point);
+        foreach (Player player in Player.GetAllPlayers())
+        {
+            Vector2i near = GetZone(player.transform.position);
+            if (Math.Abs(near.x - zone.x) <= 2 && Math.Abs(near.y - zone.y) <= 2)
+                return true;
+        }
+
+        return false;
+    }
+
+    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
+
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = GetGroundHeight(p);
+        return true;
+    }
+
+    public void SetGlobalKey(string name)
+    {
+        string text = name.ToLowerInvariant();
+        int split = text.IndexOf(' ');
+        string key = split < 0 ? text : text.Substring(0, split);
+        m_globalKeys[key] = split < 0 ? "" : text.Substring(split + 1);
+    }
+
+    public bool GetGlobalKey(string name) => m_globalKeys.ContainsKey(name.ToLowerInvariant());
+    public bool GetGlobalKey(string name, out string value) => m_globalKeys.TryGetValue(name.ToLowerInvariant(), out value);
+    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+    public List<string> GetGlobalKeys() => m_globalKeys.Keys.ToList();
+}
+
+public struct Vector2i : IEquatable<Vector2i>
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public bool Equals(Vector2i other) => x == other.x && y == other.y;
+    public override bool Equals(object obj) => obj is Vector2i v && Equals(v);
+    public override int GetHashCode() => HashCode.Combine(x, y);
+    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
+    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
+    public override string ToString() => "(" + x + ", " + y + ")";
+}

@@ -1,0 +1,159 @@
+// Stand-in for the Unity engine's rendering, particle, audio and physics components: plain state
+// the mod reads and writes (materials and their colours, particle colours and play state, force
+// fields, enabled flags). Nothing is drawn, played or simulated.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        [SerializeField] private Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
+        [SerializeField] private Dictionary<string, float> m_floats = new Dictionary<string, float>();
+        public Shader shader;
+
+        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Material source)
+        {
+            name = source.name;
+            shader = source.shader;
+            m_colors = new Dictionary<string, Color>(source.m_colors);
+            m_floats = new Dictionary<string, float>(source.m_floats);
+        }
+
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public bool HasProperty(string name) => m_colors.ContainsKey(name) || m_floats.ContainsKey(name);
+        public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : Color.clear;
+        public void SetColor(string name, Color value) => m_colors[name] = value;
+        public float GetFloat(string name) => m_floats.TryGetValue(name, out float f) ? f : 0f;
+        public void SetFloat(string name, float value) => m_floats[name] = value;
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled = true;
+        public Material[] sharedMaterials = Array.Empty<Material>();
+        private Material[] m_instances;
+
+        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
+
+        /// <summary>Per-renderer copies of the shared materials, made on first use.</summary>
+        public Material[] materials
+        {
+            get => m_instances ??= sharedMaterials.Select(m => m == null ? null : new Material(m)).ToArray();
+            set => m_instances = value;
+        }
+
+        public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
+    }
+
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
+
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    [Serializable]
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys = Array.Empty<GradientColorKey>();
+        public GradientAlphaKey[] alphaKeys = Array.Empty<GradientAlphaKey>();
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+    }
+
+    public class ParticleSystem : Component
+    {
+        [SerializeField] internal MinMaxGradient m_startColor = new MinMaxGradient(Color.white);
+        [SerializeField] internal bool m_colorOverLifetimeEnabled;
+        [SerializeField] internal MinMaxGradient m_colorOverLifetime;
+        [SerializeField] internal bool m_playing = true;
+
+        public bool isPlaying => m_playing;
+        public MainModule main => new MainModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public void Play() => Play(true);
+        public void Play(bool withChildren) => ForEach(withChildren, p => p.m_playing = true);
+        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => ForEach(withChildren, p => p.m_playing = false);
+        public void Clear() { }
+
+        private void ForEach(bool withChildren, Action<ParticleSystem> action)
+        {
+            foreach (ParticleSystem p in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this })
+                action(p);
+        }
+
+        [Serializable]
+        public struct MinMaxGradient
+        {
+            public Color color;
+            public Gradient gradient;
+            public MinMaxGradient(Color color) { this.color = color; gradient = null; }
+            public MinMaxGradient(Gradient gradient) { color = Color.white; this.gradient = gradient; }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+
+        public struct MainModule
+        {
+            private readonly ParticleSystem m_system;
+            internal MainModule(ParticleSystem system) { m_system = system; }
+            public MinMaxGradient startColor { get => m_system.m_startColor; set => m_system.m_startColor = value; }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            private readonly ParticleSystem m_system;
+            internal ColorOverLifetimeModule(ParticleSystem system) { m_system = system; }
+            public bool enabled { get => m_system.m_colorOverLifetimeEnabled; set => m_system.m_colorOverLifetimeEnabled = value; }
+            public MinMaxGradient color { get => m_system.m_colorOverLifetime; set => m_system.m_colorOverLifetime = value; }
+        }
+    }
+
+    public class ParticleSystemForceField : Behaviour
+    {
+        public float endRange = 5f;
+    }
+
+    public class AudioSource : Behaviour { }
+
+    public class Collider : Component
+    {
+        public bool enabled = true;
+        public bool isTrigger;
+    }
+
+    public class Rigidbody : Component
+    {
+        public bool isKinematic;
+        public bool useGravity = true;
+        public Vector3 velocity;
+    }
+}
+
+namespace UnityEngine
+{
+    public class SphereCollider : Collider
+    {
+        public float radius = 0.5f;
+    }
+}
