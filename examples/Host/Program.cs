@@ -19,5 +19,5 @@ GameWorld.Load(
     (x, z) => new Vector2(x, z).magnitude > 1800f ? 0f : z > 500f && x <= 500f ? 90f : 45f);
 EngineLoop.Run(60f);
 UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject);
-Console.WriteLine("Host ran 60 simulated seconds; config at " + configPath);
+System.Console.WriteLine("Host ran 60 simulated seconds; config at " + configPath);
 return 0;

@@ -10,8 +10,13 @@ public class Character : MonoBehaviour
     public string m_name = "";
     public float m_health = 100f;
     protected bool m_dead;
+    protected ZNetView m_nview;
 
-    protected virtual void Awake() => s_characters.Add(this);
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        s_characters.Add(this);
+    }
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
     public bool IsDead() => m_dead;
@@ -20,6 +25,32 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public ItemDrop.ItemData m_rightItem;
+
+    protected virtual void Start() => GiveDefaultItems();
+
+    /// <summary>Equips the first default item as the creature's weapon.</summary>
+    public void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (item == null)
+                continue;
+            m_rightItem = item.m_itemData.Clone();
+            m_rightItem.m_dropPrefab = prefab;
+            return;
+        }
+    }
+
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        return weapon != null && weapon.m_shared.m_attack.Clone().Start(this, weapon);
+    }
 }
 
 public class Player : Humanoid

@@ -38,11 +38,66 @@ public static class GameContent
         return child;
     }
 
+    /// <summary>A creature: network view first (its ZDO exists before the creature awakes), then the character.</summary>
+    public static GameObject Creature(string name, Type character, params GameObject[] defaultItems)
+    {
+        GameObject creature = Prefab(name, typeof(ZNetView), character);
+        creature.layer = LayerMask.NameToLayer("character");
+        creature.GetComponent<Character>().m_name = "$enemy_" + name.ToLowerInvariant();
+        if (creature.GetComponent<Humanoid>() is Humanoid humanoid)
+            humanoid.m_defaultItems = defaultItems;
+        return creature;
+    }
+
+    /// <summary>A creature's attack, kept as an item whose drop prefab names the attack.</summary>
+    private static GameObject AttackItem(string name, Attack.AttackType type)
+    {
+        GameObject item = Prefab(name, typeof(ItemDrop));
+        item.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackType = type;
+        return item;
+    }
+
+    private static readonly List<GameObject> s_attackItems = new List<GameObject>();
+
+    private static GameObject[] Attacks(params (string name, Attack.AttackType type)[] attacks)
+    {
+        var items = new List<GameObject>();
+        foreach ((string name, Attack.AttackType type) in attacks)
+        {
+            GameObject item = AttackItem(name, type);
+            s_attackItems.Add(item);
+            items.Add(item);
+        }
+
+        return items.ToArray();
+    }
+
     public static List<GameObject> Prefabs()
     {
         var prefabs = new List<GameObject>();
+        const Attack.AttackType vertical = Attack.AttackType.Vertical, area = Attack.AttackType.Area;
+        s_attackItems.Clear();
+        prefabs.Add(Creature("Troll", typeof(Humanoid), Attacks(("troll_groundslam", vertical), ("troll_log_swing_v", vertical))));
+        prefabs.Add(Creature("Troll_Summoned", typeof(Humanoid), Attacks(("troll_summoned_groundslam", vertical), ("troll_summoned_log_swing_v", vertical))));
+        prefabs.Add(Creature("GoblinBrute", typeof(Humanoid), Attacks(("GoblinBrute_RageAttack", vertical))));
+        prefabs.Add(Creature("Lox", typeof(Humanoid), Attacks(("lox_stomp", area))));
+        prefabs.Add(Creature("SeekerBrute", typeof(Humanoid), Attacks(("SeekerBrute_groundslam", area))));
+        prefabs.Add(Creature("Abomination", typeof(Humanoid), Attacks(("Abomination_attack3", area))));
+        prefabs.AddRange(s_attackItems);
+
+        GameObject wraith = Creature("Wraith", typeof(Humanoid));
+        GameObject visual = Child(wraith, "Visual", typeof(SkinnedMeshRenderer), typeof(Animator), typeof(CapsuleCollider), typeof(Light));
+        visual.GetComponent<Renderer>().sharedMaterials = new[] { Tinted("wraith") };
+        Particles(visual, "wraith_trail");
+        prefabs.Add(wraith);
+
+        GameObject odin = Prefab("odin", typeof(ZNetView), typeof(Odin));
+        GameObject body = Child(odin, "Body", typeof(SkinnedMeshRenderer));
+        body.GetComponent<Renderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "odin", color = Color.gray } };
+        prefabs.Add(odin);
         GameObject demister = Prefab("dverger_demister_large");
         GameObject field = Child(demister, "demister_ball", typeof(Demister), typeof(ParticleSystemForceField), typeof(SphereCollider));
+        field.GetComponent<ParticleSystemForceField>().endRange = 20f;
         Particles(field, "mist_particles");
         prefabs.Add(demister);
         return prefabs;
@@ -61,6 +116,12 @@ public static class GameContent
         GameObject staff = Prefab("StaffRedTroll", typeof(ItemDrop));
         staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = projectile;
         items.Add(staff);
+
+        GameObject dig = Prefab("digg_v3", typeof(TerrainOp));
+        dig.GetComponent<TerrainOp>().m_spawnOnPlaced = Prefab("digg_stone_pickup");
+        GameObject pickaxe = Prefab("PickaxeAntler", typeof(ItemDrop));
+        pickaxe.GetComponent<ItemDrop>().m_itemData.m_shared.m_spawnOnHitTerrain = dig;
+        items.Add(pickaxe);
         return items;
     }
 

@@ -28,5 +28,8 @@ public class Heightmap : MonoBehaviour
         Everything = 3
     }
 
+    /// <summary>The one terrain object of the world (its collider stands for the ground in physics queries).</summary>
+    internal static Heightmap s_terrain;
+
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
 }

@@ -32,6 +32,9 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
+
+        /// <summary>A copy that shares its SharedData with the original, as item instances do.</summary>
+        public ItemData Clone() => (ItemData)MemberwiseClone();
     }
 
     [Serializable]
@@ -39,13 +42,8 @@ public class ItemDrop : MonoBehaviour
     {
         public string m_name = "";
         public Attack m_attack = new Attack();
+        public GameObject m_spawnOnHitTerrain;
     }
-}
-
-[Serializable]
-public class Attack
-{
-    public GameObject m_attackProjectile;
 }
 
 public class SpawnAbility : MonoBehaviour
@@ -69,5 +67,32 @@ public class EffectList
 
 public class Demister : MonoBehaviour
 {
+    private static readonly List<Demister> s_demisters = new List<Demister>();
     public float m_disableForcefieldDelay = 1f;
+    public ParticleSystemForceField m_forceField;
+
+    private void Awake()
+    {
+        if (m_forceField == null)
+            m_forceField = GetComponent<ParticleSystemForceField>();
+    }
+
+    private void OnEnable() => s_demisters.Add(this);
+    private void OnDisable() => s_demisters.Remove(this);
+
+    public static List<Demister> GetDemisters() => s_demisters;
+}
+
+/// <summary>The Mistlands mist: everywhere in that biome but inside an enabled demister's field.</summary>
+public static class ParticleMist
+{
+    public static bool IsInMist(Vector3 p)
+    {
+        if (Heightmap.FindBiome(p) != Heightmap.Biome.Mistlands)
+            return false;
+        foreach (Demister demister in Demister.GetDemisters())
+            if (demister.m_forceField != null && demister.m_forceField.enabled && Vector3.Distance(demister.transform.position, p) < demister.m_forceField.endRange)
+                return false;
+        return true;
+    }
 }

@@ -6,8 +6,9 @@ using UnityEngine;
 public static class GameWorld
 {
     /// <summary>
-    /// Loads a small new world as a listen host (scene, items, zone system with its location setup and
-    /// generation) and spawns the local player at <paramref name="playerPosition"/>.
+    /// Loads a small new world as a listen host (scene, items, terrain, console, zone system with its
+    /// location setup and generation) and spawns the local player at <paramref name="playerPosition"/>
+    /// with the main camera at its eyes.
     /// </summary>
     public static Player Load(Vector3 playerPosition, Func<float, float, Heightmap.Biome> biomes = null, Func<float, float, float> heights = null)
     {
@@ -16,11 +17,18 @@ public static class GameWorld
             WorldGenerator.instance.m_biomeMap = biomes;
         if (heights != null)
             WorldGenerator.instance.m_heightMap = heights;
-        var root = new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB));
+        ZDOMan.instance = new ZDOMan();
+        var root = new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB), typeof(Console));
+        var terrain = new GameObject("Terrain", typeof(Heightmap), typeof(MeshCollider)) { layer = LayerMask.NameToLayer("terrain") };
+        Heightmap.s_terrain = terrain.GetComponent<Heightmap>();
+        Physics.SetGround(terrain.GetComponent<Collider>(), (x, z) => ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)));
         root.AddComponent<ZoneSystem>().GenerateLocations();
-        var player = new GameObject("Player", typeof(Player)).GetComponent<Player>();
+        var player = new GameObject("Player", typeof(ZNetView), typeof(Player)).GetComponent<Player>();
         player.transform.position = playerPosition;
         Player.m_localPlayer = player;
+        var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
+        camera.transform.SetParent(player.transform, false);
+        camera.transform.localPosition = new Vector3(0f, 1.8f, 0f);
         return player;
     }
 }

@@ -158,7 +158,17 @@ public class ZoneSystem : MonoBehaviour
         return false;
     }
 
-    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
+    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z) + TerrainComp.GetHeightDelta(p.x, p.z);
+
+    public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
+    {
+        p.y = GetGroundHeight(p);
+        float dx = GetGroundHeight(p + Vector3.right) - p.y, dz = GetGroundHeight(p + Vector3.forward) - p.y;
+        normal = new Vector3(-dx, 1f, -dz).normalized;
+        biome = WorldGenerator.instance.GetBiome(p);
+        biomeArea = Heightmap.BiomeArea.Median;
+        hmap = Heightmap.s_terrain;
+    }
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {

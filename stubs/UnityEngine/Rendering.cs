@@ -18,6 +18,9 @@ namespace UnityEngine
         [SerializeField] private Dictionary<string, float> m_floats = new Dictionary<string, float>();
         public Shader shader;
 
+        public int renderQueue;
+        private readonly HashSet<string> m_keywords = new HashSet<string>();
+
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
@@ -33,6 +36,11 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_colors[name] = value;
         public float GetFloat(string name) => m_floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetFloat(string name, float value) => m_floats[name] = value;
+        public void SetInt(string name, int value) => m_floats[name] = value;
+        public int GetInt(string name) => (int)GetFloat(name);
+        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public class Renderer : Component
@@ -54,6 +62,7 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
+    public class ParticleSystemRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
@@ -135,25 +144,43 @@ namespace UnityEngine
     }
 
     public class AudioSource : Behaviour { }
+    public class Light : Behaviour { }
 
-    public class Collider : Component
+    public class RuntimeAnimatorController : Object { }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+
+    public class Animator : Behaviour
     {
-        public bool enabled = true;
-        public bool isTrigger;
+        public bool applyRootMotion = true;
+        public AnimatorCullingMode cullingMode = AnimatorCullingMode.CullUpdateTransforms;
+        public RuntimeAnimatorController runtimeAnimatorController;
+        public float speed = 1f;
+        public void Update(float deltaTime) { }
     }
+
+    /// <summary>A camera with a plain perspective projection (vertical field of view, 16:9).</summary>
+    public class Camera : Behaviour
+    {
+        public float fieldOfView = 65f;
+        public float aspect = 16f / 9f;
+
+        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.CompareTag("MainCamera") && c.enabled);
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            Vector3 local = transform.InverseTransformDirection(position - transform.position);
+            if (Mathf.Abs(local.z) < 1E-06f)
+                return new Vector3(0.5f, 0.5f, local.z);
+            float halfHeight = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * local.z;
+            return new Vector3(0.5f + local.x / (halfHeight * aspect) * 0.5f, 0.5f + local.y / halfHeight * 0.5f, local.z);
+        }
+    }
+
 
     public class Rigidbody : Component
     {
         public bool isKinematic;
         public bool useGravity = true;
         public Vector3 velocity;
-    }
-}
-
-namespace UnityEngine
-{
-    public class SphereCollider : Collider
-    {
-        public float radius = 0.5f;
     }
 }

@@ -16,14 +16,14 @@ namespace BifrostBreakout.Tests
         public const string Guid = "EvdeZo.BifrostBreakout";
         public static readonly string PluginPath = Path.Combine(AppContext.BaseDirectory, "BifrostBreakout.dll");
 
-        public TestHost(Action<string> prepareConfig = null)
+        public TestHost(Action<string> prepareConfig = null, params string[] morePlugins)
         {
             EngineLoop.Reset();
             BepInEx.Logging.Logger.Lines.Clear();
             ConfigDirectory = Path.Combine(Path.GetTempPath(), "bifrost-tests", System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(ConfigDirectory);
             prepareConfig?.Invoke(ConfigDirectory);
-            Chainloader.Start(ConfigDirectory, PluginPath);
+            Chainloader.Start(ConfigDirectory, new[] { PluginPath }.Concat(morePlugins).ToArray());
         }
 
         public string ConfigDirectory { get; }
@@ -35,6 +35,9 @@ namespace BifrostBreakout.Tests
 
         /// <summary>Writes the plug-in's config file before the start, as a player would edit it.</summary>
         public static Action<string> Settings(string text) => dir => File.WriteAllText(Path.Combine(dir, Guid + ".cfg"), text);
+
+        public static GameObject Spawn(string prefab, Vector3 position, Quaternion rotation = default) =>
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, rotation == default ? Quaternion.identity : rotation);
 
         public static List<GameObject> Active(string name) =>
             UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == name).Select(t => t.gameObject).ToList();

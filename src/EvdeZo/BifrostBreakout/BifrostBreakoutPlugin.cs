@@ -17,6 +17,7 @@ namespace EvdeZo.BifrostBreakout
         {
             // Runs before any Bind: a Bind writes the config file, and the migration then skips.
             PublicIdentityMigration.MigrateConfig(Config, Logger);
+            ConfigEntry<bool> debugLogging = Config.Bind("Debug", "DebugLogging", false, "Log extra diagnostics of the Mistlands stalker and creature terrain impacts.");
 
             MountainStrongholdSystem.Initialize(
                 Logger,
@@ -25,6 +26,11 @@ namespace EvdeZo.BifrostBreakout
                 Config.Bind("Mountain Strongholds", "MinimumSeparation", 300f, "Minimum distance in metres between any two outposts (128-1000)."));
             MistTornadoSystem.Initialize(this, Logger);
             VillagePopulationSystem.Initialize(Logger);
+            MistlandsStalkerSystem.Initialize(this, Logger,
+                Config.Bind("Mistlands Stalker", "Enabled", true, "A brief local shadow at the edge of view in the Mistlands."),
+                debugLogging);
+            // Before patching: the terrain patches' [HarmonyPrepare] read TerrainImpactSystem.Enabled.
+            TerrainImpactSystem.Initialize(Logger, debugLogging.Value, Config);
 
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll();
@@ -35,6 +41,7 @@ namespace EvdeZo.BifrostBreakout
         {
             _harmony?.UnpatchAll(PluginGuid);
             _harmony = null;
+            MistlandsStalkerSystem.Shutdown();
             VillagePopulationSystem.Shutdown();
             MistTornadoSystem.Shutdown();
             MountainStrongholdSystem.Shutdown();
