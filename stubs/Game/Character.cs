@@ -1,22 +1,47 @@
 // Stand-in for the game's creatures and the player: Character, Humanoid and Player with the state
 // the mod reads (alive or dead, interior, teleporting) and the lists of living characters.
+using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger }
+
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
+    public Faction m_faction = Faction.ForestMonsters;
     public float m_health = 100f;
     protected bool m_dead;
     protected ZNetView m_nview;
+    private int m_level = 1;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid())
+            m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
         s_characters.Add(this);
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual void Start()
+    {
+    }
+
+    public int GetLevel() => m_level;
+
+    public void SetLevel(int level)
+    {
+        m_level = Mathf.Max(1, level);
+        if (m_nview != null && m_nview.IsValid())
+            m_nview.GetZDO().Set(ZDOVars.s_level, m_level);
+    }
+
+    public Faction GetFaction() => m_faction;
+    public void SetFaction(Faction faction) => m_faction = faction;
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
     public bool IsDead() => m_dead;
@@ -25,23 +50,54 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
+    [Serializable]
+    public class ItemSet
+    {
+        public string m_name = "";
+        public GameObject[] m_items = new GameObject[0];
+    }
+
+    [Serializable]
+    public class RandomItem
+    {
+        public GameObject m_prefab;
+        public float m_chance = 0.5f;
+    }
+
     public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public RandomItem[] m_randomItems = new RandomItem[0];
     public ItemDrop.ItemData m_rightItem;
 
-    protected virtual void Start() => GiveDefaultItems();
+    protected override void Start()
+    {
+        base.Start();
+        GiveDefaultItems();
+    }
 
-    /// <summary>Equips the first default item as the creature's weapon.</summary>
+    /// <summary>
+    /// Arms the creature as it comes into the world (creature inventories are not saved): the first
+    /// default item, else a random one of its random weapons.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GiveDefaultItems()
     {
+        GameObject weapon = null;
         foreach (GameObject prefab in m_defaultItems)
-        {
-            ItemDrop item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            if (item == null)
-                continue;
-            m_rightItem = item.m_itemData.Clone();
-            m_rightItem.m_dropPrefab = prefab;
+            if (prefab != null && prefab.GetComponent<ItemDrop>() != null)
+            {
+                weapon = prefab;
+                break;
+            }
+
+        if (weapon == null && m_randomWeapon.Length > 0)
+            weapon = m_randomWeapon[UnityEngine.Random.Range(0, m_randomWeapon.Length)];
+        if (weapon == null)
             return;
-        }
+        m_rightItem = weapon.GetComponent<ItemDrop>().m_itemData.Clone();
+        m_rightItem.m_dropPrefab = weapon;
     }
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;

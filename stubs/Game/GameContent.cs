@@ -41,7 +41,7 @@ public static class GameContent
     /// <summary>A creature: network view first (its ZDO exists before the creature awakes), then the character.</summary>
     public static GameObject Creature(string name, Type character, params GameObject[] defaultItems)
     {
-        GameObject creature = Prefab(name, typeof(ZNetView), character);
+        GameObject creature = Prefab(name, typeof(ZNetView), character, typeof(MonsterAI));
         creature.layer = LayerMask.NameToLayer("character");
         creature.GetComponent<Character>().m_name = "$enemy_" + name.ToLowerInvariant();
         if (creature.GetComponent<Humanoid>() is Humanoid humanoid)
@@ -84,6 +84,24 @@ public static class GameContent
         prefabs.Add(Creature("SeekerBrute", typeof(Humanoid), Attacks(("SeekerBrute_groundslam", area))));
         prefabs.Add(Creature("Abomination", typeof(Humanoid), Attacks(("Abomination_attack3", area))));
         prefabs.AddRange(s_attackItems);
+
+        // Creatures that the world spawner and the warbands name; their attacks aren't read.
+        foreach (string name in new[]
+        {
+            "Greydwarf", "Greydwarf_Shaman", "Greydwarf_Elite", "Skeleton", "Draugr", "Draugr_Elite", "Blob", "BlobTar", "Surtling",
+            "Wolf", "Ulv", "Bat", "Charred_Twitcher", "Charred_Melee", "Bjorn", "Unbjorn", "Goblin", "GoblinShaman", "Deathsquito",
+            "StoneGolem", "Seeker", "Asksvin", "Gjall", "Morgen", "Morgen_NonSleeping", "Dverger", "DvergerMageFire", "DvergerMageIce",
+            "DvergerMageSupport", "Fenring", "Fenring_Cultist", "Ghost", "Hatchling", "Volture"
+        })
+            prefabs.Add(Creature(name, typeof(Humanoid)));
+        foreach (string name in new[] { "Skeleton", "Draugr", "Draugr_Elite", "Wraith", "Ghost", "Abomination" })
+            prefabs.Find(p => p.name == name)?.GetComponent<Character>().SetFaction(Character.Faction.Undead);
+        foreach (string name in new[] { "Surtling", "Charred_Twitcher", "Charred_Melee", "Morgen", "Morgen_NonSleeping", "Asksvin" })
+            prefabs.Find(p => p.name == name).GetComponent<Character>().SetFaction(Character.Faction.Demon);
+        foreach (string name in new[] { "Skeleton", "Goblin" })
+            prefabs.Find(p => p.name == name).GetComponent<Humanoid>().m_randomWeapon = new[] { Prefab(name + "_default_weapon", typeof(ItemDrop)) };
+        foreach (string name in new[] { "skeleton_bow", "skeleton_sword", "GoblinSpear", "GoblinSword", "GoblinClub", "GoblinTorch" })
+            prefabs.Add(Prefab(name, typeof(ItemDrop)));
 
         GameObject wraith = Creature("Wraith", typeof(Humanoid));
         GameObject visual = Child(wraith, "Visual", typeof(SkinnedMeshRenderer), typeof(Animator), typeof(CapsuleCollider), typeof(Light));

@@ -23,6 +23,11 @@ public static class GameWorld
         Heightmap.s_terrain = terrain.GetComponent<Heightmap>();
         Physics.SetGround(terrain.GetComponent<Collider>(), (x, z) => ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)));
         root.AddComponent<ZoneSystem>().GenerateLocations();
+        var spawner = new GameObject("_SpawnSystem", typeof(SpawnSystem)).GetComponent<SpawnSystem>();
+        var vanilla = new GameObject("_VanillaSpawnList", typeof(SpawnSystemList)).GetComponent<SpawnSystemList>();
+        vanilla.transform.SetParent(spawner.transform, false);
+        vanilla.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Greydwarfs", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_biome = Heightmap.Biome.Meadows, m_maxSpawned = 2, m_spawnInterval = 60f, m_spawnChance = 50f });
+        spawner.m_spawnLists.Add(vanilla);
         var player = new GameObject("Player", typeof(ZNetView), typeof(Player)).GetComponent<Player>();
         player.transform.position = playerPosition;
         Player.m_localPlayer = player;

@@ -176,6 +176,25 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
+    /// <summary>The highest solid surface under <paramref name="p"/>: the ground or a solid object on it.</summary>
+    public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal, out GameObject go)
+    {
+        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "character", "vehicle");
+        RaycastHit best = default;
+        bool found = false;
+        foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up * 1000f, Vector3.down, 2000f, mask))
+            if (!found || hit.distance < best.distance)
+            {
+                best = hit;
+                found = true;
+            }
+
+        height = found ? best.point.y : GetGroundHeight(p);
+        normal = found ? best.normal : Vector3.up;
+        go = found && !ReferenceEquals(best.collider.gameObject, Heightmap.s_terrain?.gameObject) ? best.collider.gameObject : null;
+        return true;
+    }
+
     public void SetGlobalKey(string name)
     {
         string text = name.ToLowerInvariant();

@@ -17,7 +17,7 @@ namespace EvdeZo.BifrostBreakout
         {
             // Runs before any Bind: a Bind writes the config file, and the migration then skips.
             PublicIdentityMigration.MigrateConfig(Config, Logger);
-            ConfigEntry<bool> debugLogging = Config.Bind("Debug", "DebugLogging", false, "Log extra diagnostics of the Mistlands stalker and creature terrain impacts.");
+            ConfigEntry<bool> debugLogging = Config.Bind("Debug", "DebugLogging", false, "Log extra diagnostics of the native spawner, warbands, Mistlands stalker and creature terrain impacts.");
 
             MountainStrongholdSystem.Initialize(
                 Logger,
@@ -25,6 +25,14 @@ namespace EvdeZo.BifrostBreakout
                 Config.Bind("Mountain Strongholds", "QuantityPerVariant", 20, "Placement requests per guard-tower variant (1-500)."),
                 Config.Bind("Mountain Strongholds", "MinimumSeparation", 300f, "Minimum distance in metres between any two outposts (128-1000)."));
             MistTornadoSystem.Initialize(this, Logger);
+            NativeWorldSpawnerSystem.Initialize(Logger, debugLogging);
+            WarbandSystem.Initialize(
+                Logger,
+                Config.Bind("Warbands", "Enabled", true, "Qualifying leaders from the Bifrost spawner arrive with an escort."),
+                Config.Bind("Warbands", "FollowersPerLeader", 2, "Followers of a generic warband before the leader's stars add more (1-12)."),
+                Config.Bind("Warbands", "SpawnRadiusMin", 3f, "Minimum follower distance from the leader in metres (1-30)."),
+                Config.Bind("Warbands", "SpawnRadiusMax", 8f, "Maximum follower distance from the leader in metres (2-50)."),
+                debugLogging);
             VillagePopulationSystem.Initialize(Logger);
             MistlandsStalkerSystem.Initialize(this, Logger,
                 Config.Bind("Mistlands Stalker", "Enabled", true, "A brief local shadow at the edge of view in the Mistlands."),
@@ -43,6 +51,8 @@ namespace EvdeZo.BifrostBreakout
             _harmony = null;
             MistlandsStalkerSystem.Shutdown();
             VillagePopulationSystem.Shutdown();
+            WarbandSystem.Shutdown();
+            NativeWorldSpawnerSystem.Shutdown();
             MistTornadoSystem.Shutdown();
             MountainStrongholdSystem.Shutdown();
         }
@@ -56,6 +66,29 @@ namespace EvdeZo.BifrostBreakout
         private static void Postfix(ZoneSystem __instance)
         {
             VillagePopulationSystem.Register(__instance);
+        }
+    }
+
+    /// <summary>Per-creature set-up once a character has started, after the spawner tagged it.</summary>
+    [HarmonyPatch(typeof(Character), "Start")]
+    internal static class CharacterStartBifrostPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(Character __instance)
+        {
+            NativeWorldSpawnerSystem.TryFinalizeSpawn(__instance);
+            WarbandSystem.TryProcessLeader(__instance);
+        }
+    }
+
+    /// <summary>A reloaded warband follower takes its forced weapon before its default items are given.</summary>
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.GiveDefaultItems))]
+    internal static class HumanoidGiveDefaultItemsWarbandPatch
+    {
+        [HarmonyPrefix]
+        private static void Prefix(Humanoid __instance)
+        {
+            WarbandSystem.PrepareFollowerLoadout(__instance);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace EvdeZo.BifrostBreakout
             // The first stloc.0 in Spawn is taken as the store of the instantiated GameObject; the
             // injected call relies on local 0 holding that object.
             HarmonyLib.CodeMatcher match = new HarmonyLib.CodeMatcher(instructions)
-                .MatchForward(false, new HarmonyLib.CodeMatch(System.Reflection.Emit.OpCodes.Stloc_0));
+                .MatchStartForward(new HarmonyLib.CodeMatch(System.Reflection.Emit.OpCodes.Stloc_0));
 
             // Throwing fails the patch loudly instead of injecting at a wrong spot when the method
             // body changes.
@@ -30,7 +30,7 @@ namespace EvdeZo.BifrostBreakout
             return match.Advance(1)
                 .InsertAndAdvance(new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1))
                 .InsertAndAdvance(new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Ldloc_0))
-                .InsertAndAdvance(HarmonyLib.Transpilers.EmitDelegate<System.Action<SpawnSystem.SpawnData, UnityEngine.GameObject>>(NativeWorldSpawnerSystem.TagSpawned))
+                .InsertAndAdvance(HarmonyLib.CodeInstruction.Call(typeof(NativeWorldSpawnerSystem), nameof(NativeWorldSpawnerSystem.TagSpawned)))
                 .InstructionEnumeration();
         }
     }
