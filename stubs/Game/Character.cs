@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public class Character : MonoBehaviour, IDestructible
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger }
 
@@ -14,7 +14,9 @@ public class Character : MonoBehaviour
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
     public float m_health = 100f;
+    public string m_defeatSetGlobalKey = "";
     protected bool m_dead;
+    private float m_currentHealth;
     protected ZNetView m_nview;
     private int m_level = 1;
 
@@ -23,7 +25,45 @@ public class Character : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid())
             m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
+        m_currentHealth = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
         s_characters.Add(this);
+    }
+
+    public float GetHealth() => m_currentHealth;
+
+    public void SetHealth(float health)
+    {
+        m_currentHealth = Mathf.Max(0f, health);
+        if (m_nview != null && m_nview.IsValid())
+            m_nview.GetZDO().Set(ZDOVars.s_health, m_currentHealth);
+        if (m_currentHealth <= 0f && !m_dead)
+            OnDeath();
+    }
+
+    public void Damage(HitData hit)
+    {
+        if (!m_dead)
+            SetHealth(m_currentHealth - hit.GetTotalDamage());
+    }
+
+    /// <summary>Dies: sets the defeat global key, if any, and leaves the world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual void OnDeath()
+    {
+        m_dead = true;
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
+            ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
+        if (ZNetScene.instance != null && m_nview != null)
+            ZNetScene.instance.Destroy(gameObject);
+        else
+            Destroy(gameObject);
+    }
+
+    /// <summary>In deep water: more than a metre under the surface where the ground lies deeper still.</summary>
+    public bool IsSwimming()
+    {
+        ZoneSystem zs = ZoneSystem.instance;
+        return zs != null && transform.position.y < zs.m_waterLevel - 1f && zs.GetGroundHeight(transform.position) < transform.position.y - 0.5f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -113,13 +153,31 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
+    private static long s_nextPlayerID = 1000L;
 
     public bool m_teleporting;
+    public string m_playerName = "Player";
+    public Ship m_controlledShip;
+    private long m_playerID;
 
     protected override void Awake()
     {
         base.Awake();
+        m_playerID = s_nextPlayerID++;
         s_players.Add(this);
+    }
+
+    public long GetPlayerID() => m_playerID;
+    public string GetPlayerName() => m_playerName;
+    public Ship GetControlledShip() => m_controlledShip;
+
+    /// <summary>The ship whose deck is under the player's feet.</summary>
+    public Ship GetStandingOnShip()
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.5f, Vector3.down, 1.5f, LayerMask.GetMask("vehicle")))
+            if (hit.collider.GetComponentInParent<Ship>() is Ship ship)
+                return ship;
+        return null;
     }
 
     protected override void OnDestroy()

@@ -103,6 +103,13 @@ public static class GameContent
         foreach (string name in new[] { "skeleton_bow", "skeleton_sword", "GoblinSpear", "GoblinSword", "GoblinClub", "GoblinTorch" })
             prefabs.Add(Prefab(name, typeof(ItemDrop)));
 
+        GameObject serpent = Creature("Serpent", typeof(Character));
+        serpent.GetComponent<Character>().m_defeatSetGlobalKey = "defeated_serpent";
+        serpent.GetComponent<MonsterAI>().m_avoidLand = true;
+        prefabs.Add(serpent);
+        prefabs.Add(Creature("BonemawSerpent", typeof(Character)));
+        prefabs[prefabs.Count - 1].GetComponent<MonsterAI>().m_avoidLand = true;
+
         GameObject wraith = Creature("Wraith", typeof(Humanoid));
         GameObject visual = Child(wraith, "Visual", typeof(SkinnedMeshRenderer), typeof(Animator), typeof(CapsuleCollider), typeof(Light));
         visual.GetComponent<Renderer>().sharedMaterials = new[] { Tinted("wraith") };

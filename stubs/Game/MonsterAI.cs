@@ -7,6 +7,9 @@ public class MonsterAI : MonoBehaviour
     public bool m_sleeping;
     public bool m_despawnInDay;
     public Character m_targetCreature;
+    public bool m_huntPlayer;
+    public bool m_avoidLand;
+    public bool m_attackPlayerObjects = true;
     private bool m_alerted;
 
     public bool DespawnInDay() => m_despawnInDay;
@@ -16,4 +19,5 @@ public class MonsterAI : MonoBehaviour
     public void SetTarget(Character attacker) => m_targetCreature = attacker;
     public void SetAlerted(bool alert) => m_alerted = alert;
     public bool IsAlerted() => m_alerted;
+    public bool HuntPlayer() => m_huntPlayer;
 }

@@ -28,8 +28,8 @@ public class ZNetScene : MonoBehaviour
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
 
-    public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view.gameObject : null;
-    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view : null;
+    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id))?.gameObject;
 
     /// <summary>Instantiates a saved object's prefab around its existing ZDO.</summary>
     public GameObject CreateObject(ZDO zdo)

@@ -195,6 +195,15 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
+    /// <summary>Blocked where a solid object (not the ground) stands over the point.</summary>
+    public bool IsBlocked(Vector3 p)
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up * 1000f, Vector3.down, 2000f, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece")))
+            if (hit.collider != null)
+                return true;
+        return false;
+    }
+
     public void SetGlobalKey(string name)
     {
         string text = name.ToLowerInvariant();

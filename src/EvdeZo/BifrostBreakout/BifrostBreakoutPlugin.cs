@@ -37,6 +37,8 @@ namespace EvdeZo.BifrostBreakout
             MistlandsStalkerSystem.Initialize(this, Logger,
                 Config.Bind("Mistlands Stalker", "Enabled", true, "A brief local shadow at the edge of view in the Mistlands."),
                 debugLogging);
+            WhiteWhaleSystem.Initialize(this, Logger, Config);
+            ShorelineBonemawSystem.Initialize(this, Logger, Config);
             // Before patching: the terrain patches' [HarmonyPrepare] read TerrainImpactSystem.Enabled.
             TerrainImpactSystem.Initialize(Logger, debugLogging.Value, Config);
 
@@ -49,6 +51,8 @@ namespace EvdeZo.BifrostBreakout
         {
             _harmony?.UnpatchAll(PluginGuid);
             _harmony = null;
+            ShorelineBonemawSystem.Shutdown();
+            WhiteWhaleSystem.Shutdown();
             MistlandsStalkerSystem.Shutdown();
             VillagePopulationSystem.Shutdown();
             WarbandSystem.Shutdown();
@@ -78,6 +82,19 @@ namespace EvdeZo.BifrostBreakout
         {
             NativeWorldSpawnerSystem.TryFinalizeSpawn(__instance);
             WarbandSystem.TryProcessLeader(__instance);
+            WhiteWhaleSystem.TryInitializeCharacter(__instance);
+            ShorelineBonemawSystem.TryInitializeCharacter(__instance);
+        }
+    }
+
+    /// <summary>Death bookkeeping; a prefix, so a defeat key can be cleared before the game sets it.</summary>
+    [HarmonyPatch(typeof(Character), "OnDeath")]
+    internal static class CharacterOnDeathBifrostPatch
+    {
+        [HarmonyPrefix]
+        private static void Prefix(Character __instance)
+        {
+            WhiteWhaleSystem.OnCharacterDeath(__instance);
         }
     }
 
