@@ -103,6 +103,15 @@ public static class GameContent
         foreach (string name in new[] { "skeleton_bow", "skeleton_sword", "GoblinSpear", "GoblinSword", "GoblinClub", "GoblinTorch" })
             prefabs.Add(Prefab(name, typeof(ItemDrop)));
 
+        prefabs.Find(p => p.name == "Troll_Summoned").AddComponent<ZSyncAnimation>();
+        prefabs.Add(Creature("TentaRoot_wild", typeof(Character)));
+        prefabs.Add(Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(SpawnArea)));
+        GameObject karve = Prefab("Karve", typeof(ZNetView), typeof(Ship), typeof(BoxCollider));
+        karve.layer = LayerMask.NameToLayer("vehicle");
+        karve.GetComponent<BoxCollider>().size = new Vector3(3f, 1f, 8f);
+        Child(karve, "piece_chest", typeof(Container));
+        prefabs.Add(karve);
+
         GameObject serpent = Creature("Serpent", typeof(Character));
         serpent.GetComponent<Character>().m_defeatSetGlobalKey = "defeated_serpent";
         serpent.GetComponent<MonsterAI>().m_avoidLand = true;
@@ -137,7 +146,12 @@ public static class GameContent
         Child(preSpawn, "Attractor", typeof(ParticleSystemForceField));
         Child(preSpawn, "Sparks", typeof(ParticleSystem));
         GameObject projectile = Prefab("staff_summon_projectile", typeof(SpawnAbility));
-        projectile.GetComponent<SpawnAbility>().m_preSpawnEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = preSpawn } };
+        SpawnAbility ability = projectile.GetComponent<SpawnAbility>();
+        ability.m_preSpawnEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = preSpawn } };
+        ability.m_spawnEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("fx_summon_impact") } };
+        ability.m_spawnPrefab = new[] { ZNetScene.instance.GetPrefab("Troll_Summoned") };
+        ability.m_aoePrefab = Prefab("aoe_summon_impact", typeof(Aoe));
+        ability.m_wakeUpAnimation = true;
         GameObject staff = Prefab("StaffRedTroll", typeof(ItemDrop));
         staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = projectile;
         items.Add(staff);
@@ -147,6 +161,8 @@ public static class GameContent
         GameObject pickaxe = Prefab("PickaxeAntler", typeof(ItemDrop));
         pickaxe.GetComponent<ItemDrop>().m_itemData.m_shared.m_spawnOnHitTerrain = dig;
         items.Add(pickaxe);
+        foreach (string name in new[] { "Coins", "Amber", "AmberPearl", "Ruby", "SilverNecklace" })
+            items.Add(Prefab(name, typeof(ItemDrop)));
         return items;
     }
 

@@ -48,14 +48,29 @@ public class ItemDrop : MonoBehaviour
 
 public class SpawnAbility : MonoBehaviour
 {
+    public GameObject[] m_spawnPrefab = new GameObject[0];
+    public GameObject m_aoePrefab;
     public EffectList m_preSpawnEffects = new EffectList();
+    public EffectList m_spawnEffects = new EffectList();
     public float m_preSpawnDelay = 2f;
+    public float m_spawnGroundOffset;
+    public bool m_wakeUpAnimation;
 }
 
 [Serializable]
 public class EffectList
 {
     public EffectData[] m_effectPrefabs = Array.Empty<EffectData>();
+
+    /// <summary>Instantiates every enabled effect prefab at the point.</summary>
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    {
+        var created = new List<GameObject>();
+        foreach (EffectData data in m_effectPrefabs)
+            if (data.m_enabled && data.m_prefab != null)
+                created.Add(UnityEngine.Object.Instantiate(data.m_prefab, basePos, baseRot, baseParent));
+        return created.ToArray();
+    }
 
     [Serializable]
     public class EffectData

@@ -39,6 +39,19 @@ namespace BifrostBreakout.Tests
         public static GameObject Spawn(string prefab, Vector3 position, Quaternion rotation = default) =>
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, rotation == default ? Quaternion.identity : rotation);
 
+        /// <summary>Runs frames until the condition holds or the time is up; true if it held.</summary>
+        public static bool RunUntil(Func<bool> condition, float maxSeconds, float deltaTime = 0.5f)
+        {
+            for (float t = 0f; t < maxSeconds; t += 1f)
+            {
+                if (condition())
+                    return true;
+                EngineLoop.Run(1f, deltaTime);
+            }
+
+            return condition();
+        }
+
         public static List<GameObject> Active(string name) =>
             UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == name).Select(t => t.gameObject).ToList();
 

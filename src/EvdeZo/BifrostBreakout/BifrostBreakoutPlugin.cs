@@ -39,6 +39,8 @@ namespace EvdeZo.BifrostBreakout
                 debugLogging);
             WhiteWhaleSystem.Initialize(this, Logger, Config);
             ShorelineBonemawSystem.Initialize(this, Logger, Config);
+            AmbientEncounterSystem.Initialize(this, Logger, Config);
+            InfestedGreydwarfNestSystem.Initialize(this, Logger, Config);
             // Before patching: the terrain patches' [HarmonyPrepare] read TerrainImpactSystem.Enabled.
             TerrainImpactSystem.Initialize(Logger, debugLogging.Value, Config);
 
@@ -51,6 +53,8 @@ namespace EvdeZo.BifrostBreakout
         {
             _harmony?.UnpatchAll(PluginGuid);
             _harmony = null;
+            InfestedGreydwarfNestSystem.Shutdown();
+            AmbientEncounterSystem.Shutdown();
             ShorelineBonemawSystem.Shutdown();
             WhiteWhaleSystem.Shutdown();
             MistlandsStalkerSystem.Shutdown();
