@@ -75,6 +75,7 @@ public static class GameContent
     public static List<GameObject> Prefabs()
     {
         var prefabs = new List<GameObject>();
+        prefabs.Add(Prefab("LocationProxy", typeof(ZNetView), typeof(LocationProxy)));
         const Attack.AttackType vertical = Attack.AttackType.Vertical, area = Attack.AttackType.Area;
         s_attackItems.Clear();
         prefabs.Add(Creature("Troll", typeof(Humanoid), Attacks(("troll_groundslam", vertical), ("troll_log_swing_v", vertical))));
@@ -166,11 +167,27 @@ public static class GameContent
         return items;
     }
 
+    /// <summary>Registers an asset under an id in the runtime manifest and returns a soft reference to it.</summary>
+    public static SoftReferenceableAssets.SoftReference<GameObject> Asset(string id, GameObject asset)
+    {
+        SoftReferenceableAssets.AssetID.TryParse(id, out SoftReferenceableAssets.AssetID assetId);
+        SoftReferenceableAssets.Runtime.Register(assetId, asset);
+        return new SoftReferenceableAssets.SoftReference<GameObject>(assetId);
+    }
+
+    /// <summary>A location prefab: a root with a Location component, its id made from its name.</summary>
+    private static SoftReferenceableAssets.SoftReference<GameObject> LocationAsset(string name, out GameObject root)
+    {
+        root = Prefab(name, typeof(Location));
+        return Asset(((uint)name.GetStableHashCode()).ToString("x8").PadLeft(32, '0'), root);
+    }
+
     private static ZoneSystem.ZoneLocation Location(string prefabName, Heightmap.Biome biome, int quantity, string group = "", float minDistanceFromSimilar = 0f) =>
         new ZoneSystem.ZoneLocation
         {
             m_name = prefabName,
             m_prefabName = prefabName,
+            m_prefab = LocationAsset(prefabName, out _),
             m_biome = biome,
             m_quantity = quantity,
             m_group = group,

@@ -52,12 +52,12 @@ public class TerrainOp : MonoBehaviour
 
 public class TerrainComp : MonoBehaviour
 {
-    private static readonly Dictionary<Vector2i, TerrainComp> s_compilers = new Dictionary<Vector2i, TerrainComp>();
+    private static readonly Dictionary<Vector2s, TerrainComp> s_compilers = new Dictionary<Vector2s, TerrainComp>();
     private readonly List<(Vector3 center, float radius, float delta)> m_edits = new List<(Vector3, float, float)>();
 
     public static TerrainComp FindTerrainCompiler(Vector3 point)
     {
-        Vector2i zone = ZoneSystem.GetZone(point);
+        Vector2s zone = ZoneSystem.GetZone(point);
         if (s_compilers.TryGetValue(zone, out TerrainComp comp) && comp != null)
             return comp;
         comp = new GameObject("_TerrainCompiler", typeof(TerrainComp)).GetComponent<TerrainComp>();
@@ -109,24 +109,5 @@ public class PrivateArea : MonoBehaviour
             if (area != null && area.IsEnabled() && Vector3.Distance(area.transform.position, point) < area.m_radius + radius)
                 return false;
         return true;
-    }
-}
-
-/// <summary>A placed location; a no-build one refuses building and digging inside its exterior radius.</summary>
-public class Location : MonoBehaviour
-{
-    private static readonly List<Location> s_allLocations = new List<Location>();
-    public bool m_noBuild = true;
-    public float m_exteriorRadius = 20f;
-
-    private void Awake() => s_allLocations.Add(this);
-    private void OnDestroy() => s_allLocations.Remove(this);
-
-    public static bool IsInsideNoBuildLocation(Vector3 point)
-    {
-        foreach (Location location in s_allLocations)
-            if (location != null && location.m_noBuild && Vector3.Distance(location.transform.position, point) < location.m_exteriorRadius)
-                return true;
-        return false;
     }
 }

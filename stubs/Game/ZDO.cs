@@ -78,7 +78,7 @@ public class ZDO
     public void SetPosition(Vector3 position) => m_position = position;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
-    public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
+    public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;

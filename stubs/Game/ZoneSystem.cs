@@ -1,6 +1,7 @@
 // Stand-in for the game's zone system: the location list and its setup, world generation that
 // places each enabled location up to its quantity (by biome, altitude, CountNrOfLocation and
-// HaveLocationInRange), the placed-location list, ground heights and the global keys.
+// HaveLocationInRange), the placed-location list, zone loading that spawns placed locations through
+// SpawnLocation, ground heights and the global keys.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,6 +13,8 @@ public class ZoneSystem : MonoBehaviour
     public const float c_ZoneSize = 64f;
 
     public static ZoneSystem instance;
+
+    public enum SpawnMode { Full, Client, Ghost }
 
     [Serializable]
     public class ZoneLocation
@@ -36,6 +39,26 @@ public class ZoneSystem : MonoBehaviour
         public float m_maxDistanceFromCenter;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
+        public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
+        public float m_exteriorRadius = 20f;
+        public float m_interiorRadius;
+        public bool m_clearArea = true;
+        public bool m_randomRotation = true;
+        public bool m_slopeRotation;
+        public bool m_snapToWater;
+        public float m_minTerrainDelta;
+        public float m_maxTerrainDelta = 2f;
+        public float m_forestTresholdMin;
+        public float m_forestTresholdMax = 1f;
+        public bool m_iconAlways;
+        public bool m_iconPlaced;
+        public bool m_foldout;
+        public bool m_surroundCheckVegetation;
+        public float m_surroundCheckDistance = 20f;
+        public int m_surroundCheckLayers = 2;
+        public float m_surroundBetterThanAverage;
+        public float m_minimumVegetation;
+        public float m_maximumVegetation = 1f;
 
         public int Hash => m_prefabName.GetStableHashCode();
 
@@ -50,20 +73,88 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+    public GameObject m_locationProxyPrefab;
     public Dictionary<int, ZoneLocation> m_locationsByHash = new Dictionary<int, ZoneLocation>();
     public float m_waterLevel = 30f;
     public event Action GenerateLocationsCompleted;
 
-    private readonly Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+    private readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     private readonly Dictionary<string, string> m_globalKeys = new Dictionary<string, string>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         if (m_locations.Count == 0)
             m_locations.AddRange(GameContent.Locations());
+        if (m_locationProxyPrefab == null)
+            m_locationProxyPrefab = ZNetScene.instance.GetPrefab("LocationProxy");
         SetupLocations();
+    }
+
+    /// <summary>Loads zones around the players: placed-but-unspawned locations in them spawn in full.</summary>
+    private void Update()
+    {
+        foreach (KeyValuePair<Vector2s, LocationInstance> pair in m_locationInstances.ToList())
+        {
+            LocationInstance location = pair.Value;
+            if (location.m_placed || !IsZoneLoaded(location.m_position))
+                continue;
+            int seed = pair.Key.x * 7919 ^ pair.Key.y * 104729;
+            Quaternion rotation = location.m_location.m_randomRotation ? Quaternion.Euler(0f, Mathf.Abs(seed % 360), 0f) : Quaternion.identity;
+            location.m_placed = true;
+            m_locationInstances[pair.Key] = location;
+            SpawnLocation(location.m_location, seed, location.m_position, rotation, SpawnMode.Full, null, false);
+        }
+    }
+
+    /// <summary>
+    /// Spawns a location: each network part of its prefab as an object of its own, and the rest through
+    /// a LocationProxy that carries the location's name and seed. Ghost mode collects what it made.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects, bool cheated)
+    {
+        location.m_prefab.Load();
+        GameObject asset = location.m_prefab.Asset;
+        if (asset == null)
+            return null;
+        bool ghost = mode == SpawnMode.Ghost;
+        if (ghost)
+            ZNetView.StartGhostInit();
+        try
+        {
+            if (mode != SpawnMode.Client)
+                foreach (ZNetView part in asset.GetComponentsInChildren<ZNetView>(true))
+                {
+                    Vector3 local = asset.transform.InverseTransformPoint(part.transform.position);
+                    GameObject go = Instantiate(part.gameObject, pos + rot * local, rot * part.transform.rotation);
+                    if (ghost)
+                        spawnedGhostObjects?.Add(go);
+                }
+
+            GameObject proxy = Instantiate(m_locationProxyPrefab, pos, rot);
+            proxy.GetComponent<LocationProxy>().SetLocation(location.m_prefabName, seed, true);
+            if (ghost)
+                spawnedGhostObjects?.Add(proxy);
+            return proxy;
+        }
+        finally
+        {
+            if (ghost)
+                ZNetView.FinishGhostInit();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public ZoneLocation GetLocation(string name) => GetLocation(name.GetStableHashCode());
+
+    public ZoneLocation GetLocation(int hash) => m_locationsByHash.TryGetValue(hash, out ZoneLocation location) ? location : null;
+
+    /// <summary>A saved world's zone data is loaded (the stand-in keeps it in memory).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Load()
+    {
     }
 
     private void OnDestroy()
@@ -92,7 +183,7 @@ public class ZoneSystem : MonoBehaviour
             {
                 Vector2 p = UnityEngine.Random.insideUnitCircle * radius;
                 var point = new Vector3(p.x, 0f, p.y);
-                Vector2i zone = GetZone(point);
+                Vector2s zone = GetZone(point);
                 if (m_locationInstances.ContainsKey(zone))
                     continue;
                 point = GetZonePos(zone) + new Vector3(UnityEngine.Random.Range(-16f, 16f), 0f, UnityEngine.Random.Range(-16f, 16f));
@@ -139,18 +230,18 @@ public class ZoneSystem : MonoBehaviour
 
     public List<LocationInstance> GetLocationList() => m_locationInstances.Values.ToList();
 
-    public static Vector2i GetZone(Vector3 point) =>
-        new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
+    public static Vector2s GetZone(Vector3 point) =>
+        new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
     /// <summary>A zone is loaded while a player is within two zones of it.</summary>
     public bool IsZoneLoaded(Vector3 point)
     {
-        Vector2i zone = GetZone(point);
+        Vector2s zone = GetZone(point);
         foreach (Player player in Player.GetAllPlayers())
         {
-            Vector2i near = GetZone(player.transform.position);
+            Vector2s near = GetZone(player.transform.position);
             if (Math.Abs(near.x - zone.x) <= 2 && Math.Abs(near.y - zone.y) <= 2)
                 return true;
         }
@@ -218,14 +309,14 @@ public class ZoneSystem : MonoBehaviour
     public List<string> GetGlobalKeys() => m_globalKeys.Keys.ToList();
 }
 
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2s : IEquatable<Vector2s>
 {
     public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public bool Equals(Vector2i other) => x == other.x && y == other.y;
-    public override bool Equals(object obj) => obj is Vector2i v && Equals(v);
+    public Vector2s(int x, int y) { this.x = x; this.y = y; }
+    public bool Equals(Vector2s other) => x == other.x && y == other.y;
+    public override bool Equals(object obj) => obj is Vector2s v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
+    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
+    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
