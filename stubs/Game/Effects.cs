@@ -77,6 +77,7 @@ public class ZSyncAnimation : MonoBehaviour
 {
     private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
     public void SetBool(string name, bool value) => m_bools[name] = value;
+    public void SetTrigger(string name) => m_bools[name] = true;
     public bool GetBool(string name) => m_bools.TryGetValue(name, out bool value) && value;
 }
 

@@ -105,6 +105,10 @@ public static class GameContent
             prefabs.Add(Prefab(name, typeof(ItemDrop)));
 
         prefabs.Find(p => p.name == "Troll_Summoned").AddComponent<ZSyncAnimation>();
+        prefabs.Add(Creature("SeekerBrood", typeof(Humanoid)));
+        GameObject egg = Prefab("SeekerEgg", typeof(ZNetView), typeof(Destructible), typeof(EggHatch), typeof(SphereCollider));
+        egg.GetComponent<EggHatch>().m_spawnPrefab = prefabs.Find(p => p.name == "SeekerBrood");
+        prefabs.Add(egg);
         prefabs.Add(Creature("TentaRoot_wild", typeof(Character)));
         prefabs.Add(Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(SpawnArea)));
         GameObject karve = Prefab("Karve", typeof(ZNetView), typeof(Ship), typeof(BoxCollider));
@@ -130,7 +134,7 @@ public static class GameContent
         GameObject body = Child(odin, "Body", typeof(SkinnedMeshRenderer));
         body.GetComponent<Renderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "odin", color = Color.gray } };
         prefabs.Add(odin);
-        GameObject demister = Prefab("dverger_demister_large");
+        GameObject demister = Prefab("dverger_demister_large", typeof(ZNetView), typeof(WearNTear));
         GameObject field = Child(demister, "demister_ball", typeof(Demister), typeof(ParticleSystemForceField), typeof(SphereCollider));
         field.GetComponent<ParticleSystemForceField>().endRange = 20f;
         Particles(field, "mist_particles");
@@ -195,12 +199,34 @@ public static class GameContent
             m_minAltitude = 0f
         };
 
-    public static List<ZoneSystem.ZoneLocation> Locations() => new List<ZoneSystem.ZoneLocation>
+    /// <summary>A tar pit: a location whose root holds a pool of tar.</summary>
+    private static ZoneSystem.ZoneLocation TarPit(string name)
     {
+        ZoneSystem.ZoneLocation location = Location(name, Heightmap.Biome.Plains, 10, "TarPits", 256f);
+        GameObject root = location.m_prefab.Asset;
+        Child(root, "TarLiquid", typeof(LiquidVolume));
+        return location;
+    }
+
+    public static List<ZoneSystem.ZoneLocation> Locations()
+    {
+        // Soft-referenced assets that the mod names by id: a blank placeholder location and the
+        // Mistlands excavation that the surface Seeker nest dresses its site with.
+        Asset("1034e885deadae74a8ebf7dff36cdb80", Prefab("placeholder_location", typeof(Location)));
+        GameObject excavation = Prefab("Mistlands_Excavation3", typeof(Location));
+        Child(excavation, "excavation_rocks", typeof(MeshRenderer), typeof(BoxCollider));
+        Child(excavation, "Spawner_Seeker", typeof(CreatureSpawner));
+        Asset("e5a6d8645bd77e34983f1d5364e02562", excavation);
+        return new List<ZoneSystem.ZoneLocation>
+        {
+        TarPit("TarPit1"),
+        TarPit("TarPit2"),
+        TarPit("TarPit3"),
         Location("Mistlands_GuardTower1_new", Heightmap.Biome.Mistlands, 10, "Mistlands_GuardTowers", 128f),
         Location("Mistlands_GuardTower2_new", Heightmap.Biome.Mistlands, 10, "Mistlands_GuardTowers", 128f),
         Location("Mistlands_GuardTower3_new", Heightmap.Biome.Mistlands, 10, "Mistlands_GuardTowers", 128f),
         Location("WoodVillage1", Heightmap.Biome.Meadows, 4, "Villages", 300f),
         Location("WoodVillage2", Heightmap.Biome.Meadows, 4, "Villages", 300f),
-    };
+        };
+    }
 }

@@ -26,6 +26,8 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    public void SetStack(int stack) => m_itemData.m_stack = stack;
+
     [Serializable]
     public class ItemData
     {
@@ -63,7 +65,7 @@ public class EffectList
     public EffectData[] m_effectPrefabs = Array.Empty<EffectData>();
 
     /// <summary>Instantiates every enabled effect prefab at the point.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID attachTo = default)
     {
         var created = new List<GameObject>();
         foreach (EffectData data in m_effectPrefabs)

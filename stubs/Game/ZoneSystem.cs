@@ -75,6 +75,7 @@ public class ZoneSystem : MonoBehaviour
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public GameObject m_locationProxyPrefab;
     public Dictionary<int, ZoneLocation> m_locationsByHash = new Dictionary<int, ZoneLocation>();
+    public Dictionary<string, List<LocationInstance>> m_locationGroupCache = new Dictionary<string, List<LocationInstance>>();
     public float m_waterLevel = 30f;
     public event Action GenerateLocationsCompleted;
 
@@ -225,7 +226,42 @@ public class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
     {
-        m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
+        var instance = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
+        m_locationInstances[GetZone(pos)] = instance;
+        if (!string.IsNullOrEmpty(location.m_group))
+        {
+            if (!m_locationGroupCache.TryGetValue(location.m_group, out List<LocationInstance> group))
+                m_locationGroupCache[location.m_group] = group = new List<LocationInstance>();
+            group.Add(instance);
+        }
+    }
+
+    /// <summary>The position of a placed location that always shows its map icon.</summary>
+    public bool GetLocationIcon(string name, out Vector3 pos)
+    {
+        foreach (LocationInstance i in m_locationInstances.Values)
+            if (i.m_location.m_prefabName == name && i.m_location.m_iconAlways)
+            {
+                pos = i.m_position;
+                return true;
+            }
+
+        pos = Vector3.zero;
+        return false;
+    }
+
+    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
+    {
+        closest = default;
+        float best = float.MaxValue;
+        foreach (LocationInstance i in m_locationInstances.Values)
+            if (i.m_location.m_prefabName == name && Vector3.Distance(i.m_position, point) < best)
+            {
+                best = Vector3.Distance(i.m_position, point);
+                closest = i;
+            }
+
+        return best < float.MaxValue;
     }
 
     public List<LocationInstance> GetLocationList() => m_locationInstances.Values.ToList();

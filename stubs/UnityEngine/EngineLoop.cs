@@ -263,6 +263,7 @@ namespace UnityEngine
             }
 
             Broadcast("FixedUpdate");
+            Physics.Simulate(deltaTime);
             RunCoroutines(true);
             Broadcast("Update");
             RunCoroutines(false);

@@ -19,6 +19,19 @@ namespace UnityEngine
         public Vector3 max => center + extents;
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
         public bool Contains(Vector3 point) => ClosestPoint(point) == point;
+
+        public void Encapsulate(Vector3 point)
+        {
+            Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
+            center = (lo + hi) * 0.5f;
+            extents = (hi - lo) * 0.5f;
+        }
+
+        public void Encapsulate(Bounds bounds)
+        {
+            Encapsulate(bounds.min);
+            Encapsulate(bounds.max);
+        }
     }
 
     public struct RaycastHit
@@ -117,6 +130,28 @@ namespace UnityEngine
         }
 
         public static void SyncTransforms() { }
+
+        /// <summary>Where a body at the point comes to rest: the ground or the top of a collider under it.</summary>
+        internal static float SupportHeight(Vector3 p, Rigidbody body)
+        {
+            float floor = s_groundHeight != null ? s_groundHeight(p.x, p.z) : float.NegativeInfinity;
+            foreach (Collider c in Colliders(AllLayers, QueryTriggerInteraction.Ignore))
+            {
+                if (c.GetComponentInParent<Rigidbody>() == body)
+                    continue;
+                Bounds b = c.bounds;
+                if (p.x >= b.min.x && p.x <= b.max.x && p.z >= b.min.z && p.z <= b.max.z && b.max.y <= p.y + 0.05f)
+                    floor = Mathf.Max(floor, b.max.y);
+            }
+
+            return floor;
+        }
+
+        internal static void Simulate(float dt)
+        {
+            foreach (Rigidbody body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
+                body.Simulate(dt);
+        }
 
         private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction query) =>
             Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c =>

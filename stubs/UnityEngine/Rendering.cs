@@ -59,6 +59,9 @@ namespace UnityEngine
         }
 
         public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
+
+        /// <summary>A one-metre box scaled with the transform.</summary>
+        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
     }
 
     public class MeshRenderer : Renderer { }
@@ -177,10 +180,51 @@ namespace UnityEngine
     }
 
 
+    [Flags]
+    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+
+    /// <summary>
+    /// A body that falls under gravity until it rests on the ground (or a collider beneath it), then
+    /// sleeps after a few quiet steps. No collisions between bodies, no rotation dynamics.
+    /// </summary>
     public class Rigidbody : Component
     {
         public bool isKinematic;
         public bool useGravity = true;
-        public Vector3 velocity;
+        public Vector3 linearVelocity;
+        public Vector3 angularVelocity;
+        public RigidbodyConstraints constraints;
+        public CollisionDetectionMode collisionDetectionMode;
+        public float mass = 1f;
+        private bool m_sleeping;
+        private int m_quietSteps;
+
+        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void WakeUp() { m_sleeping = false; m_quietSteps = 0; }
+        public void Sleep() { m_sleeping = true; linearVelocity = Vector3.zero; }
+        public bool IsSleeping() => m_sleeping;
+
+        internal void Simulate(float dt)
+        {
+            if (m_sleeping || isKinematic || m_gameObject == null || !m_gameObject.activeInHierarchy)
+                return;
+            if (useGravity && (constraints & RigidbodyConstraints.FreezePositionY) == 0)
+                linearVelocity += Vector3.down * 9.81f * dt;
+            Vector3 p = transform.position + linearVelocity * dt;
+            float floor = Physics.SupportHeight(p, this);
+            if (p.y <= floor)
+            {
+                p.y = floor;
+                linearVelocity = Vector3.zero;
+            }
+
+            transform.position = p;
+            m_quietSteps = linearVelocity.sqrMagnitude < 0.01f ? m_quietSteps + 1 : 0;
+            if (m_quietSteps >= 10)
+                m_sleeping = true;
+        }
     }
 }

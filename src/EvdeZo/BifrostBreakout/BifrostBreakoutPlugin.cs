@@ -41,6 +41,9 @@ namespace EvdeZo.BifrostBreakout
             ShorelineBonemawSystem.Initialize(this, Logger, Config);
             AmbientEncounterSystem.Initialize(this, Logger, Config);
             InfestedGreydwarfNestSystem.Initialize(this, Logger, Config);
+            TarPitAnomalySystem.Initialize(Logger, Config);
+            TarPitGuardianSystem.Initialize(Logger);
+            SurfaceSeekerNestSystem.Initialize(Logger);
             // Before patching: the terrain patches' [HarmonyPrepare] read TerrainImpactSystem.Enabled.
             TerrainImpactSystem.Initialize(Logger, debugLogging.Value, Config);
 
@@ -53,6 +56,9 @@ namespace EvdeZo.BifrostBreakout
         {
             _harmony?.UnpatchAll(PluginGuid);
             _harmony = null;
+            SurfaceSeekerNestSystem.Shutdown();
+            TarPitGuardianSystem.Shutdown();
+            TarPitAnomalySystem.Shutdown();
             InfestedGreydwarfNestSystem.Shutdown();
             AmbientEncounterSystem.Shutdown();
             ShorelineBonemawSystem.Shutdown();
@@ -74,6 +80,8 @@ namespace EvdeZo.BifrostBreakout
         private static void Postfix(ZoneSystem __instance)
         {
             VillagePopulationSystem.Register(__instance);
+            TarPitAnomalySystem.RegisterTarPitAnomalies(__instance);
+            SurfaceSeekerNestSystem.RegisterLocation(__instance);
         }
     }
 
