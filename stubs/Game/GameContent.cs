@@ -41,8 +41,9 @@ public static class GameContent
     /// <summary>A creature: network view first (its ZDO exists before the creature awakes), then the character.</summary>
     public static GameObject Creature(string name, Type character, params GameObject[] defaultItems)
     {
-        GameObject creature = Prefab(name, typeof(ZNetView), character, typeof(MonsterAI));
+        GameObject creature = Prefab(name, typeof(ZNetView), character, typeof(MonsterAI), typeof(CapsuleCollider));
         creature.layer = LayerMask.NameToLayer("character");
+        creature.GetComponent<CapsuleCollider>().center = Vector3.up;
         creature.GetComponent<Character>().m_name = "$enemy_" + name.ToLowerInvariant();
         if (creature.GetComponent<Humanoid>() is Humanoid humanoid)
             humanoid.m_defaultItems = defaultItems;
@@ -106,6 +107,26 @@ public static class GameContent
 
         prefabs.Find(p => p.name == "Troll_Summoned").AddComponent<ZSyncAnimation>();
         prefabs.Add(Creature("SeekerBrood", typeof(Humanoid)));
+        prefabs.Add(Creature("BlobElite", typeof(Character)));
+        prefabs.Add(Prefab("MineRock_Copper", typeof(ZNetView), typeof(MineRock5), typeof(BoxCollider)));
+
+        // The sea Leviathan: a body with egg-sac barnacles that are the hit areas of its rock.
+        GameObject leviathan = Prefab("Leviathan", typeof(ZNetView), typeof(Leviathan), typeof(ZSyncTransform));
+        GameObject hull = Child(leviathan, "body", typeof(MeshRenderer), typeof(BoxCollider));
+        hull.GetComponent<BoxCollider>().size = new Vector3(12f, 6f, 30f);
+        hull.GetComponent<Renderer>().sharedMaterials = new[] { Tinted("leviathan_skin") };
+        GameObject rock = Child(leviathan, "rock", typeof(MineRock), typeof(HoverText));
+        rock.transform.localPosition = new Vector3(0f, 3f, 0f);
+        Material barnacle = Tinted("leviathan_barnacle");
+        for (int i = 0; i < 16; i++)
+        {
+            GameObject sac = Child(rock, "barnacle" + i, typeof(BoxCollider), typeof(MeshRenderer));
+            sac.transform.localPosition = new Vector3((i % 4 - 1.5f) * 2.5f, 0.5f, (i / 4 - 1.5f) * 6f);
+            sac.GetComponent<Renderer>().sharedMaterials = new[] { barnacle };
+        }
+
+        leviathan.GetComponent<Leviathan>().m_reactionEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("fx_leviathan_reaction") } };
+        prefabs.Add(leviathan);
         GameObject egg = Prefab("SeekerEgg", typeof(ZNetView), typeof(Destructible), typeof(EggHatch), typeof(SphereCollider));
         egg.GetComponent<EggHatch>().m_spawnPrefab = prefabs.Find(p => p.name == "SeekerBrood");
         prefabs.Add(egg);
@@ -168,6 +189,7 @@ public static class GameContent
         items.Add(pickaxe);
         foreach (string name in new[] { "Coins", "Amber", "AmberPearl", "Ruby", "SilverNecklace" })
             items.Add(Prefab(name, typeof(ItemDrop)));
+        items.Add(Prefab("ElderBark", typeof(ZNetView), typeof(ItemDrop)));
         return items;
     }
 
@@ -208,6 +230,28 @@ public static class GameContent
         return location;
     }
 
+    /// <summary>The world's start: placed once at the centre, its map icon always shown.</summary>
+    private static ZoneSystem.ZoneLocation StartTemple()
+    {
+        ZoneSystem.ZoneLocation location = Location("StartTemple", Heightmap.Biome.Meadows, 1);
+        location.m_prioritized = true;
+        location.m_iconAlways = true;
+        location.m_maxDistance = 100f;
+        return location;
+    }
+
+    /// <summary>An infested tree: a trunk, and a guck sack growing on it as a network part.</summary>
+    private static ZoneSystem.ZoneLocation InfestedTree()
+    {
+        ZoneSystem.ZoneLocation location = Location("InfestedTree01", Heightmap.Biome.Swamp, 10);
+        GameObject root = location.m_prefab.Asset;
+        GameObject trunk = Child(root, "trunk", typeof(MeshRenderer), typeof(BoxCollider));
+        trunk.GetComponent<BoxCollider>().size = new Vector3(3f, 12f, 3f);
+        trunk.transform.localPosition = new Vector3(0f, 6f, 0f);
+        Child(root, "GuckSack", typeof(ZNetView), typeof(Destructible)).transform.localPosition = new Vector3(1f, 8f, 0f);
+        return location;
+    }
+
     public static List<ZoneSystem.ZoneLocation> Locations()
     {
         // Soft-referenced assets that the mod names by id: a blank placeholder location and the
@@ -227,6 +271,8 @@ public static class GameContent
         Location("Mistlands_GuardTower3_new", Heightmap.Biome.Mistlands, 10, "Mistlands_GuardTowers", 128f),
         Location("WoodVillage1", Heightmap.Biome.Meadows, 4, "Villages", 300f),
         Location("WoodVillage2", Heightmap.Biome.Meadows, 4, "Villages", 300f),
+        StartTemple(),
+        InfestedTree(),
         };
     }
 }

@@ -216,7 +216,7 @@ public class ZoneSystem : MonoBehaviour
         foreach (LocationInstance i in m_locationInstances.Values)
         {
             bool similar = i.m_location.m_prefabName == prefabName || (!string.IsNullOrEmpty(group) && i.m_location.m_group == group);
-            if (similar && Vector3.Distance(i.m_position, p) < radius)
+            if (similar && new Vector2(i.m_position.x - p.x, i.m_position.z - p.z).magnitude < radius)
                 return true;
         }
 

@@ -44,6 +44,8 @@ namespace EvdeZo.BifrostBreakout
             TarPitAnomalySystem.Initialize(Logger, Config);
             TarPitGuardianSystem.Initialize(Logger);
             SurfaceSeekerNestSystem.Initialize(Logger);
+            SkyLeviathanPrototypeSystem.Initialize(this, Logger);
+            SkygraveSystem.Initialize(this, Logger);
             // Before patching: the terrain patches' [HarmonyPrepare] read TerrainImpactSystem.Enabled.
             TerrainImpactSystem.Initialize(Logger, debugLogging.Value, Config);
 
@@ -56,6 +58,8 @@ namespace EvdeZo.BifrostBreakout
         {
             _harmony?.UnpatchAll(PluginGuid);
             _harmony = null;
+            SkygraveSystem.Shutdown();
+            SkyLeviathanPrototypeSystem.Shutdown();
             SurfaceSeekerNestSystem.Shutdown();
             TarPitGuardianSystem.Shutdown();
             TarPitAnomalySystem.Shutdown();
@@ -82,6 +86,7 @@ namespace EvdeZo.BifrostBreakout
             VillagePopulationSystem.Register(__instance);
             TarPitAnomalySystem.RegisterTarPitAnomalies(__instance);
             SurfaceSeekerNestSystem.RegisterLocation(__instance);
+            SkygraveSystem.RegisterLocation(__instance);
         }
     }
 
