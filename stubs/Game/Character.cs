@@ -158,6 +158,7 @@ public class Player : Humanoid
     public bool m_teleporting;
     public string m_playerName = "Player";
     public Ship m_controlledShip;
+    public Vector3 m_velocity;
     private long m_playerID;
 
     protected override void Awake()
@@ -170,6 +171,8 @@ public class Player : Humanoid
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
     public Ship GetControlledShip() => m_controlledShip;
+    public Vector3 GetVelocity() => m_velocity;
+    public void SetVelocity(Vector3 velocity) => m_velocity = velocity;
 
     /// <summary>The ship whose deck is under the player's feet.</summary>
     public Ship GetStandingOnShip()

@@ -121,3 +121,31 @@ public class SpawnArea : MonoBehaviour
     {
     }
 }
+
+/// <summary>A mist volume: its extent, and the particle emitters that draw it.</summary>
+public class Mister : MonoBehaviour
+{
+    public float m_radius = 10f;
+    public float m_height = 10f;
+}
+
+public class MistEmitter : MonoBehaviour
+{
+    public float m_totalRadius = 10f;
+    public ParticleSystem m_psystem;
+    private bool m_emit = true;
+
+    public void SetEmit(bool emit)
+    {
+        m_emit = emit;
+        if (m_psystem != null)
+        {
+            if (emit)
+                m_psystem.Play();
+            else
+                m_psystem.Stop();
+        }
+    }
+
+    public bool IsEmitting() => m_emit;
+}

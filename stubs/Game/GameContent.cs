@@ -98,7 +98,9 @@ public static class GameContent
             prefabs.Add(Creature(name, typeof(Humanoid)));
         foreach (string name in new[] { "Skeleton", "Draugr", "Draugr_Elite", "Wraith", "Ghost", "Abomination" })
             prefabs.Find(p => p.name == name)?.GetComponent<Character>().SetFaction(Character.Faction.Undead);
-        foreach (string name in new[] { "Surtling", "Charred_Twitcher", "Charred_Melee", "Morgen", "Morgen_NonSleeping", "Asksvin" })
+        foreach (string name in new[] { "Charred_Archer", "Charred_Mage", "Charred_Melee_Dyrnwyn" })
+            prefabs.Add(Creature(name, typeof(Humanoid)));
+        foreach (string name in new[] { "Surtling", "Charred_Twitcher", "Charred_Melee", "Morgen", "Morgen_NonSleeping", "Asksvin", "Charred_Archer", "Charred_Mage", "Charred_Melee_Dyrnwyn" })
             prefabs.Find(p => p.name == name).GetComponent<Character>().SetFaction(Character.Faction.Demon);
         foreach (string name in new[] { "Skeleton", "Goblin" })
             prefabs.Find(p => p.name == name).GetComponent<Humanoid>().m_randomWeapon = new[] { Prefab(name + "_default_weapon", typeof(ItemDrop)) };
@@ -127,6 +129,27 @@ public static class GameContent
 
         leviathan.GetComponent<Leviathan>().m_reactionEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("fx_leviathan_reaction") } };
         prefabs.Add(leviathan);
+
+        // A ward: its protected area, the player-base area it casts and the ring drawn around it.
+        GameObject ward = Prefab("dverger_guardstone", typeof(ZNetView), typeof(PrivateArea), typeof(WearNTear), typeof(BoxCollider));
+        ward.layer = LayerMask.NameToLayer("piece");
+        Child(ward, "PlayerBase", typeof(EffectArea));
+        ward.GetComponent<PrivateArea>().m_areaMarker = Child(ward, "AreaMarker", typeof(CircleProjector)).GetComponent<CircleProjector>();
+        Child(ward, "model", typeof(MeshRenderer)).GetComponent<Renderer>().sharedMaterials = new[] { Tinted("guardstone") };
+        prefabs.Add(ward);
+        prefabs.Add(Prefab("altar", typeof(ZNetView), typeof(WearNTear), typeof(BoxCollider)));
+        prefabs.Add(Prefab("CastleKit_groundtorch_green", typeof(ZNetView), typeof(WearNTear)));
+        GameObject mist = Prefab("MistArea", typeof(Mister));
+        GameObject emitter = Particles(mist, "MistEmitter");
+        emitter.AddComponent<MistEmitter>().m_psystem = emitter.GetComponent<ParticleSystem>();
+        prefabs.Add(mist);
+        GameObject gate = Prefab("Ashlands_Fortress_Gate_Door", typeof(ZNetView), typeof(WearNTear), typeof(Door), typeof(BoxCollider));
+        gate.GetComponent<BoxCollider>().size = new Vector3(6f, 8f, 1f);
+        prefabs.Add(gate);
+        prefabs.Add(Prefab("wood_door", typeof(ZNetView), typeof(WearNTear), typeof(Door)));
+        prefabs.Add(Prefab("Spawner_Draugr", typeof(ZNetView), typeof(CreatureSpawner), typeof(Destructible)));
+        prefabs.Find(p => p.name == "Spawner_Draugr").GetComponent<CreatureSpawner>().m_creaturePrefab = prefabs.Find(p => p.name == "Draugr");
+        s_prefabs = prefabs;
         GameObject egg = Prefab("SeekerEgg", typeof(ZNetView), typeof(Destructible), typeof(EggHatch), typeof(SphereCollider));
         egg.GetComponent<EggHatch>().m_spawnPrefab = prefabs.Find(p => p.name == "SeekerBrood");
         prefabs.Add(egg);
@@ -252,6 +275,47 @@ public static class GameContent
         return location;
     }
 
+    private static List<GameObject> s_prefabs = new List<GameObject>();
+
+    /// <summary>A network part of a location: a copy of a prefab placed under the location's root.</summary>
+    private static GameObject Part(GameObject root, string prefab, Vector3 localPosition)
+    {
+        using (EngineLoop.AssetScope())
+        {
+            GameObject part = UnityEngine.Object.Instantiate(s_prefabs.Find(p => p.name == prefab), root.transform, false);
+            part.name = prefab;
+            part.transform.localPosition = localPosition;
+            return part;
+        }
+    }
+
+    /// <summary>A Draugr village: a great hall (a room with its door) and Draugr spawners around it.</summary>
+    private static ZoneSystem.ZoneLocation Village(string name)
+    {
+        ZoneSystem.ZoneLocation location = Location(name, Heightmap.Biome.Meadows, 4, "Villages", 300f);
+        GameObject root = location.m_prefab.Asset;
+        GameObject hall = Child(root, "MeadowsVillage_GreatHall", typeof(Room), typeof(BoxCollider));
+        hall.GetComponent<BoxCollider>().size = new Vector3(16f, 8f, 12f);
+        hall.GetComponent<BoxCollider>().center = new Vector3(0f, 4f, 0f);
+        Part(hall, "wood_door", new Vector3(0f, 0f, 6.5f));
+        foreach (Vector3 spot in new[] { new Vector3(-14f, 0f, 10f), new Vector3(14f, 0f, 10f), new Vector3(0f, 0f, -14f) })
+            Part(root, "Spawner_Draugr", spot);
+        return location;
+    }
+
+    /// <summary>A Charred fortress: two exterior gates, a commander on its central tower and defenders inside.</summary>
+    private static ZoneSystem.ZoneLocation Fortress()
+    {
+        ZoneSystem.ZoneLocation location = Location("CharredFortress", Heightmap.Biome.AshLands, 4, "Fortresses", 400f);
+        GameObject root = location.m_prefab.Asset;
+        Part(root, "Ashlands_Fortress_Gate_Door", new Vector3(0f, 0f, 19f));
+        Part(root, "Ashlands_Fortress_Gate_Door", new Vector3(0f, 0f, -19f));
+        Part(root, "Charred_Mage", new Vector3(0f, 10f, 0f));
+        for (int i = 0; i < 9; i++)
+            Part(root, i % 3 == 0 ? "Charred_Archer" : "Charred_Melee", new Vector3(-12f + 3f * i, 0f, i % 2 == 0 ? 6f : -6f));
+        return location;
+    }
+
     public static List<ZoneSystem.ZoneLocation> Locations()
     {
         // Soft-referenced assets that the mod names by id: a blank placeholder location and the
@@ -269,8 +333,9 @@ public static class GameContent
         Location("Mistlands_GuardTower1_new", Heightmap.Biome.Mistlands, 10, "Mistlands_GuardTowers", 128f),
         Location("Mistlands_GuardTower2_new", Heightmap.Biome.Mistlands, 10, "Mistlands_GuardTowers", 128f),
         Location("Mistlands_GuardTower3_new", Heightmap.Biome.Mistlands, 10, "Mistlands_GuardTowers", 128f),
-        Location("WoodVillage1", Heightmap.Biome.Meadows, 4, "Villages", 300f),
-        Location("WoodVillage2", Heightmap.Biome.Meadows, 4, "Villages", 300f),
+        Village("WoodVillage1"),
+        Village("WoodVillage2"),
+        Fortress(),
         StartTemple(),
         InfestedTree(),
         };

@@ -97,6 +97,8 @@ public class PrivateArea : MonoBehaviour
     private static readonly List<PrivateArea> s_allAreas = new List<PrivateArea>();
     public float m_radius = 32f;
     public bool m_enabledByDefault = true;
+    public Character.Faction m_ownerFaction = Character.Faction.Players;
+    public CircleProjector m_areaMarker;
 
     private void Awake() => s_allAreas.Add(this);
     private void OnDestroy() => s_allAreas.Remove(this);
@@ -110,4 +112,10 @@ public class PrivateArea : MonoBehaviour
                 return false;
         return true;
     }
+}
+
+/// <summary>The ring drawn on the ground around a ward.</summary>
+public class CircleProjector : MonoBehaviour
+{
+    public float m_radius = 32f;
 }

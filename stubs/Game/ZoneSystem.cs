@@ -65,6 +65,14 @@ public class ZoneSystem : MonoBehaviour
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
     }
 
+    [Serializable]
+    public class ZoneVegetation
+    {
+        public string m_name = "";
+        public GameObject m_prefab;
+        public bool m_enable = true;
+    }
+
     public struct LocationInstance
     {
         public ZoneLocation m_location;
@@ -74,6 +82,7 @@ public class ZoneSystem : MonoBehaviour
 
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public GameObject m_locationProxyPrefab;
+    public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     public Dictionary<int, ZoneLocation> m_locationsByHash = new Dictionary<int, ZoneLocation>();
     public Dictionary<string, List<LocationInstance>> m_locationGroupCache = new Dictionary<string, List<LocationInstance>>();
     public float m_waterLevel = 30f;

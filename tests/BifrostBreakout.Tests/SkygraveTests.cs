@@ -45,13 +45,13 @@ namespace BifrostBreakout.Tests
             Vector3 sky = leviathan.transform.position;
             Assert.Equal(ZoneSystem.instance.GetGroundHeight(grave.m_position) + 55f, sky.y, 1);
             Assert.Contains(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "InfestedTree01(Clone)" && t.localScale == Vector3.one * 3f);
-            Assert.Single(All<Character>("Abomination"), a => a.transform.position.y > sky.y);
+            Assert.Single(All<Character>("Abomination"), a => a.GetComponent<ZNetView>().GetZDO().GetBool("Bifrost.SkygraveAbomination") && a.transform.position.y > sky.y);
 
             leviathan.OnHit();
             EngineLoop.Run(30f, 0.1f);
             Assert.Equal(sky, leviathan.transform.position);
             Assert.Single(All<Leviathan>("Leviathan"));
-            Assert.Single(All<Character>("Abomination"));
+            Assert.Single(All<Character>("Abomination"), a => a.GetComponent<ZNetView>().GetZDO().GetBool("Bifrost.SkygraveAbomination"));
         }
 
         [Fact]

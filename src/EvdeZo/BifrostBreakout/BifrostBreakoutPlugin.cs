@@ -46,6 +46,8 @@ namespace EvdeZo.BifrostBreakout
             SurfaceSeekerNestSystem.Initialize(Logger);
             SkyLeviathanPrototypeSystem.Initialize(this, Logger);
             SkygraveSystem.Initialize(this, Logger);
+            DraugrVillageRitualSystem.Initialize(this, Logger);
+            FortressSortieSystem.Initialize(this, Logger);
             // Before patching: the terrain patches' [HarmonyPrepare] read TerrainImpactSystem.Enabled.
             TerrainImpactSystem.Initialize(Logger, debugLogging.Value, Config);
 
@@ -58,6 +60,8 @@ namespace EvdeZo.BifrostBreakout
         {
             _harmony?.UnpatchAll(PluginGuid);
             _harmony = null;
+            FortressSortieSystem.Shutdown();
+            DraugrVillageRitualSystem.Shutdown();
             SkygraveSystem.Shutdown();
             SkyLeviathanPrototypeSystem.Shutdown();
             SurfaceSeekerNestSystem.Shutdown();
@@ -101,6 +105,18 @@ namespace EvdeZo.BifrostBreakout
             WarbandSystem.TryProcessLeader(__instance);
             WhiteWhaleSystem.TryInitializeCharacter(__instance);
             ShorelineBonemawSystem.TryInitializeCharacter(__instance);
+            FortressSortieSystem.TryInitializeCharacter(__instance);
+        }
+    }
+
+    /// <summary>Fortress gates are recognised as their pieces start.</summary>
+    [HarmonyPatch(typeof(WearNTear), "Start")]
+    internal static class WearNTearStartBifrostPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(WearNTear __instance)
+        {
+            FortressSortieSystem.ObserveWearNTear(__instance);
         }
     }
 
@@ -112,6 +128,8 @@ namespace EvdeZo.BifrostBreakout
         private static void Prefix(Character __instance)
         {
             WhiteWhaleSystem.OnCharacterDeath(__instance);
+            DraugrVillageRitualSystem.OnCharacterDeath(__instance);
+            FortressSortieSystem.OnCharacterDeath(__instance);
         }
     }
 

@@ -9,7 +9,7 @@ namespace EvdeZo.BifrostBreakout {
 [HarmonyPatch(typeof(ZNetScene), "CreateObject")]
 internal static class DraugrVillageRitualCreateObjectPatch {
     [HarmonyPostfix]
-    static void Postfix(UnityEngine.GameObject __result) { DraugrVillageRitualSystem.ConfigureLoadedObject(__result); }
+    static void Postfix(UnityEngine.GameObject __result) { DraugrVillageRitualSystem.ConfigureLoadedObject(__result); FortressSortieSystem.ConfigureWardInstance(__result != null ? __result.GetComponent<PrivateArea>() : null); }
 }
 
 [HarmonyPatch(typeof(Destructible), "RPC_Damage")]
@@ -37,6 +37,8 @@ internal static class DraugrVillageWardDestroyedPatch {
     [HarmonyPrefix]
     static void Prefix(WearNTear __instance) {
         DraugrVillageRitualSystem.OnWearNTearDestroyed(__instance);
+        FortressSortieSystem.ForgetGate(__instance);
+        FortressSortieSystem.OnWearNTearDestroyed(__instance);
     }
 }
 }
