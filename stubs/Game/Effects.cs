@@ -63,9 +63,13 @@ public enum LiquidType { Water, Tar, All = 10 }
 
 public class Floating : MonoBehaviour
 {
-    /// <summary>The water surface over the point, or a very low value where there is no water.</summary>
+    /// <summary>The liquid surface over the point (a tar pool's, else the sea's), or a very low value where there is none.</summary>
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
     {
+        if (type != LiquidType.Water)
+            foreach (LiquidVolume volume in UnityEngine.Object.FindObjectsByType<LiquidVolume>(FindObjectsSortMode.None))
+                if (volume.m_liquidType == LiquidType.Tar && volume.Covers(p))
+                    return volume.GetSurface(p);
         ZoneSystem zs = ZoneSystem.instance;
         if (type != LiquidType.Tar && zs != null && zs.GetGroundHeight(p) < zs.m_waterLevel)
             return zs.m_waterLevel;

@@ -296,6 +296,9 @@ public class LiquidVolume : MonoBehaviour
     }
 
     public float GetSurface(Vector3 p) => transform.position.y + (m_depths != null && m_depths.Length > 0 ? m_depths[0] : 0f);
+
+    /// <summary>The pool covers a square of its width times its scale around its centre.</summary>
+    public bool Covers(Vector3 p) => Mathf.Abs(p.x - transform.position.x) <= m_width * m_scale / 2f && Mathf.Abs(p.z - transform.position.z) <= m_width * m_scale / 2f;
 }
 
 /// <summary>Keeps a physics object's position and rotation in its ZDO.</summary>
