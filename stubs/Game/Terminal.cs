@@ -80,6 +80,7 @@ public class Terminal : MonoBehaviour
             args.Context.AddString("Found " + found.Count + ".");
         }, isCheat: true);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         static List<Tuple<object, Vector3>> find(string text)
         {
             var result = new List<Tuple<object, Vector3>>();

@@ -60,7 +60,11 @@ public class ZoneSystem : MonoBehaviour
         public float m_minimumVegetation;
         public float m_maximumVegetation = 1f;
 
-        public int Hash => m_prefabName.GetStableHashCode();
+        public int Hash
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get => m_prefabName.GetStableHashCode();
+        }
 
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
     }

@@ -6,23 +6,20 @@ namespace BifrostBreakout.Tests
 {
     public class AmbientEncounterTests
     {
-        private static T[] All<T>(string prefab) where T : Component =>
-            Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => ZNetView.GetPrefabName(c.gameObject) == prefab).ToArray();
-
         [Fact]
         public void DeepSeaPlayerMeetsAGhostShipWithThreeWraithsAndCargoThenTheCooldownHolds()
         {
             using var host = new TestHost();
             host.LoadWorld(new Vector3(0f, 31f, 0f), (x, z) => Heightmap.Biome.Ocean, (x, z) => 0f);
-            Assert.True(TestHost.RunUntil(() => All<Ship>("Karve").Length > 0, 4 * 3600f));
-            Ship ship = All<Ship>("Karve").Single();
-            Assert.Equal(3, All<Character>("Wraith").Count(w => Vector3.Distance(w.transform.position, ship.transform.position) < 5f));
+            Assert.True(TestHost.RunUntil(() => TestHost.All<Ship>("Karve").Length > 0, 4 * 3600f));
+            Ship ship = TestHost.All<Ship>("Karve").Single();
+            Assert.Equal(3, TestHost.All<Character>("Wraith").Count(w => Vector3.Distance(w.transform.position, ship.transform.position) < 5f));
             Assert.InRange(ship.GetComponentInChildren<Container>().GetInventory().NrOfItems(), 2, 4);
             Assert.True(ZoneSystem.instance.GetGlobalKey("bifrost_ghost_ship_next_spawn", out string until));
             Assert.InRange(double.Parse(until) - ZNet.instance.GetTimeSeconds(), 3500d, 3601d);
 
             EngineLoop.Run(3300f, 0.5f);
-            Assert.Single(All<Ship>("Karve"));
+            Assert.Single(TestHost.All<Ship>("Karve"));
         }
 
         [Fact]
@@ -32,7 +29,7 @@ namespace BifrostBreakout.Tests
             host.LoadWorld(new Vector3(0f, 31f, 0f), (x, z) => Heightmap.Biome.Ocean, (x, z) => 0f);
             ZoneSystem.instance.SetGlobalKey("bifrost_ghost_ship_next_spawn soon");
             EngineLoop.Run(4 * 3600f, 0.5f);
-            Assert.Empty(All<Ship>("Karve"));
+            Assert.Empty(TestHost.All<Ship>("Karve"));
         }
 
         [Fact]
@@ -43,8 +40,8 @@ namespace BifrostBreakout.Tests
             ZoneSystem.instance.SetGlobalKey("defeated_dragon");
             bool blast = false;
             EngineLoop.FrameEnded += () => blast |= Object.FindObjectsByType<Aoe>(FindObjectsSortMode.None).Length > 0;
-            Assert.True(TestHost.RunUntil(() => All<Character>("Troll_Summoned").Length > 0, 4 * 3600f));
-            Character troll = All<Character>("Troll_Summoned").Single();
+            Assert.True(TestHost.RunUntil(() => TestHost.All<Character>("Troll_Summoned").Length > 0, 4 * 3600f));
+            Character troll = TestHost.All<Character>("Troll_Summoned").Single();
             Assert.True(blast);
             Assert.True(troll.GetComponent<ZSyncAnimation>().GetBool("wakeup"));
             Assert.InRange(Vector3.Distance(troll.transform.position, Vector3.zero), 30f, 70f);
@@ -58,7 +55,7 @@ namespace BifrostBreakout.Tests
             {
                 host.LoadWorld(new Vector3(0f, 40f, 0f));
                 EngineLoop.Run(4 * 3600f, 0.5f);
-                Assert.Empty(All<Character>("Troll_Summoned"));
+                Assert.Empty(TestHost.All<Character>("Troll_Summoned"));
             }
 
             using (var host = new TestHost())
@@ -67,7 +64,7 @@ namespace BifrostBreakout.Tests
                 ZoneSystem.instance.SetGlobalKey("defeated_dragon");
                 new GameObject("workbench", typeof(EffectArea)).transform.position = new Vector3(0f, 40f, 0f);
                 EngineLoop.Run(4 * 3600f, 0.5f);
-                Assert.Empty(All<Character>("Troll_Summoned"));
+                Assert.Empty(TestHost.All<Character>("Troll_Summoned"));
             }
         }
     }

@@ -7,9 +7,6 @@ namespace BifrostBreakout.Tests
 {
     public class SeaTests
     {
-        private static Character[] Alive(string prefab) =>
-            Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => ZNetView.GetPrefabName(c.gameObject) == prefab).ToArray();
-
         private static Player SwimmingAtSea(TestHost host, float ground = 10f) =>
             host.LoadWorld(new Vector3(0f, 28f, 0f), (x, z) => Heightmap.Biome.Ocean, (x, z) => ground);
 
@@ -29,18 +26,18 @@ namespace BifrostBreakout.Tests
             using var host = new TestHost();
             Player player = SwimmingAtSea(host);
             EngineLoop.Run(16f, 0.1f);
-            Character serpent = Alive("Serpent").Single();
+            Character serpent = TestHost.All<Character>("Serpent").Single();
             Assert.Equal(3, serpent.GetLevel());
             Assert.InRange(Vector3.Distance(new Vector3(serpent.transform.position.x, 0f, serpent.transform.position.z), Vector3.zero), 10f, 15f);
 
             EngineLoop.Run(250f, 0.1f);
-            Assert.Single(Alive("Serpent"));
+            Assert.Single(TestHost.All<Character>("Serpent"));
             EngineLoop.Run(60f, 0.1f);
-            Assert.Empty(Alive("Serpent"));
+            Assert.Empty(TestHost.All<Character>("Serpent"));
             EngineLoop.Run(500f, 0.1f);
-            Assert.Empty(Alive("Serpent"));
+            Assert.Empty(TestHost.All<Character>("Serpent"));
             EngineLoop.Run(120f, 0.1f);
-            Character second = Alive("Serpent").Single();
+            Character second = TestHost.All<Character>("Serpent").Single();
 
             second.Damage(new HitData { m_damage = { m_damage = 1000f } });
             Assert.False(ZoneSystem.instance.GetGlobalKey("defeated_serpent"));
@@ -56,9 +53,9 @@ namespace BifrostBreakout.Tests
             EngineLoop.Run(5f, 0.1f);
             player.transform.position = new Vector3(0f, 28f, 0f);
             EngineLoop.Run(10f, 0.1f);
-            Assert.Empty(Alive("Serpent"));
+            Assert.Empty(TestHost.All<Character>("Serpent"));
             EngineLoop.Run(15f, 0.1f);
-            Assert.Single(Alive("Serpent"));
+            Assert.Single(TestHost.All<Character>("Serpent"));
         }
 
         [Fact]
@@ -67,7 +64,7 @@ namespace BifrostBreakout.Tests
             using var host = new TestHost();
             SwimmingAtSea(host, ground: 27f);
             EngineLoop.Run(120f, 0.1f);
-            Assert.Empty(Alive("Serpent"));
+            Assert.Empty(TestHost.All<Character>("Serpent"));
         }
 
         [Fact]
@@ -76,21 +73,21 @@ namespace BifrostBreakout.Tests
             using var host = new TestHost(TestHost.Settings("[Bifrost Shoreline Bonemaws]\nSpawnChancePercent = 100\nSpawnCheckIntervalSeconds = 15\n"));
             Player player = OnTheBeach(host);
             EngineLoop.Run(11f, 0.1f);
-            Character bonemaw = Alive("BonemawSerpent").Single();
+            Character bonemaw = TestHost.All<Character>("BonemawSerpent").Single();
             Assert.Equal(1, bonemaw.GetLevel());
             Assert.True(bonemaw.transform.position.x > 0f && bonemaw.transform.position.y < ZoneSystem.instance.m_waterLevel);
 
             ZoneSystem.instance.RemoveGlobalKey("bifrost_bonemaw_next_spawn");
             EngineLoop.Run(20f, 0.1f);
-            Assert.Single(Alive("BonemawSerpent"));
+            Assert.Single(TestHost.All<Character>("BonemawSerpent"));
 
             player.transform.position = new Vector3(-5f, 40f, 1000f);
             ZoneSystem.instance.RemoveGlobalKey("bifrost_bonemaw_next_spawn");
             EngineLoop.Run(20f, 0.1f);
-            Assert.Equal(2, Alive("BonemawSerpent").Length);
+            Assert.Equal(2, TestHost.All<Character>("BonemawSerpent").Length);
             EngineLoop.Run(80f, 0.1f);
             Assert.True(bonemaw == null);
-            Assert.Single(Alive("BonemawSerpent"));
+            Assert.Single(TestHost.All<Character>("BonemawSerpent"));
         }
 
         [Fact]
@@ -101,14 +98,14 @@ namespace BifrostBreakout.Tests
             EngineLoop.Run(11f, 0.1f);
             player.transform.position = new Vector3(30f, 28f, 0f);
             EngineLoop.Run(20f, 0.1f);
-            Assert.Single(Alive("BonemawSerpent"));
-            Assert.Single(Alive("Serpent"));
+            Assert.Single(TestHost.All<Character>("BonemawSerpent"));
+            Assert.Single(TestHost.All<Character>("Serpent"));
 
             Disable("White Whale");
             Disable("Bifrost Shoreline Bonemaws");
             EngineLoop.Run(11f, 0.1f);
-            Assert.Empty(Alive("BonemawSerpent"));
-            Assert.Empty(Alive("Serpent"));
+            Assert.Empty(TestHost.All<Character>("BonemawSerpent"));
+            Assert.Empty(TestHost.All<Character>("Serpent"));
         }
     }
 }

@@ -6,9 +6,6 @@ namespace BifrostBreakout.Tests
 {
     public class SkygraveTests
     {
-        private static T[] All<T>(string prefab) where T : Component =>
-            Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => ZNetView.GetPrefabName(c.gameObject) == prefab).ToArray();
-
         private static string Token(Vector3 p) => ZoneSystem.GetZone(p).x + ":" + ZoneSystem.GetZone(p).y;
 
         /// <summary>A Meadows world whose locations are generated again once the systems watch it; the player walks to a Skygrave.</summary>
@@ -41,17 +38,17 @@ namespace BifrostBreakout.Tests
             Assert.True(ZoneSystem.instance.GetGlobalKey("bifrost_skygrave_origins", out string origins));
             Assert.Contains(Token(grave.m_position) + "=", origins);
 
-            Leviathan leviathan = All<Leviathan>("Leviathan").Single();
+            Leviathan leviathan = TestHost.All<Leviathan>("Leviathan").Single();
             Vector3 sky = leviathan.transform.position;
             Assert.Equal(ZoneSystem.instance.GetGroundHeight(grave.m_position) + 55f, sky.y, 1);
             Assert.Contains(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "InfestedTree01(Clone)" && t.localScale == Vector3.one * 3f);
-            Assert.Single(All<Character>("Abomination"), a => a.GetComponent<ZNetView>().GetZDO().GetBool("Bifrost.SkygraveAbomination") && a.transform.position.y > sky.y);
+            Assert.Single(TestHost.All<Character>("Abomination"), a => a.GetComponent<ZNetView>().GetZDO().GetBool("Bifrost.SkygraveAbomination") && a.transform.position.y > sky.y);
 
             leviathan.OnHit();
             EngineLoop.Run(30f, 0.1f);
             Assert.Equal(sky, leviathan.transform.position);
-            Assert.Single(All<Leviathan>("Leviathan"));
-            Assert.Single(All<Character>("Abomination"), a => a.GetComponent<ZNetView>().GetZDO().GetBool("Bifrost.SkygraveAbomination"));
+            Assert.Single(TestHost.All<Leviathan>("Leviathan"));
+            Assert.Single(TestHost.All<Character>("Abomination"), a => a.GetComponent<ZNetView>().GetZDO().GetBool("Bifrost.SkygraveAbomination"));
         }
 
         [Fact]
@@ -60,13 +57,13 @@ namespace BifrostBreakout.Tests
             using var host = new TestHost();
             ZoneSystem.LocationInstance grave = AtASkygrave(host);
             string token = Token(grave.m_position);
-            Leviathan leviathan = All<Leviathan>("Leviathan").Single();
+            Leviathan leviathan = TestHost.All<Leviathan>("Leviathan").Single();
             Assert.Equal("Egg Sac", leviathan.GetComponentInChildren<MineRock>().m_name);
             Assert.NotEqual(Color.white, leviathan.GetComponentInChildren<MineRock>().transform.GetChild(0).GetComponent<Renderer>().materials[0].color);
 
-            Assert.True(TestHost.RunUntil(() => All<Character>("BlobElite").Length > 0, 200f, 0.1f));
+            Assert.True(TestHost.RunUntil(() => TestHost.All<Character>("BlobElite").Length > 0, 200f, 0.1f));
             EngineLoop.Run(600f, 0.1f);
-            Assert.InRange(All<Character>("BlobElite").Length, 1, 3);
+            Assert.InRange(TestHost.All<Character>("BlobElite").Length, 1, 3);
 
             Character bystander = TestHost.Spawn("Greydwarf", grave.m_position + new Vector3(0f, 0.5f, 5f)).GetComponent<Character>();
             for (int i = 0; i < 11; i++)
@@ -79,14 +76,14 @@ namespace BifrostBreakout.Tests
 
             Assert.True(leviathan == null);
             Assert.True(bystander == null);
-            Assert.Equal(5, All<MineRock5>("MineRock_Copper").Length);
-            Assert.Equal(4, All<ItemDrop>("ElderBark").Length);
+            Assert.Equal(5, TestHost.All<MineRock5>("MineRock_Copper").Length);
+            Assert.Equal(4, TestHost.All<ItemDrop>("ElderBark").Length);
             foreach (string stage in new[] { "collapse_started", "copper_created", "support_removed", "bark_created", "collapse_completed" })
                 Assert.True(ZoneSystem.instance.GetGlobalKey(State(token, stage)), stage);
 
             EngineLoop.Run(30f, 0.1f);
-            Assert.Empty(All<Leviathan>("Leviathan"));
-            Assert.Equal(5, All<MineRock5>("MineRock_Copper").Length);
+            Assert.Empty(TestHost.All<Leviathan>("Leviathan"));
+            Assert.Equal(5, TestHost.All<MineRock5>("MineRock_Copper").Length);
         }
     }
 }

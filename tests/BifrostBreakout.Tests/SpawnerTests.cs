@@ -28,9 +28,6 @@ namespace BifrostBreakout.Tests
 
         private static string Template(GameObject go) => go.GetComponent<ZNetView>().GetZDO().GetString("spawn_template_id");
 
-        private static GameObject[] Spawned(string prefab) =>
-            Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => ZNetView.GetPrefabName(c.gameObject) == prefab).Select(c => c.gameObject).ToArray();
-
         private static GameObject Reload(GameObject go)
         {
             ZDO zdo = go.GetComponent<ZNetView>().GetZDO();
@@ -58,7 +55,7 @@ namespace BifrostBreakout.Tests
             host.LoadWorld(Vector3.zero);
             Only("BIFROST BREAKOUT Common - Greydwarf");
             EngineLoop.Run(5f);
-            GameObject greydwarf = Spawned("Greydwarf").First();
+            GameObject greydwarf = TestHost.All<Character>("Greydwarf").First().gameObject;
             Assert.Equal("CalmeNix_Common_Greydwarf", Template(greydwarf));
             Assert.InRange(greydwarf.GetComponent<Character>().GetLevel(), 2, 3);
 
@@ -73,14 +70,14 @@ namespace BifrostBreakout.Tests
             host.LoadWorld(Vector3.zero);
             Only("BIFROST BREAKOUT Apex - Fuling Berserker Warband").m_enabled = true;
             EngineLoop.Run(5f);
-            GameObject leader = Spawned("GoblinBrute").Single();
-            Assert.Single(Spawned("GoblinShaman"));
-            GameObject[] goblins = Spawned("Goblin");
+            GameObject leader = TestHost.All<Character>("GoblinBrute").Single().gameObject;
+            Assert.Single(TestHost.All<Character>("GoblinShaman"));
+            GameObject[] goblins = TestHost.All<Character>("Goblin").Select(g => g.gameObject).ToArray();
             Assert.Equal(new[] { "GoblinClub", "GoblinSpear", "GoblinSword", "GoblinTorch" },
                 goblins.Select(g => g.GetComponent<Humanoid>().GetCurrentWeapon().m_dropPrefab.name).OrderBy(n => n));
 
             Reload(leader);
-            Assert.Equal(4, Spawned("Goblin").Length);
+            Assert.Equal(4, TestHost.All<Character>("Goblin").Length);
             GameObject reloaded = Reload(goblins[0]);
             Assert.StartsWith("Goblin", reloaded.GetComponent<Humanoid>().GetCurrentWeapon().m_dropPrefab.name);
             Assert.NotEqual("Goblin_default_weapon", reloaded.GetComponent<Humanoid>().GetCurrentWeapon().m_dropPrefab.name);
@@ -111,7 +108,7 @@ namespace BifrostBreakout.Tests
             ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
             Only("BIFROST BREAKOUT Ocean - Growth");
             EngineLoop.Run(5f);
-            Assert.Equal(ZoneSystem.instance.m_waterLevel + 0.5f, Spawned("BlobTar").Single().transform.position.y, 3);
+            Assert.Equal(ZoneSystem.instance.m_waterLevel + 0.5f, TestHost.All<Character>("BlobTar").Single().transform.position.y, 3);
         }
 
         [Fact]
@@ -122,7 +119,7 @@ namespace BifrostBreakout.Tests
                 host.LoadWorld(Vector3.zero);
                 TestHost.Spawn("Troll", new Vector3(10f, 40f, 0f));
                 EngineLoop.Step();
-                Assert.Empty(Spawned("Greydwarf"));
+                Assert.Empty(TestHost.All<Character>("Greydwarf"));
             }
 
             using (var host = new TestHost())
@@ -130,10 +127,10 @@ namespace BifrostBreakout.Tests
                 host.LoadWorld(Vector3.zero);
                 TestHost.Spawn("Troll", new Vector3(10f, 40f, 0f)).GetComponent<ZNetView>().GetZDO().Set(ProcessedMarkerKey, true);
                 EngineLoop.Step();
-                Assert.Empty(Spawned("Greydwarf"));
+                Assert.Empty(TestHost.All<Character>("Greydwarf"));
                 TestHost.Spawn("Troll", new Vector3(-10f, 40f, 0f));
                 EngineLoop.Step();
-                Assert.Equal(2, Spawned("Greydwarf").Length);
+                Assert.Equal(2, TestHost.All<Character>("Greydwarf").Length);
             }
         }
     }

@@ -6,9 +6,6 @@ namespace BifrostBreakout.Tests
 {
     public class TarPitTests
     {
-        private static Character[] Guardians() =>
-            Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => ZNetView.GetPrefabName(c.gameObject) == "Abomination").ToArray();
-
         private static ZoneSystem.LocationInstance[] Placed(string prefix) =>
             ZoneSystem.instance.GetLocationList().Where(i => i.m_location.m_name.StartsWith(prefix)).ToArray();
 
@@ -42,13 +39,13 @@ namespace BifrostBreakout.Tests
 
             player.transform.position = pit.m_position;
             EngineLoop.Run(1f);
-            Character guardian = Guardians().Single();
+            Character guardian = TestHost.All<Character>("Abomination").Single();
             Assert.Equal(3, guardian.GetLevel());
             Assert.True(Vector3.Distance(guardian.transform.position, pit.m_position) < 1f);
 
             ZoneSystem.instance.SpawnLocation(pit.m_location, 1, pit.m_position, Quaternion.identity, ZoneSystem.SpawnMode.Full, null, false);
             EngineLoop.Run(1f);
-            Assert.Single(Guardians());
+            Assert.Single(TestHost.All<Character>("Abomination"));
         }
 
         [Fact]
@@ -61,7 +58,7 @@ namespace BifrostBreakout.Tests
             zs.SpawnLocation(pit.m_location, 1, pit.m_position, Quaternion.identity, ZoneSystem.SpawnMode.Client, null, false);
             zs.SpawnLocation(zs.GetLocation("TarPit1"), 1, new Vector3(4000f, 40f, 4000f), Quaternion.identity, ZoneSystem.SpawnMode.Full, null, false);
             EngineLoop.Run(1f);
-            Assert.Empty(Guardians());
+            Assert.Empty(TestHost.All<Character>("Abomination"));
         }
     }
 
@@ -69,13 +66,10 @@ namespace BifrostBreakout.Tests
     {
         private const string Nest = "Bifrost_SurfaceSeekerNest";
 
-        private static T[] All<T>(string prefab) where T : Component =>
-            Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => ZNetView.GetPrefabName(c.gameObject) == prefab).ToArray();
-
         private static ZoneSystem.LocationInstance[] Nests() => ZoneSystem.instance.GetLocationList().Where(i => i.m_location.m_name == Nest).ToArray();
 
         private static Destructible Objective() =>
-            All<Destructible>("SeekerEgg").Single(e => e.GetComponent<ZNetView>().GetZDO().GetString("Bifrost.SurfaceSeekerNestObjective") != "");
+            TestHost.All<Destructible>("SeekerEgg").Single(e => e.GetComponent<ZNetView>().GetZDO().GetString("Bifrost.SurfaceSeekerNestObjective") != "");
 
         /// <summary>A Mistlands world; the player walks to the first nest, which then spawns.</summary>
         private static ZoneSystem.LocationInstance AtANest(TestHost host)
@@ -106,29 +100,29 @@ namespace BifrostBreakout.Tests
 
             Destructible objective = Objective();
             Assert.Equal(500f, objective.m_health);
-            Assert.Equal(31, All<Destructible>("SeekerEgg").Length);
-            Assert.Equal(3, All<Character>("SeekerBrute").Single().GetLevel());
-            Assert.Equal(4, All<Character>("Seeker").Length);
+            Assert.Equal(31, TestHost.All<Destructible>("SeekerEgg").Length);
+            Assert.Equal(3, TestHost.All<Character>("SeekerBrute").Single().GetLevel());
+            Assert.Equal(4, TestHost.All<Character>("Seeker").Length);
 
             Player.m_localPlayer.transform.position = nest.m_position;
             EngineLoop.Run(60f, 0.1f);
-            Assert.Equal(25, All<Destructible>("SeekerEgg").Length);
-            Assert.Equal(6, All<Character>("SeekerBrood").Length);
-            Assert.All(All<Destructible>("SeekerEgg"), egg => Assert.True(egg.GetComponent<Rigidbody>() == null || egg.GetComponent<Rigidbody>().IsSleeping()));
+            Assert.Equal(25, TestHost.All<Destructible>("SeekerEgg").Length);
+            Assert.Equal(6, TestHost.All<Character>("SeekerBrood").Length);
+            Assert.All(TestHost.All<Destructible>("SeekerEgg"), egg => Assert.True(egg.GetComponent<Rigidbody>() == null || egg.GetComponent<Rigidbody>().IsSleeping()));
 
-            foreach (Character seeker in All<Character>("Seeker"))
+            foreach (Character seeker in TestHost.All<Character>("Seeker"))
                 seeker.Damage(Hit(1000f));
             EngineLoop.Run(25f, 0.1f);
-            Assert.NotEmpty(All<Character>("Seeker"));
+            Assert.NotEmpty(TestHost.All<Character>("Seeker"));
 
             objective.Damage(Hit(1000f));
             EngineLoop.Run(1f);
             Assert.True(objective == null);
-            Assert.Contains(All<WearNTear>("dverger_demister_large"), d => d.GetComponent<ZNetView>().GetZDO().GetString("Bifrost.SurfaceSeekerNestDemister") != "");
-            foreach (Character seeker in All<Character>("Seeker"))
+            Assert.Contains(TestHost.All<WearNTear>("dverger_demister_large"), d => d.GetComponent<ZNetView>().GetZDO().GetString("Bifrost.SurfaceSeekerNestDemister") != "");
+            foreach (Character seeker in TestHost.All<Character>("Seeker"))
                 seeker.Damage(Hit(1000f));
             EngineLoop.Run(60f, 0.1f);
-            Assert.Empty(All<Character>("Seeker"));
+            Assert.Empty(TestHost.All<Character>("Seeker"));
 
             Console.instance.TryRunCommand("find surfaceseeker");
             Assert.Equal("Found " + nests.Length + ".", Console.instance.m_chatBuffer.Last());
@@ -140,12 +134,12 @@ namespace BifrostBreakout.Tests
             using var host = new TestHost();
             AtANest(host);
             Destructible objective = Objective();
-            objective.Damage(Hit(1000f, All<Character>("SeekerBrute").Single()));
+            objective.Damage(Hit(1000f, TestHost.All<Character>("SeekerBrute").Single()));
             Assert.True(objective != null);
 
             objective.Damage(Hit(1000f));
             EngineLoop.Run(1f);
-            WearNTear landmark = All<WearNTear>("dverger_demister_large").Single();
+            WearNTear landmark = TestHost.All<WearNTear>("dverger_demister_large").Single();
             landmark.Damage(Hit(10000f));
             EngineLoop.Run(1f);
             Assert.True(landmark != null);

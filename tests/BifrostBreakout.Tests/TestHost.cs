@@ -52,6 +52,10 @@ namespace BifrostBreakout.Tests
             return condition();
         }
 
+        /// <summary>The live instances of a prefab that carry the component.</summary>
+        public static T[] All<T>(string prefab) where T : Component =>
+            UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => ZNetView.GetPrefabName(c.gameObject) == prefab).ToArray();
+
         public static List<GameObject> Active(string name) =>
             UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == name).Select(t => t.gameObject).ToList();
 

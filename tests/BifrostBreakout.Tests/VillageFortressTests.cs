@@ -78,9 +78,6 @@ namespace BifrostBreakout.Tests
     {
         private const int CommanderMarkerKey = 694315693, WardMarkerKey = 1888340365, GateOpenMarkerKey = 2050492924, GateCloseTimeKey = -55907439;
 
-        private static T[] All<T>(string prefab) where T : Component =>
-            Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => ZNetView.GetPrefabName(c.gameObject) == prefab).ToArray();
-
         private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
         /// <summary>An Ashlands world; the fortress loads as the player comes near, then <paramref name="prepare"/> runs and the player waits by it.</summary>
@@ -96,28 +93,28 @@ namespace BifrostBreakout.Tests
             return player;
         }
 
-        private static bool Sortie() => All<Character>("Charred_Melee").Any(d => d.GetComponent<MonsterAI>().m_targetCreature != null);
+        private static bool Sortie() => TestHost.All<Character>("Charred_Melee").Any(d => d.GetComponent<MonsterAI>().m_targetCreature != null);
 
         [Fact]
         public void FortressGetsItsWardAndCommanderOnceAndASortieOpensBothGatesForThirtySeconds()
         {
             using var host = new TestHost();
             Player player = NearAFortress(host);
-            PrivateArea ward = All<PrivateArea>("dverger_guardstone").Single(w => Zdo(w).GetString(WardMarkerKey) != "");
+            PrivateArea ward = TestHost.All<PrivateArea>("dverger_guardstone").Single(w => Zdo(w).GetString(WardMarkerKey) != "");
             Assert.Equal((65f, Character.Faction.Demon), (ward.m_radius, ward.m_ownerFaction));
-            Character commander = All<Character>("Charred_Mage").Single();
+            Character commander = TestHost.All<Character>("Charred_Mage").Single();
             Assert.Equal(3, commander.GetLevel());
             Assert.NotEqual("", Zdo(commander).GetString(CommanderMarkerKey));
 
-            Door[] gates = All<Door>("Ashlands_Fortress_Gate_Door");
+            Door[] gates = TestHost.All<Door>("Ashlands_Fortress_Gate_Door");
             Assert.Equal(2, gates.Length);
             Assert.All(gates, g => Assert.Equal(1, g.GetState()));
-            Assert.All(All<Character>("Charred_Melee"), d => Assert.Equal(player, d.GetComponent<MonsterAI>().m_targetCreature));
+            Assert.All(TestHost.All<Character>("Charred_Melee"), d => Assert.Equal(player, d.GetComponent<MonsterAI>().m_targetCreature));
             EngineLoop.Run(22f, 0.1f);
             Assert.All(gates, g => Assert.Equal(1, g.GetState()));
             EngineLoop.Run(10f, 0.1f);
             Assert.All(gates, g => Assert.Equal(0, g.GetState()));
-            Assert.Single(All<PrivateArea>("dverger_guardstone"), w => Zdo(w).GetString(WardMarkerKey) != "");
+            Assert.Single(TestHost.All<PrivateArea>("dverger_guardstone"), w => Zdo(w).GetString(WardMarkerKey) != "");
 
             ZDO wardZdo = Zdo(ward);
             Object.DestroyImmediate(ward.gameObject);
@@ -132,7 +129,7 @@ namespace BifrostBreakout.Tests
             {
                 NearAFortress(host, center =>
                 {
-                    ZDO gate = Zdo(All<Door>("Ashlands_Fortress_Gate_Door")[0]);
+                    ZDO gate = Zdo(TestHost.All<Door>("Ashlands_Fortress_Gate_Door")[0]);
                     gate.Set(GateOpenMarkerKey, true);
                     gate.Set(GateCloseTimeKey, long.MaxValue / 2);
                 });
@@ -143,7 +140,7 @@ namespace BifrostBreakout.Tests
             {
                 NearAFortress(host, center =>
                 {
-                    foreach (Character d in All<Character>("Charred_Melee").Take(2))
+                    foreach (Character d in TestHost.All<Character>("Charred_Melee").Take(2))
                         Object.DestroyImmediate(d.gameObject);
                 });
                 Assert.False(Sortie());
@@ -151,7 +148,7 @@ namespace BifrostBreakout.Tests
 
             using (var host = new TestHost())
             {
-                NearAFortress(host, center => All<WearNTear>("Ashlands_Fortress_Gate_Door")[0].Destroy());
+                NearAFortress(host, center => TestHost.All<WearNTear>("Ashlands_Fortress_Gate_Door")[0].Destroy());
                 Assert.False(Sortie());
             }
         }
