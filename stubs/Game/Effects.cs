@@ -101,7 +101,6 @@ public class Inventory
         return true;
     }
 
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
 }
 
@@ -150,6 +149,4 @@ public class MistEmitter : MonoBehaviour
                 m_psystem.Stop();
         }
     }
-
-    public bool IsEmitting() => m_emit;
 }

@@ -176,7 +176,7 @@ public static class GameContent
 
         GameObject odin = Prefab("odin", typeof(ZNetView), typeof(Odin));
         GameObject body = Child(odin, "Body", typeof(SkinnedMeshRenderer));
-        body.GetComponent<Renderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "odin", color = Color.gray } };
+        body.GetComponent<Renderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "odin", color = Color.white } };
         prefabs.Add(odin);
         GameObject demister = Prefab("dverger_demister_large", typeof(ZNetView), typeof(WearNTear));
         GameObject field = Child(demister, "demister_ball", typeof(Demister), typeof(ParticleSystemForceField), typeof(SphereCollider));

@@ -7,7 +7,6 @@ using UnityEngine;
 
 public class WearNTear : MonoBehaviour, IDestructible
 {
-    private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
     public float m_health = 100f;
     public bool m_triggerPrivateArea = true;
     public EffectList m_destroyedEffect = new EffectList();
@@ -16,7 +15,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        s_allInstances.Add(this);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -24,11 +22,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     {
     }
 
-    private void OnDestroy() => s_allInstances.Remove(this);
-
-    public static List<WearNTear> GetAllInstances() => s_allInstances;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-    public float GetHealthPercentage() => Mathf.Clamp01(GetHealth() / m_health);
 
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
@@ -66,7 +60,6 @@ public class WearNTear : MonoBehaviour, IDestructible
 public class Destructible : MonoBehaviour, IDestructible
 {
     public float m_health = 10f;
-    public int m_minToolTier;
     public bool m_triggerPrivateArea = true;
     public GameObject m_spawnWhenDestroyed;
     public System.Action m_onDestroyed;
@@ -88,7 +81,7 @@ public class Destructible : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (m_destroyed || m_nview == null || !m_nview.IsValid() || hit.m_toolTier < m_minToolTier)
+        if (m_destroyed || m_nview == null || !m_nview.IsValid())
             return;
         float health = GetHealth() - hit.GetTotalDamage();
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
@@ -113,7 +106,6 @@ public class Destructible : MonoBehaviour, IDestructible
 public class EggHatch : MonoBehaviour
 {
     public float m_triggerDistance = 10f;
-    public float m_chanceToHatch = 100f;
     public GameObject m_spawnPrefab;
     public float m_hatchSeconds = 10f;
     private bool m_started;
@@ -147,8 +139,6 @@ public class MineRock : MonoBehaviour, IDestructible
 {
     public string m_name = "";
     public float m_health = 30f;
-    public int m_minToolTier;
-    public DropTable m_dropItems = new DropTable();
     public EffectList m_destroyedEffect = new EffectList();
     private Collider[] m_hitAreas;
     private ZNetView m_nview;
@@ -165,7 +155,7 @@ public class MineRock : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || hit.m_hitCollider == null || hit.m_toolTier < m_minToolTier)
+        if (m_nview == null || !m_nview.IsValid() || hit.m_hitCollider == null)
             return;
         int index = System.Array.IndexOf(m_hitAreas, hit.m_hitCollider);
         if (index < 0 || !m_hitAreas[index].gameObject.activeSelf)
@@ -191,7 +181,6 @@ public class MineRock5 : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
     public string m_name = "";
-    public DropTable m_dropItems = new DropTable();
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
@@ -207,13 +196,6 @@ public class MineRock5 : MonoBehaviour, IDestructible
     }
 }
 
-[System.Serializable]
-public class DropTable
-{
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-}
-
 public class HoverText : MonoBehaviour
 {
     public string m_text = "";
@@ -222,7 +204,6 @@ public class HoverText : MonoBehaviour
 /// <summary>The sea Leviathan: a rock-backed giant that drifts, reacts to hits by diving, and leaves after a while.</summary>
 public class Leviathan : MonoBehaviour
 {
-    public float m_waveScale = 0.5f;
     public bool m_alignToWaterLevel = true;
     public float m_maxSpeed = 2f;
     public float m_hitReactionChance = 0.25f;

@@ -40,7 +40,6 @@ public class ZDO
     public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
     public void Set(int hash, Quaternion value) => m_values[hash] = value;
-    public void Set(int hash, ZDOID value) => m_values[hash] = value;
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
@@ -48,7 +47,6 @@ public class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
 
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object value) && value is T typed ? typed : defaultValue;
 
@@ -59,7 +57,6 @@ public class ZDO
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
-    public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
@@ -67,10 +64,6 @@ public class ZDO
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
-    public bool RemoveInt(int hash) => m_values.Remove(hash);
-    public bool RemoveFloat(int hash) => m_values.Remove(hash);
-    public bool RemoveLong(int hash) => m_values.Remove(hash);
 
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
@@ -78,7 +71,6 @@ public class ZDO
     public void SetPosition(Vector3 position) => m_position = position;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
-    public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
@@ -123,8 +115,6 @@ public class ZDOMan
         index = 1;
         return true;
     }
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 }
 
 public static class ZDOVars
@@ -134,7 +124,6 @@ public static class ZDOVars
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_scaleHash = "scale".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
 }
 
 public class ZPackage
@@ -152,15 +141,9 @@ public class ZPackage
     public void Write(int data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
-    public void Write(string data) => m_writer.Write(data);
-    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
     public int ReadInt() => m_reader.ReadInt32();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public long ReadLong() => m_reader.ReadInt64();
-    public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }

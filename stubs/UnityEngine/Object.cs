@@ -96,7 +96,6 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public sealed class GameObject : Object
@@ -220,8 +219,6 @@ namespace UnityEngine
                     result.AddRange(t.gameObject.GetComponents<T>());
             return result.ToArray();
         }
-
-        public static GameObject Find(string name) => EngineLoop.SceneObjects.FirstOrDefault(go => go.name == name && go.activeInHierarchy);
 
         internal void DestroyNow()
         {

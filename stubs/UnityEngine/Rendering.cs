@@ -40,7 +40,6 @@ namespace UnityEngine
         public int GetInt(string name) => (int)GetFloat(name);
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public class Renderer : Component
