@@ -212,14 +212,12 @@ public class Leviathan : MonoBehaviour
     public EffectList m_leaveEffects = new EffectList();
     public MineRock m_mineRock;
     private ZNetView m_nview;
-    private Rigidbody m_body;
     private bool m_left;
     private float m_age;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
         if (m_mineRock == null)
             m_mineRock = GetComponentInChildren<MineRock>(true);
     }

@@ -73,7 +73,7 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null)
                 throw new ArgumentException("Only GameObjects and Components can be instantiated by this stand-in.");
-            GameObject copy = GameObject.CloneHierarchy(source, parent, position, rotation, worldStays, out Dictionary<object, object> map);
+            GameObject.CloneHierarchy(source, parent, position, rotation, worldStays, out Dictionary<object, object> map);
             return (T)map[original];
         }
 
