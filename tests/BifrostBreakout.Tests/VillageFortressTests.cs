@@ -105,6 +105,7 @@ namespace BifrostBreakout.Tests
             Character commander = TestHost.All<Character>("Charred_Mage").Single();
             Assert.Equal(3, commander.GetLevel());
             Assert.NotEqual("", Zdo(commander).GetString(CommanderMarkerKey));
+            Assert.Contains(ZoneSystem.instance.GetGlobalKeys(), key => key.StartsWith("bifrost_fortress_commander_assigned_"));
 
             Door[] gates = TestHost.All<Door>("Ashlands_Fortress_Gate_Door");
             Assert.Equal(2, gates.Length);
@@ -112,8 +113,9 @@ namespace BifrostBreakout.Tests
             Assert.All(TestHost.All<Character>("Charred_Melee"), d => Assert.Equal(player, d.GetComponent<MonsterAI>().m_targetCreature));
             EngineLoop.Run(22f, 0.1f);
             Assert.All(gates, g => Assert.Equal(1, g.GetState()));
+            gates[0].GetComponent<WearNTear>().Destroy();
             EngineLoop.Run(10f, 0.1f);
-            Assert.All(gates, g => Assert.Equal(0, g.GetState()));
+            Assert.Equal(0, gates[1].GetState());
             Assert.Single(TestHost.All<PrivateArea>("dverger_guardstone"), w => Zdo(w).GetString(WardMarkerKey) != "");
 
             ZDO wardZdo = Zdo(ward);

@@ -1026,7 +1026,7 @@ namespace EvdeZo.BifrostBreakout
             if (string.IsNullOrEmpty(token)) return;
             // This records a boss death only when the dead character carries the boss marker.
             // Other deaths return earlier.
-            _world.SetGlobalKey(AbominationDeadKey(token));
+            ZoneSystem.instance.SetGlobalKey(AbominationDeadKey(token));
             _log?.LogInfo("Draugr village ritual Abomination " + token + " was killed.");
             TryComplete(token);
         }

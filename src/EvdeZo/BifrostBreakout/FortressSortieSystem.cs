@@ -181,15 +181,15 @@ namespace EvdeZo.BifrostBreakout
             EnsureWard(fortress, ExteriorGates);
             EnsureCommander(fortress);
 
+            double now = ZNet.instance.GetTimeSeconds();
+            // Expired gates are closed before the gate count and commander checks, so gates opened
+            // earlier still close after the other gate is destroyed or the commander dies.
+            CloseExpiredGates(ExteriorGates, now);
+
             // Ward and commander upkeep above runs even without two gates, but everything below
             // needs both gates for the interior axis and shared phase.
             if (ExteriorGates.Count != 2)
                 return;
-
-            double now = ZNet.instance.GetTimeSeconds();
-            // Expired gates are closed before the commander check, so gates opened earlier still
-            // close after the commander dies.
-            CloseExpiredGates(ExteriorGates, now);
 
             string deadKey = CommanderDeadKey(fortress.Token);
             // The commander must be both not recorded as dead and currently found alive; a
@@ -290,7 +290,7 @@ namespace EvdeZo.BifrostBreakout
                 view.ClaimOwnership();
             view.GetZDO().Set(CommanderMarkerKey, token);
             SetCommanderLevel(character);
-            _world.SetGlobalKey(CommanderAssignedKey(token));
+            ZoneSystem.instance.SetGlobalKey(CommanderAssignedKey(token));
             _log?.LogInfo("Assigned the central Charred_Mage as the two-star commander of fortress " + token + ".");
         }
 
