@@ -316,17 +316,24 @@ public static class GameContent
         return location;
     }
 
+    /// <summary>A Mistlands excavation, its asset under the id the mod names: rocks and a Seeker spawner.</summary>
+    private static ZoneSystem.ZoneLocation Excavation()
+    {
+        ZoneSystem.ZoneLocation location = Location("Mistlands_Excavation3", Heightmap.Biome.Mistlands, 10);
+        GameObject root = location.m_prefab.Asset;
+        Child(root, "excavation_rocks", typeof(MeshRenderer), typeof(BoxCollider));
+        Child(root, "Spawner_Seeker", typeof(CreatureSpawner));
+        location.m_prefab = Asset("e5a6d8645bd77e34983f1d5364e02562", root);
+        return location;
+    }
+
     public static List<ZoneSystem.ZoneLocation> Locations()
     {
-        // Soft-referenced assets that the mod names by id: a blank placeholder location and the
-        // Mistlands excavation that the surface Seeker nest dresses its site with.
+        // A soft-referenced asset that the mod names by id: a blank placeholder location.
         Asset("1034e885deadae74a8ebf7dff36cdb80", Prefab("placeholder_location", typeof(Location)));
-        GameObject excavation = Prefab("Mistlands_Excavation3", typeof(Location));
-        Child(excavation, "excavation_rocks", typeof(MeshRenderer), typeof(BoxCollider));
-        Child(excavation, "Spawner_Seeker", typeof(CreatureSpawner));
-        Asset("e5a6d8645bd77e34983f1d5364e02562", excavation);
         return new List<ZoneSystem.ZoneLocation>
         {
+        Excavation(),
         TarPit("TarPit1"),
         TarPit("TarPit2"),
         TarPit("TarPit3"),

@@ -44,7 +44,7 @@ namespace BifrostBreakout.Tests
             Character troll = TestHost.All<Character>("Troll_Summoned").Single();
             Assert.True(blast);
             Assert.True(troll.GetComponent<ZSyncAnimation>().GetBool("wakeup"));
-            Assert.InRange(Vector3.Distance(troll.transform.position, Vector3.zero), 30f, 70f);
+            Assert.InRange(Vector3.Distance(Vector3.Scale(troll.transform.position, new Vector3(1f, 0f, 1f)), Vector3.zero), 30f, 70f);
             Assert.True(ZoneSystem.instance.GetGlobalKey("bifrost_meteor_next_spawn"));
         }
 

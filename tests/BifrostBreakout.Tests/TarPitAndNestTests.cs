@@ -103,6 +103,7 @@ namespace BifrostBreakout.Tests
             Assert.Equal(31, TestHost.All<Destructible>("SeekerEgg").Length);
             Assert.Equal(3, TestHost.All<Character>("SeekerBrute").Single().GetLevel());
             Assert.Equal(4, TestHost.All<Character>("Seeker").Length);
+            Assert.Contains(TestHost.Active("excavation_rocks"), rocks => Vector3.Distance(rocks.transform.position, nest.m_position) < 1f);
 
             Player.m_localPlayer.transform.position = nest.m_position;
             EngineLoop.Run(60f, 0.1f);
