@@ -154,7 +154,7 @@ public static class GameContent
         egg.GetComponent<EggHatch>().m_spawnPrefab = prefabs.Find(p => p.name == "SeekerBrood");
         prefabs.Add(egg);
         prefabs.Add(Creature("TentaRoot_wild", typeof(Character)));
-        prefabs.Add(Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(SpawnArea)));
+        prefabs.Add(Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(SpawnArea), typeof(Destructible)));
         GameObject karve = Prefab("Karve", typeof(ZNetView), typeof(Ship), typeof(BoxCollider));
         karve.layer = LayerMask.NameToLayer("vehicle");
         karve.GetComponent<BoxCollider>().size = new Vector3(3f, 1f, 8f);

@@ -99,7 +99,9 @@ namespace BifrostBreakout.Tests
             EngineLoop.Run(30f);
             Assert.Equal(6, Roots().Length);
 
-            nest.GetComponent<ZNetView>().GetZDO().Set("health", 0f);
+            var hit = new HitData();
+            hit.m_damage.m_damage = 1000f;
+            nest.GetComponent<Destructible>().Damage(hit);
             EngineLoop.Run(6f);
             Assert.Empty(Roots());
         }
