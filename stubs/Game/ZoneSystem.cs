@@ -313,7 +313,7 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGroundHeight(Vector3 p, out float height)
     {
         height = GetGroundHeight(p);
-        return true;
+        return IsZoneLoaded(p);
     }
 
     /// <summary>The highest solid surface under <paramref name="p"/>: the ground or a solid object on it.</summary>
@@ -332,7 +332,7 @@ public class ZoneSystem : MonoBehaviour
         height = found ? best.point.y : GetGroundHeight(p);
         normal = found ? best.normal : Vector3.up;
         go = found && !ReferenceEquals(best.collider.gameObject, Heightmap.s_terrain?.gameObject) ? best.collider.gameObject : null;
-        return true;
+        return IsZoneLoaded(p);
     }
 
     /// <summary>Blocked where a solid object (not the ground) stands over the point.</summary>
