@@ -218,7 +218,12 @@ namespace UnityEngine
                 if (RayBox(origin, dir, c.bounds, range, out float d))
                     hits.Add(new RaycastHit { collider = c, point = origin + dir * d, normal = -dir, distance = d });
             if (GroundInMask(layerMask) && RayGround(origin, dir, range, out float g))
-                hits.Add(new RaycastHit { collider = s_groundCollider, point = origin + dir * g, normal = Vector3.up, distance = g });
+            {
+                Vector3 point = origin + dir * g;
+                float h = s_groundHeight(point.x, point.z);
+                Vector3 normal = new Vector3(h - s_groundHeight(point.x + 1f, point.z), 1f, h - s_groundHeight(point.x, point.z + 1f)).normalized;
+                hits.Add(new RaycastHit { collider = s_groundCollider, point = point, normal = normal, distance = g });
+            }
             return hits.ToArray();
         }
 

@@ -112,7 +112,7 @@ namespace BifrostBreakout.Tests
         }
 
         [Fact]
-        public void NoEscortWhenWarbandsAreOffOrTheLeaderIsMarked()
+        public void NoEscortWhenWarbandsAreOffTheLeaderIsMarkedOrTheGroundIsSteep()
         {
             using (var host = new TestHost(TestHost.Settings("[Warbands]\nEnabled = false\n")))
             {
@@ -131,6 +131,14 @@ namespace BifrostBreakout.Tests
                 TestHost.Spawn("Troll", new Vector3(-10f, 40f, 0f));
                 EngineLoop.Step();
                 Assert.Equal(2, TestHost.All<Character>("Greydwarf").Length);
+            }
+
+            using (var host = new TestHost())
+            {
+                host.LoadWorld(Vector3.zero, null, (x, z) => 40f + 1.5f * x);
+                TestHost.Spawn("Troll", new Vector3(10f, 55f, 0f));
+                EngineLoop.Step();
+                Assert.Empty(TestHost.All<Character>("Greydwarf"));
             }
         }
     }
