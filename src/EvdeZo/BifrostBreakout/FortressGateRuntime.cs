@@ -17,7 +17,6 @@ namespace EvdeZo.BifrostBreakout
         private ZNetView _view;
 
         private ZDO Zdo => _view != null && _view.IsValid() ? _view.GetZDO() : null;
-        internal string FortressToken => Zdo != null ? Zdo.GetString(FortressSortieSystem.GateFortressMarkerKey, string.Empty) : string.Empty;
         internal bool IsOpen => Zdo != null && Zdo.GetBool(FortressSortieSystem.GateOpenMarkerKey, false);
         // The close time is kept in whole milliseconds of world time.
         internal double CloseAt => Zdo != null ? Zdo.GetLong(FortressSortieSystem.GateCloseTimeKey, 0L) / 1000d : 0d;
