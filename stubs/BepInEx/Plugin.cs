@@ -27,27 +27,9 @@ namespace BepInEx
         public Version Version { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency : Attribute
-    {
-        [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-    }
-
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -63,7 +45,7 @@ namespace BepInEx
                 ?? throw new InvalidOperationException("A plug-in class needs a [BepInPlugin] attribute.");
             Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info)
                 ? info
-                : new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+                : new PluginInfo();
             Info.Instance = this;
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
@@ -97,7 +79,7 @@ namespace BepInEx.Bootstrap
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null)
                         continue;
-                    PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = path };
+                    PluginInfos[metadata.GUID] = new PluginInfo();
                     types.Add(type);
                 }
             }

@@ -29,8 +29,6 @@ public class Character : MonoBehaviour, IDestructible
         s_characters.Add(this);
     }
 
-    public float GetHealth() => m_currentHealth;
-
     public void SetHealth(float health)
     {
         m_currentHealth = Mathf.Max(0f, health);
@@ -93,15 +91,11 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet
     {
-        public string m_name = "";
-        public GameObject[] m_items = new GameObject[0];
     }
 
     [Serializable]
     public class RandomItem
     {
-        public GameObject m_prefab;
-        public float m_chance = 0.5f;
     }
 
     public GameObject[] m_defaultItems = new GameObject[0];

@@ -19,7 +19,6 @@ public class ObjectDB : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(item => item != null && item.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(item => item != null && item.name.GetStableHashCode() == hash);
 }
 
 public class ItemDrop : MonoBehaviour

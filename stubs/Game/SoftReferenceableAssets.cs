@@ -37,7 +37,6 @@ namespace SoftReferenceableAssets
         private static readonly Dictionary<AssetID, UnityEngine.Object> s_assets = new Dictionary<AssetID, UnityEngine.Object>();
 
         public static void Register(AssetID id, UnityEngine.Object asset) => s_assets[id] = asset;
-        public static void Clear() => s_assets.Clear();
         internal static UnityEngine.Object Get(AssetID id) => s_assets.TryGetValue(id, out UnityEngine.Object asset) ? asset : null;
     }
 
@@ -48,9 +47,6 @@ namespace SoftReferenceableAssets
         [NonSerialized] private T m_asset;
 
         public SoftReference(AssetID assetID) { m_assetID = assetID; m_asset = null; }
-
-        public bool IsValid => m_assetID.IsValid;
-        public bool IsLoaded => Asset != null;
 
         /// <summary>The asset's name; throws when the id is in no manifest.</summary>
         public string Name => (Runtime.Get(m_assetID) ?? throw new InvalidOperationException("Asset " + m_assetID + " is not in the runtime manifest.")).name;

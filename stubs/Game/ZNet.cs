@@ -9,6 +9,5 @@ public class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public double GetTimeSeconds() => Time.time;
 }

@@ -72,9 +72,7 @@ public class ZoneSystem : MonoBehaviour
     [Serializable]
     public class ZoneVegetation
     {
-        public string m_name = "";
         public GameObject m_prefab;
-        public bool m_enable = true;
     }
 
     public struct LocationInstance
@@ -365,7 +363,5 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }

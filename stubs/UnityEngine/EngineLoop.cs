@@ -40,7 +40,7 @@ namespace UnityEngine
         private static int s_assetDepth;
 
         /// <summary>Raised after each frame, so the host's own per-frame work can run.</summary>
-        public static event Action FrameEnded;
+        public static Action FrameEnded;
 
         internal static IEnumerable<GameObject> SceneObjects => s_objects.Where(go => !go.m_destroyed && !go.m_isAsset).ToArray();
         internal static bool CreatingAssets => s_assetDepth > 0;
@@ -158,13 +158,6 @@ namespace UnityEngine
                 return;
             co.m_done = true;
             s_coroutines.Remove(co);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_coroutines.ToArray())
-                if (co.m_owner == owner && co.m_stack.Contains(routine))
-                    StopCoroutine(co);
         }
 
         internal static void StopAllCoroutines(MonoBehaviour owner)

@@ -37,7 +37,6 @@ namespace UnityEngine
         public float GetFloat(string name) => m_floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetFloat(string name, float value) => m_floats[name] = value;
         public void SetInt(string name, int value) => m_floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
     }
@@ -48,7 +47,7 @@ namespace UnityEngine
         public Material[] sharedMaterials = Array.Empty<Material>();
         private Material[] m_instances;
 
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
+        public Material sharedMaterial => sharedMaterials.FirstOrDefault();
 
         /// <summary>Per-renderer copies of the shared materials, made on first use.</summary>
         public Material[] materials
@@ -56,8 +55,6 @@ namespace UnityEngine
             get => m_instances ??= sharedMaterials.Select(m => m == null ? null : new Material(m)).ToArray();
             set => m_instances = value;
         }
-
-        public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
 
         /// <summary>A one-metre box scaled with the transform.</summary>
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
@@ -98,14 +95,12 @@ namespace UnityEngine
         [SerializeField] internal MinMaxGradient m_colorOverLifetime;
         [SerializeField] internal bool m_playing = true;
 
-        public bool isPlaying => m_playing;
         public MainModule main => new MainModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public void Play() => Play(true);
         public void Play(bool withChildren) => ForEach(withChildren, p => p.m_playing = true);
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => ForEach(withChildren, p => p.m_playing = false);
-        public void Clear() { }
 
         private void ForEach(bool withChildren, Action<ParticleSystem> action)
         {
@@ -128,7 +123,7 @@ namespace UnityEngine
         {
             private readonly ParticleSystem m_system;
             internal MainModule(ParticleSystem system) { m_system = system; }
-            public MinMaxGradient startColor { get => m_system.m_startColor; set => m_system.m_startColor = value; }
+            public MinMaxGradient startColor { set => m_system.m_startColor = value; }
         }
 
         public struct ColorOverLifetimeModule
@@ -136,7 +131,7 @@ namespace UnityEngine
             private readonly ParticleSystem m_system;
             internal ColorOverLifetimeModule(ParticleSystem system) { m_system = system; }
             public bool enabled { get => m_system.m_colorOverLifetimeEnabled; set => m_system.m_colorOverLifetimeEnabled = value; }
-            public MinMaxGradient color { get => m_system.m_colorOverLifetime; set => m_system.m_colorOverLifetime = value; }
+            public MinMaxGradient color { set => m_system.m_colorOverLifetime = value; }
         }
     }
 
@@ -199,7 +194,6 @@ namespace UnityEngine
         private bool m_sleeping;
         private int m_quietSteps;
 
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void WakeUp() { m_sleeping = false; m_quietSteps = 0; }
