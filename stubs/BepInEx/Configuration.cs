@@ -105,8 +105,7 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value))
                     return;
                 _value = value;
-                if (ConfigFile.SaveOnConfigSet)
-                    ConfigFile.Save();
+                ConfigFile.Save();
             }
         }
 
@@ -130,7 +129,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -148,8 +146,7 @@ namespace BepInEx.Configuration
                 _orphans.Remove(definition);
             }
 
-            if (SaveOnConfigSet)
-                Save();
+            Save();
             return entry;
         }
 
