@@ -301,8 +301,7 @@ public class ZoneSystem : MonoBehaviour
     public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
     {
         p.y = GetGroundHeight(p);
-        float dx = GetGroundHeight(p + Vector3.right) - p.y, dz = GetGroundHeight(p + Vector3.forward) - p.y;
-        normal = new Vector3(-dx, 1f, -dz).normalized;
+        normal = Physics.GroundNormal(p.x, p.z);
         biome = WorldGenerator.instance.GetBiome(p);
         biomeArea = Heightmap.BiomeArea.Median;
         hmap = Heightmap.s_terrain;

@@ -119,6 +119,13 @@ namespace UnityEngine
         internal static Collider s_groundCollider;
         internal static Func<float, float, float> s_groundHeight;
 
+        /// <summary>The ground's normal at (x, z), from its heights one metre apart.</summary>
+        internal static Vector3 GroundNormal(float x, float z)
+        {
+            float h = s_groundHeight(x, z);
+            return new Vector3(h - s_groundHeight(x + 1f, z), 1f, h - s_groundHeight(x, z + 1f)).normalized;
+        }
+
         internal static void SetGround(Collider collider, Func<float, float, float> height)
         {
             s_groundCollider = collider;
@@ -216,9 +223,7 @@ namespace UnityEngine
             if (GroundInMask(layerMask) && RayGround(origin, dir, range, out float g))
             {
                 Vector3 point = origin + dir * g;
-                float h = s_groundHeight(point.x, point.z);
-                Vector3 normal = new Vector3(h - s_groundHeight(point.x + 1f, point.z), 1f, h - s_groundHeight(point.x, point.z + 1f)).normalized;
-                hits.Add(new RaycastHit { collider = s_groundCollider, point = point, normal = normal, distance = g });
+                hits.Add(new RaycastHit { collider = s_groundCollider, point = point, normal = GroundNormal(point.x, point.z), distance = g });
             }
             return hits.ToArray();
         }
