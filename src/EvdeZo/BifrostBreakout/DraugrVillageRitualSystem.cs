@@ -91,9 +91,9 @@ namespace EvdeZo.BifrostBreakout
                     var naturalVillageCenters = new List<Vector3>();
                     foreach (ZoneSystem.LocationInstance location in _world.GetLocationList())
                     {
-                        if (!IsVillage(location) || !HasPlayerNear(location.m_position)) continue;
+                        if (!IsVillage(location)) continue;
                         naturalVillageCenters.Add(location.m_position);
-                        MaintainOrAugment(location.m_position);
+                        if (HasPlayerNear(location.m_position)) MaintainOrAugment(location.m_position);
                     }
                     MaintainLoadedVillageFallback(naturalVillageCenters);
                 }
@@ -152,9 +152,9 @@ namespace EvdeZo.BifrostBreakout
                 if (heart == null || !IsVillageHeartName(heart.name) ||
                     !HasPlayerNear(heart.transform.position)) continue;
                 Vector3 villageCenter = heart.transform.position;
-                // A room is skipped if it lies within 80 m of a village centre already handled in
-                // this pass, either by location list or by an earlier fallback room. This keeps
-                // one village from being augmented twice under two tokens.
+                // A room is skipped if it lies within 80 m of a placed village location, with or
+                // without a player near its centre, or of an earlier fallback room in this pass.
+                // This keeps one village from being augmented twice under two tokens.
                 if (NearAny(villageCenter, naturalCenters, VillageScanRadius) ||
                     NearAny(villageCenter, fallbackCenters, VillageScanRadius)) continue;
                 // A hall only counts as a fallback village if Draugr spawners have loaded within
