@@ -1,6 +1,6 @@
 // Stand-in for the game's network scene: the prefab table by name and hash, the live instance of
-// each ZDO, CreateObject for saved objects and Destroy (invalidates the view at once; a second
-// Destroy is harmless).
+// each ZDO, CreateObject for saved objects and Destroy (invalidates the view at once, removes the ZDO
+// only for its owner; a second Destroy is harmless).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -58,7 +58,8 @@ public class ZNetScene : MonoBehaviour
             ZDO zdo = view.GetZDO();
             view.ResetZDO();
             m_instances.Remove(zdo);
-            ZDOMan.instance?.DestroyZDO(zdo);
+            if (zdo.IsOwner())
+                ZDOMan.instance?.DestroyZDO(zdo);
         }
 
         Object.Destroy(go);

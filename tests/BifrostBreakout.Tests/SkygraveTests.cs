@@ -49,6 +49,16 @@ namespace BifrostBreakout.Tests
             Assert.Equal(sky, leviathan.transform.position);
             Assert.Single(TestHost.All<Leviathan>("Leviathan"));
             Assert.Single(TestHost.All<Character>("Abomination"), a => a.GetComponent<ZNetView>().GetZDO().GetBool("Bifrost.SkygraveAbomination"));
+
+            // A support of an older layout is rebuilt; an old tree part by it that a nearby client owns goes too.
+            ZNetView support = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Single(v => v.IsValid() && v.GetZDO().GetString("Bifrost.SkyLeviathanPrototypeRole") == "root_ramp");
+            ZNetView oldPart = new GameObject("GuckSack", typeof(ZNetView)).GetComponent<ZNetView>();
+            oldPart.transform.position = support.transform.position + new Vector3(2f, 8f, 0f);
+            oldPart.GetZDO().SetOwner(ZDOMan.GetSessionID() + 1);
+            ZDOID oldId = oldPart.GetZDO().m_uid;
+            support.GetZDO().Set("Bifrost.SkyLeviathanPrototypeLayout", 0);
+            EngineLoop.Run(12f, 0.1f);
+            Assert.Null(ZDOMan.instance.GetZDO(oldId));
         }
 
         [Fact]

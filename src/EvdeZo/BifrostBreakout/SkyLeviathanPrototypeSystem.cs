@@ -1138,6 +1138,7 @@ internal static class SkyLeviathanPrototypeSystem
             ZNetView view = candidate.GetComponent<ZNetView>();
             if (view != null && view.IsValid())
             {
+                view.ClaimOwnership();
                 ZNetScene.instance.Destroy(candidate.gameObject);
             }
             else
