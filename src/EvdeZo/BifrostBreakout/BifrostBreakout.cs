@@ -183,6 +183,7 @@ namespace EvdeZo.BifrostBreakout
             }
             _loop = null;
             Clear();
+            _world = null;
         }
 
         private static IEnumerator Run()
@@ -385,7 +386,6 @@ namespace EvdeZo.BifrostBreakout
                 UnityEngine.Object.Destroy(root);
             }
             Active.Clear();
-            _world = null;
             // Resetting the timer lets a new effect appear on the first eligible tick after
             // returning.
             _next = 0f;

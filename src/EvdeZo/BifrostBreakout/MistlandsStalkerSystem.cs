@@ -265,6 +265,10 @@ namespace EvdeZo.BifrostBreakout
         {
             _player=player; _debug=debug; _log=log; _createdAt = Time.time; _world = ZoneSystem.instance;
             _approachDistance=MistShadowRules.ApproachDistance(initialDistance);
+            // A throw from Configure propagates to the catch in RunTest, so an unexpected
+            // shader leaves no visible figure behind. It is checked before any material is
+            // copied, since OnDestroy never runs on the never-activated holder.
+            if(fadeShader.name!="Standard TwoSided" && fadeShader.name!="Standard") throw new InvalidOperationException("Unverified watcher fade shader: "+fadeShader.name);
             foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
             {
                 if(renderer is ParticleSystemRenderer) { renderer.enabled=false; continue; }
@@ -275,9 +279,6 @@ namespace EvdeZo.BifrostBreakout
                 {
                     if (copied == null) continue;
                     _materials.Add(copied);
-                    // A throw from Configure propagates to the catch in RunTest, so an unexpected
-                    // shader leaves no visible figure behind.
-                    if(fadeShader.name!="Standard TwoSided" && fadeShader.name!="Standard") throw new InvalidOperationException("Unverified watcher fade shader: "+fadeShader.name);
                     copied.shader=fadeShader;
                     copied.SetColor("_Color", new Color(.06f,.04f,.08f,1f));
                     copied.SetColor("_EmissionColor", Color.black);

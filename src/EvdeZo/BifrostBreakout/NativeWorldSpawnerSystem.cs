@@ -486,7 +486,7 @@ internal static class NativeWorldSpawnerSystem
     Define(9113, "CalmeNix_Plains_Day_SeekerBrute", "BIFROST BREAKOUT Plains Day - SeekerBrute", "SeekerBrute", (Heightmap.Biome)Heightmap.Biome.Plains, 2f, 1200f, 1, 40f, 1, 1, 12f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
     Define(9114, "CalmeNix_Plains_Day_Morgen", "BIFROST BREAKOUT Plains Day - Morgen", "Morgen_NonSleeping", (Heightmap.Biome)Heightmap.Biome.Plains, 0.25f, 1200f, 1, 15f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
     Define(9115, "CalmeNix_Plains_Day_Wolf", "BIFROST BREAKOUT Plains Day - Wolf", "Wolf", (Heightmap.Biome)Heightmap.Biome.Plains, 1f, 900f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 45f, 1, 2, 25f, day: true, night: false),
-    Define(9116, "CalmeNix_Plains_Day_GoblinBruteWarband", "BIFROST BREAKOUT Plains Day - GoblinBruteWarband", "GoblinBrute", (Heightmap.Biome)Heightmap.Biome.Plains, 12f, 600f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9116, "CalmeNix_Plains_Day_GoblinBruteWarband", "BIFROST BREAKOUT Plains Day - GoblinBruteWarband", "GoblinBrute", (Heightmap.Biome)Heightmap.Biome.Plains, 12f, 600f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
 
     Define(9120, "CalmeNix_Mountain_VileShaman", "BIFROST BREAKOUT Mountain Night - Vile Shaman Pair", "Unbjorn", (Heightmap.Biome)Heightmap.Biome.Mountain, 40f, 240f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
     Define(9121, "CalmeNix_Swamp_VileShaman", "BIFROST BREAKOUT Swamp Night - Vile Shaman Pair", "Unbjorn", (Heightmap.Biome)Heightmap.Biome.Swamp, 35f, 300f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
