@@ -17,10 +17,12 @@ namespace BifrostBreakout.Tests
             return hit;
         }
 
-        private static ZoneSystem.LocationInstance AtAVillage(TestHost host, out Player player)
+        /// <summary>A world where <paramref name="first"/> runs before the player walks to a village and waits by it.</summary>
+        private static ZoneSystem.LocationInstance AtAVillage(TestHost host, out Player player, System.Action<ZoneSystem.LocationInstance, Player> first = null)
         {
             player = host.LoadWorld(new Vector3(5000f, 40f, 5000f));
             ZoneSystem.LocationInstance village = ZoneSystem.instance.GetLocationList().First(i => i.m_location.m_prefabName == "WoodVillage1");
+            first?.Invoke(village, player);
             player.transform.position = village.m_position + new Vector3(20f, 0f, 0f);
             EngineLoop.Run(12f, 0.1f);
             return village;
@@ -57,14 +59,13 @@ namespace BifrostBreakout.Tests
         public void AVillageWhoseHallStandsInAnotherZoneRisesOnceWhetherThePlayerComesByTheHallOrTheCentre()
         {
             using var host = new TestHost();
-            Player player = host.LoadWorld(new Vector3(5000f, 40f, 5000f));
-            ZoneSystem.LocationInstance village = ZoneSystem.instance.GetLocationList().First(i => i.m_location.m_prefabName == "WoodVillage1");
-            village.m_location.m_randomRotation = false;
-            village.m_location.m_prefab.Asset.GetComponentInChildren<Room>().transform.localPosition = new Vector3(0f, 0f, 70f);
-            player.transform.position = village.m_position + new Vector3(100f, 0f, 140f);
-            EngineLoop.Run(12f, 0.1f);
-            player.transform.position = village.m_position + new Vector3(20f, 0f, 0f);
-            EngineLoop.Run(12f, 0.1f);
+            AtAVillage(host, out _, (village, player) =>
+            {
+                village.m_location.m_randomRotation = false;
+                village.m_location.m_prefab.Asset.GetComponentInChildren<Room>().transform.localPosition = new Vector3(0f, 0f, 70f);
+                player.transform.position = village.m_position + new Vector3(100f, 0f, 140f);
+                EngineLoop.Run(12f, 0.1f);
+            });
             Assert.Single(Marked("Bifrost.DraugrVillageWard"));
             Assert.Single(Marked("Bifrost.DraugrVillageAbomination"));
         }
