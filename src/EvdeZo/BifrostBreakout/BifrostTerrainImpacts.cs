@@ -49,7 +49,7 @@ namespace EvdeZo.BifrostBreakout {
         internal static string QualifyingAttack(Character character,ItemDrop.ItemData weapon){
             // Attacks in the Deep North never qualify; the biome check runs first and is skipped
             // only when the character or world generator is absent.
-            if((UnityEngine.Object)character!=null && WorldGenerator.instance!=null && WorldGenerator.instance.GetBiome(character.transform.position)==Heightmap.Biome.DeepNorth)return null;
+            if(character != null && WorldGenerator.instance!=null && WorldGenerator.instance.GetBiome(character.transform.position)==Heightmap.Biome.DeepNorth)return null;
             if(character==null || weapon==null || weapon.m_shared==null)return null;
             if(weapon.m_shared.m_attack==null)return null;
             string attack=weapon.m_dropPrefab!=null?weapon.m_dropPrefab.name:null;

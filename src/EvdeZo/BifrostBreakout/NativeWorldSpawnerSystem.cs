@@ -354,45 +354,45 @@ internal static class NativeWorldSpawnerSystem
   /// the table would read them before they are assigned.
   /// </summary>
   private static readonly Heightmap.Biome MeadowsMountainAsh =
-      (Heightmap.Biome)((int)Heightmap.Biome.Meadows | (int)Heightmap.Biome.Mountain | (int)Heightmap.Biome.AshLands);
+      Heightmap.Biome.Meadows | Heightmap.Biome.Mountain | Heightmap.Biome.AshLands;
   private static readonly Heightmap.Biome CommonLand =
-      (Heightmap.Biome)((int)Heightmap.Biome.Meadows | (int)Heightmap.Biome.Swamp | (int)Heightmap.Biome.Mountain |
-          (int)Heightmap.Biome.BlackForest | (int)Heightmap.Biome.AshLands);
+      Heightmap.Biome.Meadows | Heightmap.Biome.Swamp | Heightmap.Biome.Mountain |
+          Heightmap.Biome.BlackForest | Heightmap.Biome.AshLands;
   private static readonly Heightmap.Biome WolfCore =
-      (Heightmap.Biome)((int)Heightmap.Biome.BlackForest | (int)Heightmap.Biome.Mountain | (int)Heightmap.Biome.AshLands);
+      Heightmap.Biome.BlackForest | Heightmap.Biome.Mountain | Heightmap.Biome.AshLands;
   private static readonly Heightmap.Biome MistlandsCore =
-      (Heightmap.Biome)((int)Heightmap.Biome.Mountain | (int)Heightmap.Biome.BlackForest |
-          (int)Heightmap.Biome.AshLands | (int)Heightmap.Biome.Mistlands);
+      Heightmap.Biome.Mountain | Heightmap.Biome.BlackForest |
+          Heightmap.Biome.AshLands | Heightmap.Biome.Mistlands;
   /// <summary>
   /// Built from MistlandsCore, so this is Meadows plus Mountain, Black Forest, Ashlands and
   /// Mistlands.
   /// </summary>
   private static readonly Heightmap.Biome MeadowsMistlandsCore =
-      (Heightmap.Biome)((int)Heightmap.Biome.Meadows | (int)MistlandsCore);
+      Heightmap.Biome.Meadows | MistlandsCore;
   private static readonly Heightmap.Biome WraithCore =
-      (Heightmap.Biome)((int)Heightmap.Biome.Mountain | (int)Heightmap.Biome.BlackForest |
-          (int)Heightmap.Biome.Plains | (int)Heightmap.Biome.AshLands);
+      Heightmap.Biome.Mountain | Heightmap.Biome.BlackForest |
+          Heightmap.Biome.Plains | Heightmap.Biome.AshLands;
   /// <summary>
   /// WraithCore plus Mistlands: Mountain, Black Forest, Plains, Ashlands and Mistlands.
   /// </summary>
   private static readonly Heightmap.Biome GjallCore =
-      (Heightmap.Biome)((int)WraithCore | (int)Heightmap.Biome.Mistlands);
+      WraithCore | Heightmap.Biome.Mistlands;
   private static readonly Heightmap.Biome MountainAsh =
-      (Heightmap.Biome)((int)Heightmap.Biome.Mountain | (int)Heightmap.Biome.AshLands);
+      Heightmap.Biome.Mountain | Heightmap.Biome.AshLands;
   private static readonly Heightmap.Biome LandHatchlingCore =
-      (Heightmap.Biome)((int)Heightmap.Biome.BlackForest | (int)Heightmap.Biome.Plains |
-          (int)Heightmap.Biome.AshLands);
+      Heightmap.Biome.BlackForest | Heightmap.Biome.Plains |
+          Heightmap.Biome.AshLands;
   private static readonly Heightmap.Biome LandVolture =
-      (Heightmap.Biome)((int)Heightmap.Biome.Meadows | (int)Heightmap.Biome.Mountain |
-          (int)Heightmap.Biome.BlackForest | (int)Heightmap.Biome.Plains);
+      Heightmap.Biome.Meadows | Heightmap.Biome.Mountain |
+          Heightmap.Biome.BlackForest | Heightmap.Biome.Plains;
 
   private static readonly Heightmap.Biome MeadowsForestMountain =
-      (Heightmap.Biome)((int)Heightmap.Biome.Meadows | (int)Heightmap.Biome.BlackForest | (int)Heightmap.Biome.Mountain);
+      Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Mountain;
   /// <summary>
   /// MeadowsForestMountain plus Mistlands. It contains no Ashlands bit despite the name.
   /// </summary>
   private static readonly Heightmap.Biome ForeignAshlandsCore =
-      (Heightmap.Biome)((int)MeadowsForestMountain | (int)Heightmap.Biome.Mistlands);
+      MeadowsForestMountain | Heightmap.Biome.Mistlands;
   /// <summary>
   /// Argument order follows Define: id, templateId, name, prefab, biomes, chance, interval,
   /// maxSpawned, distance, group min/max, group radius, ground offset, altitude min/max, tilt
@@ -408,98 +408,98 @@ internal static class NativeWorldSpawnerSystem
     Define(9005, "CalmeNix_Common_Wolf", "BIFROST BREAKOUT Common - Wolf", "Wolf", WolfCore, 5f, 300f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 45f, 1, 2, 25f, day: true, night: true),
     Define(9006, "CalmeNix_Common_CharredTwitcher", "BIFROST BREAKOUT Common - Charred Twitcher", "Charred_Twitcher", MeadowsForestMountain, 0.75f, 480f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
 
-    Define(9010, "CalmeNix_Dangerous_Bjorn", "BIFROST BREAKOUT Dangerous - Bear", "Bjorn", (Heightmap.Biome)((int)MeadowsMountainAsh | (int)Heightmap.Biome.BlackForest), 5f, 600f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: true),
+    Define(9010, "CalmeNix_Dangerous_Bjorn", "BIFROST BREAKOUT Dangerous - Bear", "Bjorn", MeadowsMountainAsh | Heightmap.Biome.BlackForest, 5f, 600f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: true),
     Define(9011, "CalmeNix_Dangerous_Troll", "BIFROST BREAKOUT Dangerous - Troll", "Troll", MeadowsMistlandsCore, 4f, 720f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: true),
-    Define(9012, "CalmeNix_Dangerous_Abomination", "BIFROST BREAKOUT Dangerous - Abomination", "Abomination", (Heightmap.Biome)((int)CommonLand | (int)Heightmap.Biome.Mistlands), 3f, 900f, 1, 30f, 1, 1, 3f, 0f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
-    Define(9013, "CalmeNix_Dangerous_Fuling", "BIFROST BREAKOUT Dangerous - Fuling", "Goblin", (Heightmap.Biome)((int)Heightmap.Biome.Swamp | (int)Heightmap.Biome.Mountain | (int)Heightmap.Biome.BlackForest | (int)Heightmap.Biome.AshLands), 5f, 600f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9012, "CalmeNix_Dangerous_Abomination", "BIFROST BREAKOUT Dangerous - Abomination", "Abomination", CommonLand | Heightmap.Biome.Mistlands, 3f, 900f, 1, 30f, 1, 1, 3f, 0f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
+    Define(9013, "CalmeNix_Dangerous_Fuling", "BIFROST BREAKOUT Dangerous - Fuling", "Goblin", Heightmap.Biome.Swamp | Heightmap.Biome.Mountain | Heightmap.Biome.BlackForest | Heightmap.Biome.AshLands, 5f, 600f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
     Define(9014, "CalmeNix_Dangerous_Lox", "BIFROST BREAKOUT Dangerous - Lox", "Lox", MistlandsCore, 3f, 900f, 3, 100f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9015, "CalmeNix_Dangerous_Deathsquito", "BIFROST BREAKOUT Dangerous - Deathsquito", "Deathsquito", (Heightmap.Biome)((int)Heightmap.Biome.BlackForest | (int)Heightmap.Biome.Mountain | (int)Heightmap.Biome.AshLands), 4f, 600f, 1, 30f, 1, 1, 3f, 1f, 1f, 1000f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9015, "CalmeNix_Dangerous_Deathsquito", "BIFROST BREAKOUT Dangerous - Deathsquito", "Deathsquito", Heightmap.Biome.BlackForest | Heightmap.Biome.Mountain | Heightmap.Biome.AshLands, 4f, 600f, 1, 30f, 1, 1, 3f, 1f, 1f, 1000f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
     Define(9016, "CalmeNix_Dangerous_Wraith", "BIFROST BREAKOUT Dangerous - Wraith", "Wraith", WraithCore, 18f, 240f, 1, 20f, 1, 1, 3f, 50f, 1f, 1000f, 0f, 35f, 1, 2, 50f, requiredGlobalKey: "defeated_bonemass", day: false, night: true),
     Define(9017, "CalmeNix_Dangerous_StoneGolem", "BIFROST BREAKOUT Dangerous - Stone Golem", "StoneGolem", MeadowsMistlandsCore, 2f, 900f, 1, 10f, 1, 1, 4f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
     Define(9018, "CalmeNix_Dangerous_Seeker", "BIFROST BREAKOUT Dangerous - Seeker", "Seeker", MistlandsCore, 4f, 720f, 1, 30f, 1, 1, 6f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
     Define(9019, "CalmeNix_Dangerous_Asksvin", "BIFROST BREAKOUT Dangerous - Asksvin", "Asksvin", ForeignAshlandsCore, 0.375f, 900f, 1, 25f, 1, 1, 10f, 0.5f, 1f, 1000f, 0f, 45f, 1, 1, 0f, day: true, night: true),
     Define(9020, "CalmeNix_Dangerous_CharredMelee", "BIFROST BREAKOUT Dangerous - Charred Warrior", "Charred_Melee", MeadowsForestMountain, 0.375f, 900f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
 
-    Define(9030, "CalmeNix_Apex_Unbjorn", "BIFROST BREAKOUT Apex - Vile", "Unbjorn", (Heightmap.Biome)Heightmap.Biome.Meadows, 15f, 480f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: false, night: true),
+    Define(9030, "CalmeNix_Apex_Unbjorn", "BIFROST BREAKOUT Apex - Vile", "Unbjorn", Heightmap.Biome.Meadows, 15f, 480f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: false, night: true),
     Define(9031, "CalmeNix_Apex_SeekerBrute", "BIFROST BREAKOUT Apex - Seeker Soldier", "SeekerBrute", MistlandsCore, 2f, 1200f, 1, 40f, 1, 1, 12f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
     Define(9032, "CalmeNix_Apex_Gjall", "BIFROST BREAKOUT Apex - Gjall", "Gjall", GjallCore, 2f, 1200f, 1, 50f, 1, 1, 3f, 6f, 1f, 1000f, 0f, 90f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
     Define(9034, "CalmeNix_Apex_Morgen", "BIFROST BREAKOUT Apex - Morgen", "Morgen_NonSleeping", ForeignAshlandsCore, 0.25f, 1200f, 1, 15f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9040, "CalmeNix_Mountain_DvergrPatrol", "BIFROST BREAKOUT Mountain Stronghold - Dvergr Patrol", "Dverger", (Heightmap.Biome)Heightmap.Biome.Mountain, 30f, 300f, 2, 35f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
-    Define(9041, "CalmeNix_Mountain_WolfAlpha", "BIFROST BREAKOUT Mountain Warband - Wolf Alpha", "Wolf", (Heightmap.Biome)Heightmap.Biome.Mountain, 6f, 600f, 6, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 45f, 2, 2, 0f, day: true, night: true),
-    Define(9042, "CalmeNix_Mountain_FenringHunt", "BIFROST BREAKOUT Mountain Warband - Fenring Hunting Party", "Fenring", (Heightmap.Biome)Heightmap.Biome.Mountain, 25f, 300f, 2, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9043, "CalmeNix_Apex_GhostSquad", "BIFROST BREAKOUT Apex - Ghost Archer Squad", "Ghost", (Heightmap.Biome)((int)CommonLand | (int)Heightmap.Biome.Plains), 15f, 480f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 3, 3, 0f, day: false, night: true),
+    Define(9040, "CalmeNix_Mountain_DvergrPatrol", "BIFROST BREAKOUT Mountain Stronghold - Dvergr Patrol", "Dverger", Heightmap.Biome.Mountain, 30f, 300f, 2, 35f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9041, "CalmeNix_Mountain_WolfAlpha", "BIFROST BREAKOUT Mountain Warband - Wolf Alpha", "Wolf", Heightmap.Biome.Mountain, 6f, 600f, 6, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 45f, 2, 2, 0f, day: true, night: true),
+    Define(9042, "CalmeNix_Mountain_FenringHunt", "BIFROST BREAKOUT Mountain Warband - Fenring Hunting Party", "Fenring", Heightmap.Biome.Mountain, 25f, 300f, 2, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9043, "CalmeNix_Apex_GhostSquad", "BIFROST BREAKOUT Apex - Ghost Archer Squad", "Ghost", CommonLand | Heightmap.Biome.Plains, 15f, 480f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 3, 3, 0f, day: false, night: true),
     Define(9044, "CalmeNix_Apex_GoblinBruteWarband", "BIFROST BREAKOUT Apex - Fuling Berserker Warband", "GoblinBrute", CommonLand, 2f, 1200f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
 
-    Define(9045, "CalmeNix_Ocean_Deathsquito", "BIFROST BREAKOUT Ocean - Deathsquito", "Deathsquito", (Heightmap.Biome)Heightmap.Biome.Ocean, 8f, 600f, 1, 30f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
-    Define(9046, "CalmeNix_Ocean_Wraith", "BIFROST BREAKOUT Ocean - Wraith", "Wraith", (Heightmap.Biome)Heightmap.Biome.Ocean, 20f, 420f, 1, 20f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: false, night: true),
-    Define(9047, "CalmeNix_Ocean_Hatchling", "BIFROST BREAKOUT Ocean - Drake", "Hatchling", (Heightmap.Biome)Heightmap.Biome.Ocean, 8f, 720f, 1, 10f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
-    Define(9048, "CalmeNix_Ocean_Gjall", "BIFROST BREAKOUT Ocean - Gjall", "Gjall", (Heightmap.Biome)Heightmap.Biome.Ocean, 4f, 1200f, 1, 50f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
-    Define(9049, "CalmeNix_Ocean_Volture", "BIFROST BREAKOUT Ocean - Volture", "Volture", (Heightmap.Biome)Heightmap.Biome.Ocean, 1f, 900f, 1, 10f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
-    Define(9050, "CalmeNix_Plains_FulingReinforcements", "BIFROST BREAKOUT Plains - Fuling Reinforcements", "Goblin", (Heightmap.Biome)Heightmap.Biome.Plains, 10f, 600f, 2, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9045, "CalmeNix_Ocean_Deathsquito", "BIFROST BREAKOUT Ocean - Deathsquito", "Deathsquito", Heightmap.Biome.Ocean, 8f, 600f, 1, 30f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9046, "CalmeNix_Ocean_Wraith", "BIFROST BREAKOUT Ocean - Wraith", "Wraith", Heightmap.Biome.Ocean, 20f, 420f, 1, 20f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: false, night: true),
+    Define(9047, "CalmeNix_Ocean_Hatchling", "BIFROST BREAKOUT Ocean - Drake", "Hatchling", Heightmap.Biome.Ocean, 8f, 720f, 1, 10f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9048, "CalmeNix_Ocean_Gjall", "BIFROST BREAKOUT Ocean - Gjall", "Gjall", Heightmap.Biome.Ocean, 4f, 1200f, 1, 50f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9049, "CalmeNix_Ocean_Volture", "BIFROST BREAKOUT Ocean - Volture", "Volture", Heightmap.Biome.Ocean, 1f, 900f, 1, 10f, 1, 1, 3f, 50f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9050, "CalmeNix_Plains_FulingReinforcements", "BIFROST BREAKOUT Plains - Fuling Reinforcements", "Goblin", Heightmap.Biome.Plains, 10f, 600f, 2, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
     Define(9051, "CalmeNix_Land_Hatchling", "BIFROST BREAKOUT Land Flyer - Drake", "Hatchling", LandHatchlingCore, 4f, 720f, 1, 10f, 1, 1, 3f, 10f, 1f, 1000f, 0f, 99f, 1, 2, 25f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
     Define(9052, "CalmeNix_Land_Volture", "BIFROST BREAKOUT Land Flyer - Volture", "Volture", LandVolture, 0.5f, 900f, 1, 10f, 1, 1, 3f, 5f, 1f, 1000f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
 
-    Define(9060, "CalmeNix_BlackForest_Greydwarf", "BIFROST BREAKOUT Black Forest - Greydwarf", "Greydwarf", (Heightmap.Biome)Heightmap.Biome.BlackForest, 10f, 240f, 2, 10f, 1, 2, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: true),
-    Define(9061, "CalmeNix_BlackForest_Skeleton", "BIFROST BREAKOUT Black Forest - Skeleton", "Skeleton", (Heightmap.Biome)Heightmap.Biome.BlackForest, 10f, 300f, 2, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: false, night: true),
-    Define(9062, "CalmeNix_BlackForest_Draugr", "BIFROST BREAKOUT Black Forest - Draugr", "Draugr", (Heightmap.Biome)Heightmap.Biome.BlackForest, 8f, 360f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
-    Define(9063, "CalmeNix_BlackForest_Blob", "BIFROST BREAKOUT Black Forest - Blob", "Blob", (Heightmap.Biome)Heightmap.Biome.BlackForest, 8f, 420f, 1, 20f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
-    Define(9070, "CalmeNix_Swamp_Skeleton", "BIFROST BREAKOUT Swamp - Skeleton Reinforcements", "Skeleton", (Heightmap.Biome)Heightmap.Biome.Swamp, 5f, 600f, 2, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: false, night: true),
-    Define(9071, "CalmeNix_Swamp_Draugr", "BIFROST BREAKOUT Swamp - Draugr Reinforcements", "Draugr", (Heightmap.Biome)Heightmap.Biome.Swamp, 12f, 300f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
-    Define(9072, "CalmeNix_Swamp_Blob", "BIFROST BREAKOUT Swamp - Blob Reinforcements", "Blob", (Heightmap.Biome)Heightmap.Biome.Swamp, 10f, 360f, 1, 20f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
-    Define(9073, "CalmeNix_Swamp_FulingInvasion", "BIFROST BREAKOUT Swamp - Fuling Invasion", "Goblin", (Heightmap.Biome)Heightmap.Biome.Swamp, 12f, 300f, 2, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9074, "CalmeNix_Swamp_DraugrWarband", "BIFROST BREAKOUT Swamp - Draugr Warband", "Draugr_Elite", (Heightmap.Biome)Heightmap.Biome.Swamp, 8f, 600f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9075, "CalmeNix_Swamp_SurtlingWarband", "BIFROST BREAKOUT Swamp - Surtling Warband", "Surtling", (Heightmap.Biome)Heightmap.Biome.Swamp, 4f, 900f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 3, 3, 0f, day: false, night: true),
-    Define(9076, "CalmeNix_Swamp_GoblinBruteWarband", "BIFROST BREAKOUT Swamp - Fuling Berserker Warband", "GoblinBrute", (Heightmap.Biome)Heightmap.Biome.Swamp, 6f, 900f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9060, "CalmeNix_BlackForest_Greydwarf", "BIFROST BREAKOUT Black Forest - Greydwarf", "Greydwarf", Heightmap.Biome.BlackForest, 10f, 240f, 2, 10f, 1, 2, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: true),
+    Define(9061, "CalmeNix_BlackForest_Skeleton", "BIFROST BREAKOUT Black Forest - Skeleton", "Skeleton", Heightmap.Biome.BlackForest, 10f, 300f, 2, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: false, night: true),
+    Define(9062, "CalmeNix_BlackForest_Draugr", "BIFROST BREAKOUT Black Forest - Draugr", "Draugr", Heightmap.Biome.BlackForest, 8f, 360f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
+    Define(9063, "CalmeNix_BlackForest_Blob", "BIFROST BREAKOUT Black Forest - Blob", "Blob", Heightmap.Biome.BlackForest, 8f, 420f, 1, 20f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
+    Define(9070, "CalmeNix_Swamp_Skeleton", "BIFROST BREAKOUT Swamp - Skeleton Reinforcements", "Skeleton", Heightmap.Biome.Swamp, 5f, 600f, 2, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: false, night: true),
+    Define(9071, "CalmeNix_Swamp_Draugr", "BIFROST BREAKOUT Swamp - Draugr Reinforcements", "Draugr", Heightmap.Biome.Swamp, 12f, 300f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
+    Define(9072, "CalmeNix_Swamp_Blob", "BIFROST BREAKOUT Swamp - Blob Reinforcements", "Blob", Heightmap.Biome.Swamp, 10f, 360f, 1, 20f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: true),
+    Define(9073, "CalmeNix_Swamp_FulingInvasion", "BIFROST BREAKOUT Swamp - Fuling Invasion", "Goblin", Heightmap.Biome.Swamp, 12f, 300f, 2, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9074, "CalmeNix_Swamp_DraugrWarband", "BIFROST BREAKOUT Swamp - Draugr Warband", "Draugr_Elite", Heightmap.Biome.Swamp, 8f, 600f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9075, "CalmeNix_Swamp_SurtlingWarband", "BIFROST BREAKOUT Swamp - Surtling Warband", "Surtling", Heightmap.Biome.Swamp, 4f, 900f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 3, 3, 0f, day: false, night: true),
+    Define(9076, "CalmeNix_Swamp_GoblinBruteWarband", "BIFROST BREAKOUT Swamp - Fuling Berserker Warband", "GoblinBrute", Heightmap.Biome.Swamp, 6f, 900f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
 
-    Define(9080, "CalmeNix_Meadows_WolfWildcard", "BIFROST BREAKOUT Meadows Wildcard - Wolf", "Wolf", (Heightmap.Biome)Heightmap.Biome.Meadows, 1.5f, 600f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 45f, 1, 2, 25f, day: true, night: true),
-    Define(9081, "CalmeNix_Meadows_FulingWildcard", "BIFROST BREAKOUT Meadows Wildcard - Fuling", "Goblin", (Heightmap.Biome)Heightmap.Biome.Meadows, 2f, 1200f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9082, "CalmeNix_Meadows_LoxWildcard", "BIFROST BREAKOUT Meadows Wildcard - Lox", "Lox", (Heightmap.Biome)Heightmap.Biome.Meadows, 1f, 1200f, 1, 100f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9083, "CalmeNix_Meadows_DeathsquitoWildcard", "BIFROST BREAKOUT Meadows Wildcard - Deathsquito", "Deathsquito", (Heightmap.Biome)Heightmap.Biome.Meadows, 1f, 1200f, 1, 30f, 1, 1, 3f, 1f, 1f, 1000f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
-    Define(9084, "CalmeNix_Meadows_SeekerWildcard", "BIFROST BREAKOUT Meadows Wildcard - Seeker", "Seeker", (Heightmap.Biome)Heightmap.Biome.Meadows, 1f, 1200f, 1, 30f, 1, 1, 6f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9085, "CalmeNix_Meadows_SeekerBruteWildcard", "BIFROST BREAKOUT Meadows Wildcard - Seeker Soldier", "SeekerBrute", (Heightmap.Biome)Heightmap.Biome.Meadows, 0.5f, 1200f, 1, 40f, 1, 1, 12f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9086, "CalmeNix_Meadows_GjallWildcard", "BIFROST BREAKOUT Meadows Wildcard - Gjall", "Gjall", (Heightmap.Biome)Heightmap.Biome.Meadows, 0.5f, 1200f, 1, 50f, 1, 1, 3f, 6f, 1f, 1000f, 0f, 90f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
-    Define(9087, "CalmeNix_Meadows_HatchlingWildcard", "BIFROST BREAKOUT Meadows Wildcard - Drake", "Hatchling", (Heightmap.Biome)Heightmap.Biome.Meadows, 1f, 1200f, 1, 10f, 1, 1, 3f, 10f, 1f, 1000f, 0f, 99f, 1, 2, 25f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
-    Define(9088, "CalmeNix_Meadows_Wraith", "BIFROST BREAKOUT Meadows Undead - Wraith", "Wraith", (Heightmap.Biome)Heightmap.Biome.Meadows, 25f, 240f, 1, 20f, 1, 1, 3f, 50f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: false, night: true),
-    Define(9089, "CalmeNix_Meadows_WraithPatrol", "BIFROST BREAKOUT Meadows Undead - Wraith Hunting Party", "Wraith", (Heightmap.Biome)Heightmap.Biome.Meadows, 15f, 480f, 1, 40f, 1, 1, 3f, 50f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: false, night: true),
-    Define(9090, "CalmeNix_Meadows_NightDraugr", "BIFROST BREAKOUT Meadows Night - Draugr", "Draugr", (Heightmap.Biome)Heightmap.Biome.Meadows, 25f, 240f, 2, 15f, 1, 2, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: false, night: true),
-    Define(9091, "CalmeNix_BlackForest_FenringHunt", "BIFROST BREAKOUT Black Forest Night - Fenring Hunting Pack", "Fenring", (Heightmap.Biome)Heightmap.Biome.BlackForest, 35f, 240f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9092, "CalmeNix_Plains_FenringHunt", "BIFROST BREAKOUT Plains Night - Fenring Hunting Pack", "Fenring", (Heightmap.Biome)Heightmap.Biome.Plains, 45f, 180f, 2, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9093, "CalmeNix_Mountain_CultistCoven", "BIFROST BREAKOUT Mountain Night - Cultist Bat Coven", "Fenring_Cultist", (Heightmap.Biome)Heightmap.Biome.Mountain, 20f, 360f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9094, "CalmeNix_BlackForest_CultistCoven", "BIFROST BREAKOUT Black Forest Night - Cultist Bat Coven", "Fenring_Cultist", (Heightmap.Biome)Heightmap.Biome.BlackForest, 25f, 360f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9095, "CalmeNix_Plains_CultistCoven", "BIFROST BREAKOUT Plains Night - Cultist Bat Coven", "Fenring_Cultist", (Heightmap.Biome)Heightmap.Biome.Plains, 30f, 300f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9096, "CalmeNix_BlackForest_VileShaman", "BIFROST BREAKOUT Black Forest Night - Vile Shaman Pair", "Unbjorn", (Heightmap.Biome)Heightmap.Biome.BlackForest, 60f, 180f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9097, "CalmeNix_Plains_VileShaman", "BIFROST BREAKOUT Plains Night - Vile Shaman Pair", "Unbjorn", (Heightmap.Biome)Heightmap.Biome.Plains, 60f, 180f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9098, "CalmeNix_Ashlands_VileRitual", "BIFROST BREAKOUT Ashlands Night - Vile Ritual Beast", "Unbjorn", (Heightmap.Biome)Heightmap.Biome.AshLands, 15f, 600f, 1, 45f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 3, 3, 0f, day: false, night: true),
-    Define(9100, "CalmeNix_Plains_Day_Greydwarf", "BIFROST BREAKOUT Plains Day - Greydwarf", "Greydwarf", (Heightmap.Biome)Heightmap.Biome.Plains, 10f, 240f, 2, 10f, 1, 2, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: false),
-    Define(9101, "CalmeNix_Plains_Day_Draugr", "BIFROST BREAKOUT Plains Day - Draugr", "Draugr", (Heightmap.Biome)Heightmap.Biome.Plains, 8f, 360f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: false),
-    Define(9102, "CalmeNix_Plains_Day_Blob", "BIFROST BREAKOUT Plains Day - Blob", "Blob", (Heightmap.Biome)Heightmap.Biome.Plains, 8f, 420f, 1, 20f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: false),
-    Define(9103, "CalmeNix_Plains_Day_Bjorn", "BIFROST BREAKOUT Plains Day - Bjorn", "Bjorn", (Heightmap.Biome)Heightmap.Biome.Plains, 5f, 600f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: false),
-    Define(9104, "CalmeNix_Plains_Day_Troll", "BIFROST BREAKOUT Plains Day - Troll", "Troll", (Heightmap.Biome)Heightmap.Biome.Plains, 4f, 720f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: false),
-    Define(9105, "CalmeNix_Plains_Day_Seeker", "BIFROST BREAKOUT Plains Day - Seeker", "Seeker", (Heightmap.Biome)Heightmap.Biome.Plains, 4f, 720f, 1, 30f, 1, 1, 6f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
-    Define(9106, "CalmeNix_Plains_Day_CharredTwitcher", "BIFROST BREAKOUT Plains Day - CharredTwitcher", "Charred_Twitcher", (Heightmap.Biome)Heightmap.Biome.Plains, 0.75f, 480f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
-    Define(9107, "CalmeNix_Plains_Day_Abomination", "BIFROST BREAKOUT Plains Day - Abomination", "Abomination", (Heightmap.Biome)Heightmap.Biome.Plains, 3f, 900f, 1, 30f, 1, 1, 3f, 0f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: false),
-    Define(9108, "CalmeNix_Plains_Day_Lox", "BIFROST BREAKOUT Plains Day - Lox", "Lox", (Heightmap.Biome)Heightmap.Biome.Plains, 3f, 900f, 3, 100f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
-    Define(9109, "CalmeNix_Plains_Day_Deathsquito", "BIFROST BREAKOUT Plains Day - Deathsquito", "Deathsquito", (Heightmap.Biome)Heightmap.Biome.Plains, 4f, 600f, 1, 30f, 1, 1, 3f, 1f, 1f, 1000f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: false),
-    Define(9110, "CalmeNix_Plains_Day_StoneGolem", "BIFROST BREAKOUT Plains Day - StoneGolem", "StoneGolem", (Heightmap.Biome)Heightmap.Biome.Plains, 2f, 900f, 1, 10f, 1, 1, 4f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
-    Define(9111, "CalmeNix_Plains_Day_Asksvin", "BIFROST BREAKOUT Plains Day - Asksvin", "Asksvin", (Heightmap.Biome)Heightmap.Biome.Plains, 0.375f, 900f, 1, 25f, 1, 1, 10f, 0.5f, 1f, 1000f, 0f, 45f, 1, 1, 0f, day: true, night: false),
-    Define(9112, "CalmeNix_Plains_Day_CharredMelee", "BIFROST BREAKOUT Plains Day - CharredMelee", "Charred_Melee", (Heightmap.Biome)Heightmap.Biome.Plains, 0.375f, 900f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
-    Define(9113, "CalmeNix_Plains_Day_SeekerBrute", "BIFROST BREAKOUT Plains Day - SeekerBrute", "SeekerBrute", (Heightmap.Biome)Heightmap.Biome.Plains, 2f, 1200f, 1, 40f, 1, 1, 12f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
-    Define(9114, "CalmeNix_Plains_Day_Morgen", "BIFROST BREAKOUT Plains Day - Morgen", "Morgen_NonSleeping", (Heightmap.Biome)Heightmap.Biome.Plains, 0.25f, 1200f, 1, 15f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
-    Define(9115, "CalmeNix_Plains_Day_Wolf", "BIFROST BREAKOUT Plains Day - Wolf", "Wolf", (Heightmap.Biome)Heightmap.Biome.Plains, 1f, 900f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 45f, 1, 2, 25f, day: true, night: false),
-    Define(9116, "CalmeNix_Plains_Day_GoblinBruteWarband", "BIFROST BREAKOUT Plains Day - GoblinBruteWarband", "GoblinBrute", (Heightmap.Biome)Heightmap.Biome.Plains, 12f, 600f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
+    Define(9080, "CalmeNix_Meadows_WolfWildcard", "BIFROST BREAKOUT Meadows Wildcard - Wolf", "Wolf", Heightmap.Biome.Meadows, 1.5f, 600f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 45f, 1, 2, 25f, day: true, night: true),
+    Define(9081, "CalmeNix_Meadows_FulingWildcard", "BIFROST BREAKOUT Meadows Wildcard - Fuling", "Goblin", Heightmap.Biome.Meadows, 2f, 1200f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9082, "CalmeNix_Meadows_LoxWildcard", "BIFROST BREAKOUT Meadows Wildcard - Lox", "Lox", Heightmap.Biome.Meadows, 1f, 1200f, 1, 100f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9083, "CalmeNix_Meadows_DeathsquitoWildcard", "BIFROST BREAKOUT Meadows Wildcard - Deathsquito", "Deathsquito", Heightmap.Biome.Meadows, 1f, 1200f, 1, 30f, 1, 1, 3f, 1f, 1f, 1000f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9084, "CalmeNix_Meadows_SeekerWildcard", "BIFROST BREAKOUT Meadows Wildcard - Seeker", "Seeker", Heightmap.Biome.Meadows, 1f, 1200f, 1, 30f, 1, 1, 6f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9085, "CalmeNix_Meadows_SeekerBruteWildcard", "BIFROST BREAKOUT Meadows Wildcard - Seeker Soldier", "SeekerBrute", Heightmap.Biome.Meadows, 0.5f, 1200f, 1, 40f, 1, 1, 12f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9086, "CalmeNix_Meadows_GjallWildcard", "BIFROST BREAKOUT Meadows Wildcard - Gjall", "Gjall", Heightmap.Biome.Meadows, 0.5f, 1200f, 1, 50f, 1, 1, 3f, 6f, 1f, 1000f, 0f, 90f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9087, "CalmeNix_Meadows_HatchlingWildcard", "BIFROST BREAKOUT Meadows Wildcard - Drake", "Hatchling", Heightmap.Biome.Meadows, 1f, 1200f, 1, 10f, 1, 1, 3f, 10f, 1f, 1000f, 0f, 99f, 1, 2, 25f, requiredGlobalKey: "defeated_bonemass", day: true, night: true),
+    Define(9088, "CalmeNix_Meadows_Wraith", "BIFROST BREAKOUT Meadows Undead - Wraith", "Wraith", Heightmap.Biome.Meadows, 25f, 240f, 1, 20f, 1, 1, 3f, 50f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: false, night: true),
+    Define(9089, "CalmeNix_Meadows_WraithPatrol", "BIFROST BREAKOUT Meadows Undead - Wraith Hunting Party", "Wraith", Heightmap.Biome.Meadows, 15f, 480f, 1, 40f, 1, 1, 3f, 50f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: false, night: true),
+    Define(9090, "CalmeNix_Meadows_NightDraugr", "BIFROST BREAKOUT Meadows Night - Draugr", "Draugr", Heightmap.Biome.Meadows, 25f, 240f, 2, 15f, 1, 2, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: false, night: true),
+    Define(9091, "CalmeNix_BlackForest_FenringHunt", "BIFROST BREAKOUT Black Forest Night - Fenring Hunting Pack", "Fenring", Heightmap.Biome.BlackForest, 35f, 240f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9092, "CalmeNix_Plains_FenringHunt", "BIFROST BREAKOUT Plains Night - Fenring Hunting Pack", "Fenring", Heightmap.Biome.Plains, 45f, 180f, 2, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9093, "CalmeNix_Mountain_CultistCoven", "BIFROST BREAKOUT Mountain Night - Cultist Bat Coven", "Fenring_Cultist", Heightmap.Biome.Mountain, 20f, 360f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9094, "CalmeNix_BlackForest_CultistCoven", "BIFROST BREAKOUT Black Forest Night - Cultist Bat Coven", "Fenring_Cultist", Heightmap.Biome.BlackForest, 25f, 360f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9095, "CalmeNix_Plains_CultistCoven", "BIFROST BREAKOUT Plains Night - Cultist Bat Coven", "Fenring_Cultist", Heightmap.Biome.Plains, 30f, 300f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9096, "CalmeNix_BlackForest_VileShaman", "BIFROST BREAKOUT Black Forest Night - Vile Shaman Pair", "Unbjorn", Heightmap.Biome.BlackForest, 60f, 180f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9097, "CalmeNix_Plains_VileShaman", "BIFROST BREAKOUT Plains Night - Vile Shaman Pair", "Unbjorn", Heightmap.Biome.Plains, 60f, 180f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9098, "CalmeNix_Ashlands_VileRitual", "BIFROST BREAKOUT Ashlands Night - Vile Ritual Beast", "Unbjorn", Heightmap.Biome.AshLands, 15f, 600f, 1, 45f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 3, 3, 0f, day: false, night: true),
+    Define(9100, "CalmeNix_Plains_Day_Greydwarf", "BIFROST BREAKOUT Plains Day - Greydwarf", "Greydwarf", Heightmap.Biome.Plains, 10f, 240f, 2, 10f, 1, 2, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: false),
+    Define(9101, "CalmeNix_Plains_Day_Draugr", "BIFROST BREAKOUT Plains Day - Draugr", "Draugr", Heightmap.Biome.Plains, 8f, 360f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: false),
+    Define(9102, "CalmeNix_Plains_Day_Blob", "BIFROST BREAKOUT Plains Day - Blob", "Blob", Heightmap.Biome.Plains, 8f, 420f, 1, 20f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: false),
+    Define(9103, "CalmeNix_Plains_Day_Bjorn", "BIFROST BREAKOUT Plains Day - Bjorn", "Bjorn", Heightmap.Biome.Plains, 5f, 600f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: false),
+    Define(9104, "CalmeNix_Plains_Day_Troll", "BIFROST BREAKOUT Plains Day - Troll", "Troll", Heightmap.Biome.Plains, 4f, 720f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 3, 50f, day: true, night: false),
+    Define(9105, "CalmeNix_Plains_Day_Seeker", "BIFROST BREAKOUT Plains Day - Seeker", "Seeker", Heightmap.Biome.Plains, 4f, 720f, 1, 30f, 1, 1, 6f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
+    Define(9106, "CalmeNix_Plains_Day_CharredTwitcher", "BIFROST BREAKOUT Plains Day - CharredTwitcher", "Charred_Twitcher", Heightmap.Biome.Plains, 0.75f, 480f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
+    Define(9107, "CalmeNix_Plains_Day_Abomination", "BIFROST BREAKOUT Plains Day - Abomination", "Abomination", Heightmap.Biome.Plains, 3f, 900f, 1, 30f, 1, 1, 3f, 0f, 1f, 1000f, 0f, 35f, 1, 2, 50f, day: true, night: false),
+    Define(9108, "CalmeNix_Plains_Day_Lox", "BIFROST BREAKOUT Plains Day - Lox", "Lox", Heightmap.Biome.Plains, 3f, 900f, 3, 100f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
+    Define(9109, "CalmeNix_Plains_Day_Deathsquito", "BIFROST BREAKOUT Plains Day - Deathsquito", "Deathsquito", Heightmap.Biome.Plains, 4f, 600f, 1, 30f, 1, 1, 3f, 1f, 1f, 1000f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: false),
+    Define(9110, "CalmeNix_Plains_Day_StoneGolem", "BIFROST BREAKOUT Plains Day - StoneGolem", "StoneGolem", Heightmap.Biome.Plains, 2f, 900f, 1, 10f, 1, 1, 4f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
+    Define(9111, "CalmeNix_Plains_Day_Asksvin", "BIFROST BREAKOUT Plains Day - Asksvin", "Asksvin", Heightmap.Biome.Plains, 0.375f, 900f, 1, 25f, 1, 1, 10f, 0.5f, 1f, 1000f, 0f, 45f, 1, 1, 0f, day: true, night: false),
+    Define(9112, "CalmeNix_Plains_Day_CharredMelee", "BIFROST BREAKOUT Plains Day - CharredMelee", "Charred_Melee", Heightmap.Biome.Plains, 0.375f, 900f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
+    Define(9113, "CalmeNix_Plains_Day_SeekerBrute", "BIFROST BREAKOUT Plains Day - SeekerBrute", "SeekerBrute", Heightmap.Biome.Plains, 2f, 1200f, 1, 40f, 1, 1, 12f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
+    Define(9114, "CalmeNix_Plains_Day_Morgen", "BIFROST BREAKOUT Plains Day - Morgen", "Morgen_NonSleeping", Heightmap.Biome.Plains, 0.25f, 1200f, 1, 15f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
+    Define(9115, "CalmeNix_Plains_Day_Wolf", "BIFROST BREAKOUT Plains Day - Wolf", "Wolf", Heightmap.Biome.Plains, 1f, 900f, 1, 30f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 45f, 1, 2, 25f, day: true, night: false),
+    Define(9116, "CalmeNix_Plains_Day_GoblinBruteWarband", "BIFROST BREAKOUT Plains Day - GoblinBruteWarband", "GoblinBrute", Heightmap.Biome.Plains, 12f, 600f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: false),
 
-    Define(9120, "CalmeNix_Mountain_VileShaman", "BIFROST BREAKOUT Mountain Night - Vile Shaman Pair", "Unbjorn", (Heightmap.Biome)Heightmap.Biome.Mountain, 40f, 240f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9121, "CalmeNix_Swamp_VileShaman", "BIFROST BREAKOUT Swamp Night - Vile Shaman Pair", "Unbjorn", (Heightmap.Biome)Heightmap.Biome.Swamp, 35f, 300f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9122, "CalmeNix_Swamp_NightWraith", "BIFROST BREAKOUT Swamp Night - Wraith", "Wraith", (Heightmap.Biome)Heightmap.Biome.Swamp, 25f, 240f, 1, 20f, 1, 1, 3f, 50f, 1f, 1000f, 0f, 35f, 1, 2, 50f, requiredGlobalKey: "defeated_bonemass", day: false, night: true),
-    Define(9123, "CalmeNix_Mistlands_NightSeekerBrute", "BIFROST BREAKOUT Mistlands Night - Seeker Soldier Warband", "SeekerBrute", (Heightmap.Biome)Heightmap.Biome.Mistlands, 20f, 420f, 1, 40f, 1, 1, 12f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: false, night: true),
-    Define(9124, "CalmeNix_Mistlands_NightGhost", "BIFROST BREAKOUT Mistlands Night - Ghost Hunting Party", "Ghost", (Heightmap.Biome)Heightmap.Biome.Mistlands, 8f, 600f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 3, 3, 0f, day: false, night: true),
-    Define(9125, "CalmeNix_Ashlands_FenringHunt", "BIFROST BREAKOUT Ashlands Night - Fenring Hunting Pack", "Fenring", (Heightmap.Biome)Heightmap.Biome.AshLands, 30f, 300f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9126, "CalmeNix_Ashlands_CultistCoven", "BIFROST BREAKOUT Ashlands Night - Cultist Bat Coven", "Fenring_Cultist", (Heightmap.Biome)Heightmap.Biome.AshLands, 20f, 360f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
-    Define(9140, "CalmeNix_Ashlands_Preserved_Charred_Twitcher", "BIFROST BREAKOUT Ashlands - Preserved Charred_Twitcher", "Charred_Twitcher", (Heightmap.Biome)Heightmap.Biome.AshLands, 0.6f, 480f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9141, "CalmeNix_Ashlands_Preserved_Asksvin", "BIFROST BREAKOUT Ashlands - Preserved Asksvin", "Asksvin", (Heightmap.Biome)Heightmap.Biome.AshLands, 0.3f, 900f, 1, 25f, 1, 1, 10f, 0.5f, 1f, 1000f, 0f, 45f, 1, 1, 0f, day: true, night: true),
-    Define(9142, "CalmeNix_Ashlands_Preserved_Charred_Melee", "BIFROST BREAKOUT Ashlands - Preserved Charred_Melee", "Charred_Melee", (Heightmap.Biome)Heightmap.Biome.AshLands, 0.3f, 900f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9143, "CalmeNix_Ashlands_Preserved_Morgen_NonSleeping", "BIFROST BREAKOUT Ashlands - Preserved Morgen_NonSleeping", "Morgen_NonSleeping", (Heightmap.Biome)Heightmap.Biome.AshLands, 0.2f, 1200f, 1, 15f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
-    Define(9151, "Bifrost_Ocean_Growth", "BIFROST BREAKOUT Ocean - Growth", "BlobTar", (Heightmap.Biome)Heightmap.Biome.Ocean, 8f, 600f, 1, 30f, 1, 1, 3f, 0f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true)
+    Define(9120, "CalmeNix_Mountain_VileShaman", "BIFROST BREAKOUT Mountain Night - Vile Shaman Pair", "Unbjorn", Heightmap.Biome.Mountain, 40f, 240f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9121, "CalmeNix_Swamp_VileShaman", "BIFROST BREAKOUT Swamp Night - Vile Shaman Pair", "Unbjorn", Heightmap.Biome.Swamp, 35f, 300f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9122, "CalmeNix_Swamp_NightWraith", "BIFROST BREAKOUT Swamp Night - Wraith", "Wraith", Heightmap.Biome.Swamp, 25f, 240f, 1, 20f, 1, 1, 3f, 50f, 1f, 1000f, 0f, 35f, 1, 2, 50f, requiredGlobalKey: "defeated_bonemass", day: false, night: true),
+    Define(9123, "CalmeNix_Mistlands_NightSeekerBrute", "BIFROST BREAKOUT Mistlands Night - Seeker Soldier Warband", "SeekerBrute", Heightmap.Biome.Mistlands, 20f, 420f, 1, 40f, 1, 1, 12f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: false, night: true),
+    Define(9124, "CalmeNix_Mistlands_NightGhost", "BIFROST BREAKOUT Mistlands Night - Ghost Hunting Party", "Ghost", Heightmap.Biome.Mistlands, 8f, 600f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 3, 3, 0f, day: false, night: true),
+    Define(9125, "CalmeNix_Ashlands_FenringHunt", "BIFROST BREAKOUT Ashlands Night - Fenring Hunting Pack", "Fenring", Heightmap.Biome.AshLands, 30f, 300f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9126, "CalmeNix_Ashlands_CultistCoven", "BIFROST BREAKOUT Ashlands Night - Cultist Bat Coven", "Fenring_Cultist", Heightmap.Biome.AshLands, 20f, 360f, 1, 40f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 2, 2, 0f, day: false, night: true),
+    Define(9140, "CalmeNix_Ashlands_Preserved_Charred_Twitcher", "BIFROST BREAKOUT Ashlands - Preserved Charred_Twitcher", "Charred_Twitcher", Heightmap.Biome.AshLands, 0.6f, 480f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9141, "CalmeNix_Ashlands_Preserved_Asksvin", "BIFROST BREAKOUT Ashlands - Preserved Asksvin", "Asksvin", Heightmap.Biome.AshLands, 0.3f, 900f, 1, 25f, 1, 1, 10f, 0.5f, 1f, 1000f, 0f, 45f, 1, 1, 0f, day: true, night: true),
+    Define(9142, "CalmeNix_Ashlands_Preserved_Charred_Melee", "BIFROST BREAKOUT Ashlands - Preserved Charred_Melee", "Charred_Melee", Heightmap.Biome.AshLands, 0.3f, 900f, 1, 10f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9143, "CalmeNix_Ashlands_Preserved_Morgen_NonSleeping", "BIFROST BREAKOUT Ashlands - Preserved Morgen_NonSleeping", "Morgen_NonSleeping", Heightmap.Biome.AshLands, 0.2f, 1200f, 1, 15f, 1, 1, 3f, 0.5f, 1f, 1000f, 0f, 35f, 1, 1, 0f, day: true, night: true),
+    Define(9151, "Bifrost_Ocean_Growth", "BIFROST BREAKOUT Ocean - Growth", "BlobTar", Heightmap.Biome.Ocean, 8f, 600f, 1, 30f, 1, 1, 3f, 0f, -40f, -5f, 0f, 99f, 1, 1, 0f, requiredGlobalKey: "defeated_bonemass", day: true, night: true)
   };
 
   /// <summary>

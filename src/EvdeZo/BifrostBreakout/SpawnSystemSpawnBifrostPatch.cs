@@ -8,7 +8,7 @@ namespace EvdeZo.BifrostBreakout
         {
             // Ocean-growth spawns are lifted to half a unit above the water level instead of the
             // sampled point; nothing changes while ZoneSystem is not loaded.
-            if (NativeWorldSpawnerSystem.IsOceanGrowth(__0) && (UnityEngine.Object)ZoneSystem.instance != (UnityEngine.Object)null)
+            if (NativeWorldSpawnerSystem.IsOceanGrowth(__0) && ZoneSystem.instance != null)
                 __1.y = ZoneSystem.instance.m_waterLevel + 0.5f;
         }
 

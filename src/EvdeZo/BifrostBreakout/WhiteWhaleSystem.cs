@@ -77,14 +77,14 @@ namespace EvdeZo.BifrostBreakout
             _encounterDurationSeconds = config.Bind("White Whale", "EncounterDurationSeconds", 300f, new ConfigDescription("Maximum lifetime before the marked encounter is removed without manipulating its AI.", new AcceptableValueRange<float>(30f, 1800f)));
             _debugLogging = config.Bind("Debug", "WhiteWhaleDebugLogging", false, "Log Project Snake Eyes disturbance milestones, deep-water failures, cooldowns, state changes, and encounter cleanup.");
             _initialized = true;
-            _coroutine = ((MonoBehaviour)_host).StartCoroutine(Run());
+            _coroutine = _host.StartCoroutine(Run());
         }
         internal static void Shutdown()
         {
             _initialized = false;
-            if ((UnityEngine.Object)_host != (UnityEngine.Object)null && _coroutine != null)
+            if (_host != null && _coroutine != null)
             {
-                ((MonoBehaviour)_host).StopCoroutine(_coroutine);
+                _host.StopCoroutine(_coroutine);
             }
             _coroutine = null;
             _host = null;
@@ -103,7 +103,7 @@ namespace EvdeZo.BifrostBreakout
         }
         internal static void TryInitializeCharacter(Character character)
         {
-            if ((UnityEngine.Object)character == (UnityEngine.Object)null || !IsWhiteWhale(character)) { return; }
+            if (character == null || !IsWhiteWhale(character)) { return; }
             // The defeat global key is cleared on every marked serpent, so killing it never sets a
             // world key. This is repeated at death because the character may not have passed
             // through initialization.
@@ -111,17 +111,17 @@ namespace EvdeZo.BifrostBreakout
             ZNetView view = character.GetComponent<ZNetView>();
             // Only the owner changes the level, because a level set elsewhere would not be
             // authoritative.
-            if ((UnityEngine.Object)view != (UnityEngine.Object)null && view.IsValid() && view.IsOwner() && character.GetLevel() != TwoStarCharacterLevel)
+            if (view != null && view.IsValid() && view.IsOwner() && character.GetLevel() != TwoStarCharacterLevel)
             {
                 character.SetLevel(TwoStarCharacterLevel);
             }
         }
         internal static void OnCharacterDeath(Character character)
         {
-            if ((UnityEngine.Object)character == (UnityEngine.Object)null || !IsWhiteWhale(character)) { return; }
+            if (character == null || !IsWhiteWhale(character)) { return; }
             character.m_defeatSetGlobalKey = string.Empty;
             ZNetView view = character.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)view != (UnityEngine.Object)null && view.IsValid() && view.IsOwner())
+            if (view != null && view.IsValid() && view.IsOwner())
             {
                 ZDO zdo = view.GetZDO();
                 // DeathHandledKey makes death handling run once per ZDO, even if death is reported
@@ -134,7 +134,7 @@ namespace EvdeZo.BifrostBreakout
                 {
                     // A kill does not touch the cooldown. The cooldown runs only from the moment
                     // of a successful spawn.
-                    _logger.LogWarning((object)"Project Snake Eyes Serpent killed; its successful-spawn cooldown remains unchanged.");
+                    _logger.LogWarning("Project Snake Eyes Serpent killed; its successful-spawn cooldown remains unchanged.");
                 }
             }
         }
@@ -149,7 +149,7 @@ namespace EvdeZo.BifrostBreakout
                 // A tick never waits less than 1 s. The measured wait is passed to Tick as elapsed
                 // time for the rate calculation.
                 float wait = (_tickSeconds != null) ? Mathf.Max(1f, _tickSeconds.Value) : 5f;
-                yield return (object)new WaitForSeconds(wait);
+                yield return new WaitForSeconds(wait);
                 try
                 {
                     Tick(wait);
@@ -158,7 +158,7 @@ namespace EvdeZo.BifrostBreakout
                 {
                     // Exceptions are logged and the loop keeps running, so one failing tick does
                     // not stop the coroutine.
-                    _logger.LogError((object)("Project Snake Eyes tick failed cleanly: " + ex));
+                    _logger.LogError("Project Snake Eyes tick failed cleanly: " + ex);
                 }
             }
         }
@@ -205,7 +205,7 @@ namespace EvdeZo.BifrostBreakout
             }
             UpdateSeaDisturbance(elapsed, now);
             Player target = SelectEncounterCandidate();
-            if ((UnityEngine.Object)target == (UnityEngine.Object)null)
+            if (target == null)
             {
                 // When no candidate exists, the stored block reason is cleared. The next blocked
                 // attempt is then logged immediately rather than after the 30 s throttle.
@@ -229,16 +229,16 @@ namespace EvdeZo.BifrostBreakout
         }
         private static bool IsServerReady()
         {
-            return (UnityEngine.Object)ZNet.instance != (UnityEngine.Object)null
+            return ZNet.instance != null
                 && ZNet.instance.IsServer()
-                && (UnityEngine.Object)ZoneSystem.instance != (UnityEngine.Object)null
-                && (UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null;
+                && ZoneSystem.instance != null
+                && ZNetScene.instance != null;
         }
         private static void ResetTransientStateForNewWorld()
         {
             // A new world is detected by comparing the ZoneSystem instance by reference. Per-world
             // caches are dropped, and the cooldown is re-read from the world's global key.
-            if ((object)_observedZoneSystem == (object)ZoneSystem.instance) { return; }
+            if (_observedZoneSystem == (object)ZoneSystem.instance) { return; }
             _observedZoneSystem = ZoneSystem.instance;
             _legacyCooldownKeyCleared = false;
             _spawnCooldownUntil = 0d;
@@ -253,14 +253,14 @@ namespace EvdeZo.BifrostBreakout
         }
         private static void ClearLegacyCooldownKey()
         {
-            if (_legacyCooldownKeyCleared || (UnityEngine.Object)ZoneSystem.instance == (UnityEngine.Object)null) { return; }
+            if (_legacyCooldownKeyCleared || ZoneSystem.instance == null) { return; }
             string value;
             // The retired key is removed at most once per world. The flag is set even when the key
             // is absent.
             if (ZoneSystem.instance.GetGlobalKey(DefeatedGlobalKey, out value))
             {
                 ZoneSystem.instance.RemoveGlobalKey(DefeatedGlobalKey);
-                _logger.LogWarning((object)"Project Snake Eyes removed the retired defeat/death-cooldown global key.");
+                _logger.LogWarning("Project Snake Eyes removed the retired defeat/death-cooldown global key.");
             }
             _legacyCooldownKeyCleared = true;
         }
@@ -279,7 +279,7 @@ namespace EvdeZo.BifrostBreakout
         private static bool IsSpawnCooldownActive(double now)
         {
             string value;
-            if ((UnityEngine.Object)ZoneSystem.instance == (UnityEngine.Object)null || !ZoneSystem.instance.GetGlobalKey(SpawnCooldownGlobalKey, out value))
+            if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(SpawnCooldownGlobalKey, out value))
             {
                 _spawnCooldownUntil = 0d;
                 return false;
@@ -290,7 +290,7 @@ namespace EvdeZo.BifrostBreakout
                 // A value that does not parse is removed, so it cannot block spawning forever.
                 ZoneSystem.instance.RemoveGlobalKey(SpawnCooldownGlobalKey);
                 _spawnCooldownUntil = 0d;
-                _logger.LogWarning((object)"Project Snake Eyes removed an invalid successful-spawn cooldown value.");
+                _logger.LogWarning("Project Snake Eyes removed an invalid successful-spawn cooldown value.");
                 return false;
             }
             _spawnCooldownUntil = until;
@@ -363,14 +363,14 @@ namespace EvdeZo.BifrostBreakout
         {
             // When the prefab cannot be determined, the ZDO counts as current. This keeps a
             // missing scene or prefab from destroying it.
-            if (zdo == null || (UnityEngine.Object)ZNetScene.instance == (UnityEngine.Object)null) { return true; }
+            if (zdo == null || ZNetScene.instance == null) { return true; }
             GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
-            return (UnityEngine.Object)prefab == (UnityEngine.Object)null || string.Equals(prefab.name, EncounterPrefabName, StringComparison.Ordinal);
+            return prefab == null || string.Equals(prefab.name, EncounterPrefabName, StringComparison.Ordinal);
         }
         private static void MaintainEncounterBookkeeping(ZDO activeZdo)
         {
             Character character = FindLoadedCharacter(activeZdo);
-            if ((UnityEngine.Object)character == (UnityEngine.Object)null) { return; }
+            if (character == null) { return; }
             TryInitializeCharacter(character);
         }
         private static void UpdateSeaDisturbance(float elapsed, double now)
@@ -389,7 +389,7 @@ namespace EvdeZo.BifrostBreakout
                 Player player = players[i];
                 // Dead players keep their state unchanged this tick, since they are neither scored
                 // nor pruned.
-                if ((UnityEngine.Object)player == (UnityEngine.Object)null || player.IsDead()) { continue; }
+                if (player == null || player.IsDead()) { continue; }
                 long playerId = player.GetPlayerID();
                 // A player id of 0 is skipped, so a player without an id never gets a state entry.
                 if (playerId == 0L) { continue; }
@@ -458,7 +458,7 @@ namespace EvdeZo.BifrostBreakout
                 SeaState state;
                 // A player counts only while actually swimming or aboard a ship in deep Ocean
                 // water at this moment, whatever their stored score.
-                if ((UnityEngine.Object)player == (UnityEngine.Object)null || player.IsDead() || !IsEncounterMaritime(player) || !SeaStates.TryGetValue(player.GetPlayerID(), out state) || state.Disturbance < bestDisturbance)
+                if (player == null || player.IsDead() || !IsEncounterMaritime(player) || !SeaStates.TryGetValue(player.GetPlayerID(), out state) || state.Disturbance < bestDisturbance)
                 {
                     continue;
                 }
@@ -479,27 +479,27 @@ namespace EvdeZo.BifrostBreakout
                 // Every failed attempt sets a retry delay, so the sampler does not run on every
                 // tick while no water is found.
                 _nextSpawnAttemptTime = now + _spawnRetrySeconds.Value;
-                _logger.LogWarning((object)("Project Snake Eyes water candidate not found: no unblocked Ocean water at least " + GetRequiredOpenWaterDepth().ToString("0.0", CultureInfo.InvariantCulture) + "m deep within " + _spawnDistanceMin.Value.ToString("0.0", CultureInfo.InvariantCulture) + "-" + _spawnDistanceMax.Value.ToString("0.0", CultureInfo.InvariantCulture) + "m after " + _spawnCandidateAttempts.Value + " bounded samples; retry delayed " + _spawnRetrySeconds.Value.ToString("0", CultureInfo.InvariantCulture) + "s."));
+                _logger.LogWarning("Project Snake Eyes water candidate not found: no unblocked Ocean water at least " + GetRequiredOpenWaterDepth().ToString("0.0", CultureInfo.InvariantCulture) + "m deep within " + _spawnDistanceMin.Value.ToString("0.0", CultureInfo.InvariantCulture) + "-" + _spawnDistanceMax.Value.ToString("0.0", CultureInfo.InvariantCulture) + "m after " + _spawnCandidateAttempts.Value + " bounded samples; retry delayed " + _spawnRetrySeconds.Value.ToString("0", CultureInfo.InvariantCulture) + "s.");
                 return;
             }
             float horizontalDistance = HorizontalDistance(target.transform.position, position);
             DebugLog("Project Snake Eyes water candidate found: horizontalDistance=" + horizontalDistance.ToString("0.0", CultureInfo.InvariantCulture) + "m, depth=" + depth.ToString("0.0", CultureInfo.InvariantCulture) + "m, biome=" + biome + ", point=" + position + ".");
             GameObject prefab = ZNetScene.instance.GetPrefab(EncounterPrefabName);
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 _nextSpawnAttemptTime = now + _spawnRetrySeconds.Value;
-                _logger.LogError((object)"Project Snake Eyes cannot start: current ZNetScene has no prefab named 'Serpent'.");
+                _logger.LogError("Project Snake Eyes cannot start: current ZNetScene has no prefab named 'Serpent'.");
                 return;
             }
             GameObject serpent = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
             Character character = serpent.GetComponent<Character>();
             MonsterAI monsterAI = serpent.GetComponent<MonsterAI>();
             ZNetView view = serpent.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)character == (UnityEngine.Object)null || (UnityEngine.Object)monsterAI == (UnityEngine.Object)null || (UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || view.GetZDO() == null)
+            if (character == null || monsterAI == null || view == null || !view.IsValid() || view.GetZDO() == null)
             {
                 UnityEngine.Object.Destroy(serpent);
                 _nextSpawnAttemptTime = now + _spawnRetrySeconds.Value;
-                _logger.LogError((object)"Project Snake Eyes aborted cleanly: instantiated Serpent lacked Character, MonsterAI, or a valid ZNetView/ZDO.");
+                _logger.LogError("Project Snake Eyes aborted cleanly: instantiated Serpent lacked Character, MonsterAI, or a valid ZNetView/ZDO.");
                 return;
             }
             ZDO zdo = view.GetZDO();
@@ -525,7 +525,7 @@ namespace EvdeZo.BifrostBreakout
             // A successful spawn clears any pending retry delay before the cooldown starts.
             _nextSpawnAttemptTime = 0d;
             BeginSpawnCooldown(now);
-            _logger.LogWarning((object)("PROJECT SNAKE EYES: spawned regularly named Serpent for " + target.GetPlayerName() + " at " + position + "; Character level=" + character.GetLevel() + ", vanillaAIUntouched=true, huntPlayer=" + monsterAI.HuntPlayer() + ", alerted=" + monsterAI.IsAlerted() + ", avoidLand=" + monsterAI.m_avoidLand + ", attackPlayerObjects=" + monsterAI.m_attackPlayerObjects + ", distanceFromPlayer=" + Vector3.Distance(target.transform.position, position).ToString("0.0", CultureInfo.InvariantCulture) + "m, horizontalDistance=" + horizontalDistance.ToString("0.0", CultureInfo.InvariantCulture) + "m, depth=" + depth.ToString("0.0", CultureInfo.InvariantCulture) + "m, biome=" + biome + ", cooldown=15m."));
+            _logger.LogWarning("PROJECT SNAKE EYES: spawned regularly named Serpent for " + target.GetPlayerName() + " at " + position + "; Character level=" + character.GetLevel() + ", vanillaAIUntouched=true, huntPlayer=" + monsterAI.HuntPlayer() + ", alerted=" + monsterAI.IsAlerted() + ", avoidLand=" + monsterAI.m_avoidLand + ", attackPlayerObjects=" + monsterAI.m_attackPlayerObjects + ", distanceFromPlayer=" + Vector3.Distance(target.transform.position, position).ToString("0.0", CultureInfo.InvariantCulture) + "m, horizontalDistance=" + horizontalDistance.ToString("0.0", CultureInfo.InvariantCulture) + "m, depth=" + depth.ToString("0.0", CultureInfo.InvariantCulture) + "m, biome=" + biome + ", cooldown=15m.");
         }
 
         private static bool TryFindWaterPosition(Vector3 center, float minDistance, float maxDistance, int attempts, out Vector3 point, out float depth, out Heightmap.Biome biome)
@@ -593,8 +593,8 @@ namespace EvdeZo.BifrostBreakout
         }
         private static bool IsAboardShip(Player player)
         {
-            return (UnityEngine.Object)player.GetControlledShip() != (UnityEngine.Object)null
-                || (UnityEngine.Object)player.GetStandingOnShip() != (UnityEngine.Object)null;
+            return player.GetControlledShip() != null
+                || player.GetStandingOnShip() != null;
         }
         private static bool IsEncounterMaritime(Player player)
         {
@@ -623,13 +623,13 @@ namespace EvdeZo.BifrostBreakout
         private static bool IsWhiteWhale(Character character)
         {
             ZNetView view = character.GetComponent<ZNetView>();
-            return (UnityEngine.Object)view != (UnityEngine.Object)null && view.IsValid() && view.GetZDO() != null && view.GetZDO().GetBool(MarkerKey, false);
+            return view != null && view.IsValid() && view.GetZDO() != null && view.GetZDO().GetBool(MarkerKey, false);
         }
         private static Character FindLoadedCharacter(ZDO zdo)
         {
-            if (zdo == null || (UnityEngine.Object)ZNetScene.instance == (UnityEngine.Object)null) { return null; }
+            if (zdo == null || ZNetScene.instance == null) { return null; }
             ZNetView view = ZNetScene.instance.FindInstance(zdo);
-            if ((UnityEngine.Object)view == (UnityEngine.Object)null) { return null; }
+            if (view == null) { return null; }
             return view.GetComponent<Character>();
         }
         private static void DestroyAllMarkedWhiteWhales(string reason)
@@ -649,7 +649,7 @@ namespace EvdeZo.BifrostBreakout
 
         private static void DebugLog(string message)
         {
-            if (_debugLogging != null && _debugLogging.Value && _logger != null) { _logger.LogInfo((object)message); }
+            if (_debugLogging != null && _debugLogging.Value && _logger != null) { _logger.LogInfo(message); }
         }
         private static void LogAttemptBlocked(string reasonKey, string detail, double now)
         {
