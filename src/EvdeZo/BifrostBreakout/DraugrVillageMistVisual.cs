@@ -71,12 +71,12 @@ internal sealed class DraugrVillageMistVisual : MonoBehaviour
         {
             // These numbers must match the 68m radius and 32m height written in the log line
             // below.
-            mister.m_radius = 68f;
-            mister.m_height = 32f;
+            mister.m_radius = DraugrVillageRitualSystem.MistRadius;
+            mister.m_height = DraugrVillageRitualSystem.MistHeight;
         }
         foreach (var emitter in _visual.GetComponentsInChildren<MistEmitter>(true))
         {
-            emitter.m_totalRadius = 68f;
+            emitter.m_totalRadius = DraugrVillageRitualSystem.MistRadius;
             emitter.SetEmit(true);
         }
         Debug.Log("Bifrost Breakout: Draugr village " + _token + " activated local temporary mist from verified vanilla prefab " + VerifiedSourceName + " (68m radius, 32m height).");

@@ -27,7 +27,7 @@ internal static class MeteorEncounter
     point.y=Mathf.Max(ground,liquid)+ability.m_spawnGroundOffset;
     if(!Protected(point,requiredClearance)&&AmbientEncounterSystem.AwayFromPlayers(point,requiredClearance)&&!Physics.CheckSphere(point+Vector3.up*2f,2f,LayerMask.GetMask("piece","static_solid"),QueryTriggerInteraction.Ignore))
     {
-     ability.m_preSpawnEffects.Create(point,Quaternion.identity);AmbientEncounterSystem.BeginCooldown("bifrost_meteor_next_spawn",1800d);host.StartCoroutine(Impact(world,ability,point,requiredClearance));AmbientEncounterSystem.Log.LogInfo("Trollstav meteor started at "+point+"; PlayerBase clearance "+requiredClearance.ToString("0")+"m.");return;
+     ability.m_preSpawnEffects.Create(point,Quaternion.identity);AmbientEncounterSystem.BeginCooldown(AmbientEncounterSystem.MeteorCooldownKey,AmbientEncounterSystem.MeteorCooldownSeconds);host.StartCoroutine(Impact(world,ability,point,requiredClearance));AmbientEncounterSystem.Log.LogInfo("Trollstav meteor started at "+point+"; PlayerBase clearance "+requiredClearance.ToString("0")+"m.");return;
     }
    }
   }

@@ -372,7 +372,7 @@ namespace EvdeZo.BifrostBreakout
             // leave it untouched.
             if(___m_nview==null || !___m_nview.IsValid() || !___m_nview.IsOwner()) return;
             ZDO zdo=___m_nview.GetZDO();
-            if(zdo!=null && zdo.GetString("spawn_template_id","")==MistlandsStalkerSystem.TemplateId) ___m_ttl=0f;
+            if(zdo!=null && zdo.GetString(NativeWorldSpawnerSystem.SpawnTemplateIdKey,"")==MistlandsStalkerSystem.TemplateId) ___m_ttl=0f;
         }
     }
 }

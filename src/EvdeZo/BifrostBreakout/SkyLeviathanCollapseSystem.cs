@@ -89,7 +89,7 @@ namespace EvdeZo.BifrostBreakout
             }
 
             // Preserve the first published collapse for already-discovered worlds.
-            return encounterToken == "altar" && ZoneSystem.instance.GetGlobalKey(CollapseStartedWorldKey);
+            return encounterToken == SkyLeviathanPrototypeSystem.AltarEncounterToken && ZoneSystem.instance.GetGlobalKey(CollapseStartedWorldKey);
         }
 
         /// <summary>
@@ -108,14 +108,14 @@ namespace EvdeZo.BifrostBreakout
 
             // ZDOs without an encounter string fall back to "altar" and so share that encounter's
             // legacy keys.
-            string encounterToken = zdo.GetString("Bifrost.SkygraveEncounter", "altar");
+            string encounterToken = zdo.GetString(SkyLeviathanPrototypeSystem.EncounterKey, SkyLeviathanPrototypeSystem.AltarEncounterToken);
             if (HasStarted(encounterToken))
             {
                 return;
             }
 
             Vector3 origin = leviathan.transform.position;
-            Vector3 supportAnchor = zdo.GetVec3("Bifrost.SkygraveAnchor", GroundBelow(origin));
+            Vector3 supportAnchor = zdo.GetVec3(SkyLeviathanPrototypeSystem.EncounterAnchorKey, GroundBelow(origin));
             // The started key is written before any damage is done. If the run is interrupted,
             // HasStarted stays true and RecoverIfNeeded finishes the remaining stages.
             ZoneSystem.instance.SetGlobalKey(StateKey(encounterToken, "collapse_started"));
@@ -239,7 +239,7 @@ namespace EvdeZo.BifrostBreakout
                 return true;
             }
 
-            return encounterToken == "altar" && !string.IsNullOrEmpty(legacyKey) &&
+            return encounterToken == SkyLeviathanPrototypeSystem.AltarEncounterToken && !string.IsNullOrEmpty(legacyKey) &&
                 ZoneSystem.instance.GetGlobalKey(legacyKey);
         }
 
@@ -387,9 +387,9 @@ namespace EvdeZo.BifrostBreakout
                     continue;
                 }
 
-                if (zdo.GetBool("Bifrost.SkyLeviathanSupportPart", false) ||
-                    (zdo.GetBool("Bifrost.SkyLeviathanPrototype", false) &&
-                     string.Equals(zdo.GetString("Bifrost.SkyLeviathanPrototypeRole", string.Empty), "root_ramp", StringComparison.Ordinal)))
+                if (zdo.GetBool(SkyLeviathanPrototypeSystem.SupportPartKey, false) ||
+                    (zdo.GetBool(SkyLeviathanPrototypeSystem.MarkerKey, false) &&
+                     string.Equals(zdo.GetString(SkyLeviathanPrototypeSystem.RoleKey, string.Empty), SkyLeviathanPrototypeSystem.RootRole, StringComparison.Ordinal)))
                 {
                     return true;
                 }
@@ -431,7 +431,7 @@ namespace EvdeZo.BifrostBreakout
                 }
 
                 zdo.Set(CopperRockMarkerKey, true);
-                zdo.Set("Bifrost.SkygraveEncounter", encounterToken);
+                zdo.Set(SkyLeviathanPrototypeSystem.EncounterKey, encounterToken);
                 created++;
             }
 
@@ -492,7 +492,7 @@ namespace EvdeZo.BifrostBreakout
 
                 item.SetStack(BarkPerStack);
                 zdo.Set(BarkMarkerKey, true);
-                zdo.Set("Bifrost.SkygraveEncounter", encounterToken);
+                zdo.Set(SkyLeviathanPrototypeSystem.EncounterKey, encounterToken);
                 created++;
             }
 

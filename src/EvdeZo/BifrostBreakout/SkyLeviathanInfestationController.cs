@@ -37,13 +37,13 @@ namespace EvdeZo.BifrostBreakout
             int updated = 0;
             var rocks = GetComponentsInChildren<MineRock>(true);
             for (int i = 0; i < rocks.Length; i++)
-                if (rocks[i] != null) { rocks[i].m_name = "Egg Sac"; updated++; }
+                if (rocks[i] != null) { rocks[i].m_name = SkyLeviathanInfestation.SacDisplayName; updated++; }
             var mineRock5s = GetComponentsInChildren<MineRock5>(true);
             for (int i = 0; i < mineRock5s.Length; i++)
-                if (mineRock5s[i] != null) { mineRock5s[i].m_name = "Egg Sac"; updated++; }
+                if (mineRock5s[i] != null) { mineRock5s[i].m_name = SkyLeviathanInfestation.SacDisplayName; updated++; }
             var hoverTexts = GetComponentsInChildren<HoverText>(true);
             for (int i = 0; i < hoverTexts.Length; i++)
-                if (hoverTexts[i] != null) { hoverTexts[i].m_text = "Egg Sac"; updated++; }
+                if (hoverTexts[i] != null) { hoverTexts[i].m_text = SkyLeviathanInfestation.SacDisplayName; updated++; }
             return updated;
         }
 
@@ -51,26 +51,26 @@ namespace EvdeZo.BifrostBreakout
         {
             // Only the server-owning peer counts sacs, and nothing more is counted once the
             // collapse is armed, so a late hide cannot push the count further or re-arm.
-            if (!ServerOwnsEncounter() || _zdo.GetBool("Bifrost.SkyLeviathanCollapseArmed", false)) return;
+            if (!ServerOwnsEncounter() || _zdo.GetBool(SkyLeviathanInfestation.CollapseArmedKey, false)) return;
             // Indices 0 to 30 fit in the int bitmask without touching the sign bit. An index
             // outside that range still counts, but it cannot be checked for duplicates.
             if (areaIndex >= 0 && areaIndex < 31)
             {
                 int bit = 1 << areaIndex;
-                int mask = _zdo.GetInt("Bifrost.SkyLeviathanSacDestroyedMask", 0);
+                int mask = _zdo.GetInt(SkyLeviathanInfestation.SacDestroyedMaskKey, 0);
                 // A repeat hide of an already recorded area returns here, so the same sac is never
                 // counted twice.
                 if ((mask & bit) != 0) return;
-                _zdo.Set("Bifrost.SkyLeviathanSacDestroyedMask", mask | bit);
+                _zdo.Set(SkyLeviathanInfestation.SacDestroyedMaskKey, mask | bit);
             }
 
-            int count = _zdo.GetInt("Bifrost.SkyLeviathanSacDestroyedCount", 0) + 1;
-            _zdo.Set("Bifrost.SkyLeviathanSacDestroyedCount", count);
+            int count = _zdo.GetInt(SkyLeviathanInfestation.SacDestroyedCountKey, 0) + 1;
+            _zdo.Set(SkyLeviathanInfestation.SacDestroyedCountKey, count);
             _log?.LogInfo("Sky Leviathan Egg Sac " + areaIndex + " destroyed (" + count + "/" +
-                12 + ").");
+                SkyLeviathanInfestation.CollapseSacThreshold + ").");
             // Reaching twelve with areas 0, 1 and so on up to 11 gives mask 0xFFF and count 12,
             // which arms the collapse.
-            if (count >= 12) ArmCollapse();
+            if (count >= SkyLeviathanInfestation.CollapseSacThreshold) ArmCollapse();
         }
 
         private IEnumerator ReconcileDestroyedSacs()
@@ -93,26 +93,26 @@ namespace EvdeZo.BifrostBreakout
                     if (i < 31) mask |= 1 << i;
                 }
 
-            int existingMask = _zdo.GetInt("Bifrost.SkyLeviathanSacDestroyedMask", 0);
+            int existingMask = _zdo.GetInt(SkyLeviathanInfestation.SacDestroyedMaskKey, 0);
             // Recovered bits are merged with the saved mask, never replacing it, so no saved
             // destruction is lost.
-            if ((mask | existingMask) != existingMask) _zdo.Set("Bifrost.SkyLeviathanSacDestroyedMask", mask | existingMask);
-            int existingCount = _zdo.GetInt("Bifrost.SkyLeviathanSacDestroyedCount", 0);
+            if ((mask | existingMask) != existingMask) _zdo.Set(SkyLeviathanInfestation.SacDestroyedMaskKey, mask | existingMask);
+            int existingCount = _zdo.GetInt(SkyLeviathanInfestation.SacDestroyedCountKey, 0);
             // The saved count only ever rises here. A lower live count never overwrites a higher
             // saved one.
             if (counted > existingCount)
             {
                 existingCount = counted;
-                _zdo.Set("Bifrost.SkyLeviathanSacDestroyedCount", existingCount);
+                _zdo.Set(SkyLeviathanInfestation.SacDestroyedCountKey, existingCount);
                 _log?.LogInfo("Recovered " + existingCount + " destroyed Sky Leviathan Egg Sac(s) from MineRock state.");
             }
 
-            string encounter = _zdo.GetString("Bifrost.SkygraveEncounter", "altar");
+            string encounter = _zdo.GetString(SkyLeviathanPrototypeSystem.EncounterKey, SkyLeviathanPrototypeSystem.AltarEncounterToken);
             // After a reload with twelve or more sacs gone, this resumes either arming or the
             // warning, unless the collapse has already begun.
-            if (existingCount >= 12 && !SkyLeviathanCollapseSystem.HasStarted(encounter))
+            if (existingCount >= SkyLeviathanInfestation.CollapseSacThreshold && !SkyLeviathanCollapseSystem.HasStarted(encounter))
             {
-                if (!_zdo.GetBool("Bifrost.SkyLeviathanCollapseArmed", false))
+                if (!_zdo.GetBool(SkyLeviathanInfestation.CollapseArmedKey, false))
                     ArmCollapse();
                 else if (!_warningRunning)
                 {
@@ -128,7 +128,7 @@ namespace EvdeZo.BifrostBreakout
             // _warningRunning stops a second warning sequence from overlapping one that is already
             // playing.
             if (!ServerOwnsEncounter() || _warningRunning) return;
-            _zdo.Set("Bifrost.SkyLeviathanCollapseArmed", true);
+            _zdo.Set(SkyLeviathanInfestation.CollapseArmedKey, true);
             _warningRunning = true;
             _log?.LogWarning("Sky Leviathan collapse ARMED after twelve destroyed Egg Sacs. Playing the native warning before destructive conversion.");
             StartCoroutine(WarningSequence());
@@ -200,7 +200,7 @@ namespace EvdeZo.BifrostBreakout
             // destroyed.
             while (this != null && gameObject != null)
             {
-                yield return new WaitForSeconds(75f);
+                yield return new WaitForSeconds(SkyLeviathanInfestation.OozerAttemptSeconds);
                 TrySpawnOozer();
             }
         }
@@ -209,11 +209,11 @@ namespace EvdeZo.BifrostBreakout
         {
             if (_view == null || !_view.IsValid() || !_view.IsOwner() || ZNet.instance == null ||
                 !ZNet.instance.IsServer() || ZNetScene.instance == null || !HasNearbyPlayer()) return;
-            string encounter = _zdo.GetString("Bifrost.SkygraveEncounter", "altar");
+            string encounter = _zdo.GetString(SkyLeviathanPrototypeSystem.EncounterKey, SkyLeviathanPrototypeSystem.AltarEncounterToken);
             CountOozers(encounter, out int onTop, out int detached);
             // Spawning is skipped while an Oozer is already on the boss or three have wandered
             // off, so at most one is ever on top.
-            if (onTop >= 1 || detached >= 3) return;
+            if (onTop >= 1 || detached >= SkyLeviathanInfestation.DetachedOozerCap) return;
 
             // Collect only renderers that are still active. This lets each destroyed sac permanently
             // reduce the spawn pool, so the boss cannot trickle Oozers out forever.
@@ -227,7 +227,7 @@ namespace EvdeZo.BifrostBreakout
             if (activeBarnacles.Count == 0) return;
 
             Renderer anchor = activeBarnacles[Random.Range(0, activeBarnacles.Count)];
-            var prefab = ZNetScene.instance.GetPrefab("BlobElite");
+            var prefab = ZNetScene.instance.GetPrefab(SkyLeviathanInfestation.OozerPrefabName);
             if (prefab == null) return;
             // The spawn point sits 0.8 units above the top of the chosen barnacle's bounds.
             var position = anchor.bounds.center + Vector3.up * (anchor.bounds.extents.y + 0.8f);
@@ -240,15 +240,15 @@ namespace EvdeZo.BifrostBreakout
             { Destroy(clone); return; }
             // These tags are what CountOozers matches on, so an untagged spawn would never count
             // towards the limits.
-            cloneView.GetZDO().Set("Bifrost.SkygraveOozer", true);
-            cloneView.GetZDO().Set("Bifrost.SkygraveEncounter", encounter);
+            cloneView.GetZDO().Set(SkyLeviathanInfestation.OozerMarkerKey, true);
+            cloneView.GetZDO().Set(SkyLeviathanPrototypeSystem.EncounterKey, encounter);
             character.SetLevel(1);
             _log?.LogInfo("Skygrave " + encounter + " spawned one unstarred Oozer from its Egg Sacs.");
         }
 
         private bool HasNearbyPlayer()
         {
-            float distance = 60f;
+            float distance = SkyLeviathanInfestation.PlayerTriggerDistance;
             var players = Player.GetAllPlayers();
             for (int i = 0; i < players.Count; i++)
             {
@@ -263,7 +263,7 @@ namespace EvdeZo.BifrostBreakout
         {
             onTop = 0;
             detached = 0;
-            float radiusSqr = 120f * 120f;
+            float radiusSqr = SkyLeviathanInfestation.OozerCapRadius * SkyLeviathanInfestation.OozerCapRadius;
             var characters = Character.GetAllCharacters();
             for (int i = 0; i < characters.Count; i++)
             {
@@ -273,8 +273,8 @@ namespace EvdeZo.BifrostBreakout
                 var zdo = characterView != null && characterView.IsValid() ? characterView.GetZDO() : null;
                 // Only Oozers tagged with this encounter's token are counted. Other encounters,
                 // and untagged blobs whose token defaults to empty, are ignored.
-                if (zdo == null || !zdo.GetBool("Bifrost.SkygraveOozer", false) ||
-                    !string.Equals(zdo.GetString("Bifrost.SkygraveEncounter", string.Empty),
+                if (zdo == null || !zdo.GetBool(SkyLeviathanInfestation.OozerMarkerKey, false) ||
+                    !string.Equals(zdo.GetString(SkyLeviathanPrototypeSystem.EncounterKey, string.Empty),
                     encounterToken, System.StringComparison.Ordinal)) continue;
                 // Oozers more than 120 m away do not count at all, so they neither block nor limit
                 // spawning.

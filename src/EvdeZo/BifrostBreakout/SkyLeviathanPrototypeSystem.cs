@@ -998,8 +998,8 @@ internal static class SkyLeviathanPrototypeSystem
             Vector3 before = candidate.position;
             // Offsets are scaled along with size. For example, a part 5 m east of the anchor ends
             // 15 m east.
-            candidate.position = anchor + (before - anchor) * 3f;
-            candidate.localScale = Vector3.Scale(candidate.localScale, Vector3.one * 3f);
+            candidate.position = anchor + (before - anchor) * SupportScale;
+            candidate.localScale = Vector3.Scale(candidate.localScale, Vector3.one * SupportScale);
             scaledRoots++;
             names.Add(candidate.gameObject.name + "[" + renderers + "r/" + colliders + "c]");
         }

@@ -651,7 +651,7 @@ namespace EvdeZo.BifrostBreakout
             {
                 ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
                 if (zdo != null && zdo.GetBool(AbominationMarkerKey, false) &&
-                    string.Equals(zdo.GetString("Bifrost.SkygraveEncounter",
+                    string.Equals(zdo.GetString(SkyLeviathanPrototypeSystem.EncounterKey,
                             string.Empty), token, StringComparison.Ordinal))
                 {
                     if (existing == null)
@@ -718,7 +718,7 @@ namespace EvdeZo.BifrostBreakout
             // Present the guardian as an unstarred beast.
             character.SetLevel(1);
             abominationZdo.Set(AbominationMarkerKey, true);
-            abominationZdo.Set("Bifrost.SkygraveEncounter", token);
+            abominationZdo.Set(SkyLeviathanPrototypeSystem.EncounterKey, token);
             abominationZdo.Set(-841210880, true);
             ZoneSystem.instance.SetGlobalKey(guardianKey);
             _log?.LogInfo(

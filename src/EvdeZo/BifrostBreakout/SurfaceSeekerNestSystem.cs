@@ -1082,7 +1082,7 @@ namespace EvdeZo.BifrostBreakout
                 offset.y = 0f;
                 // Distance is measured horizontally within 30m. Every living basic Seeker counts,
                 // not only this nest's defenders, so wild Seekers nearby also hold back renewal.
-                if (offset.sqrMagnitude <= 30f * 30f)
+                if (offset.sqrMagnitude <= RenewableSpawnRadius * RenewableSpawnRadius)
                 {
                     nearbySeekers++;
                 }
