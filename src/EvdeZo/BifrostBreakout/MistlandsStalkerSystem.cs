@@ -168,8 +168,7 @@ namespace EvdeZo.BifrostBreakout
                 // 10.5 m.
                 float radius=spawnRing-(i>=12?1.5f:0f);
                 Vector3 candidate=anchor + Quaternion.AngleAxis(angle,Vector3.up)*cameraFlat*radius;
-                Vector3 normal;Heightmap.Biome biome;Heightmap.BiomeArea area;Heightmap groundHeightmap;
-                ZoneSystem.instance.GetGroundData(ref candidate,out normal,out biome,out area,out groundHeightmap);
+                ZoneSystem.instance.GetGroundData(ref candidate,out Vector3 normal,out Heightmap.Biome biome,out _,out _);
                 // A normal.y of at least 0.7 limits the slope to about 45 degrees. The figure must
                 // also stand 0.5 m above water and within 4 m of the player's height.
                 if(biome!=Heightmap.Biome.Mistlands||normal.y<0.7f||candidate.y<=ZoneSystem.instance.m_waterLevel+0.5f||Mathf.Abs(candidate.y-player.transform.position.y)>4f)continue;

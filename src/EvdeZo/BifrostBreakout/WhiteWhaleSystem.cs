@@ -254,10 +254,9 @@ namespace EvdeZo.BifrostBreakout
         private static void ClearLegacyCooldownKey()
         {
             if (_legacyCooldownKeyCleared || ZoneSystem.instance == null) { return; }
-            string value;
             // The retired key is removed at most once per world. The flag is set even when the key
             // is absent.
-            if (ZoneSystem.instance.GetGlobalKey(DefeatedGlobalKey, out value))
+            if (ZoneSystem.instance.GetGlobalKey(DefeatedGlobalKey, out _))
             {
                 ZoneSystem.instance.RemoveGlobalKey(DefeatedGlobalKey);
                 _logger.LogWarning("Project Snake Eyes removed the retired defeat/death-cooldown global key.");
@@ -397,9 +396,7 @@ namespace EvdeZo.BifrostBreakout
                 SeaState state = GetSeaState(playerId);
                 float delta;
                 string activity;
-                float waterDepth;
-                Heightmap.Biome biome;
-                bool deepWater = IsDeepOpenWater(player.transform.position, out waterDepth, out biome);
+                bool deepWater = IsDeepOpenWater(player.transform.position, out _, out _);
                 // Being aboard a ship is checked first, so a player on a ship who is also swimming
                 // gets the boat rate.
                 if (deepWater && IsAboardShip(player))
@@ -599,9 +596,7 @@ namespace EvdeZo.BifrostBreakout
         private static bool IsEncounterMaritime(Player player)
         {
             if (!player.IsSwimming() && !IsAboardShip(player)) { return false; }
-            float depth;
-            Heightmap.Biome biome;
-            return IsDeepOpenWater(player.transform.position, out depth, out biome);
+            return IsDeepOpenWater(player.transform.position, out _, out _);
         }
         private static SeaState GetSeaState(long playerId)
         {
