@@ -60,8 +60,7 @@ internal static class TarPitAnomalySystem {
         }
     }
     /// <summary>
-    /// The prefix is repeated as a literal in TarPitGuardianSystem.IsAnomaly. Both must stay equal,
-    /// or clones stop being recognised as anomalies.
+    /// TarPitGuardianSystem.IsAnomaly recognises the clones as anomalies by this prefix.
     /// </summary>
     internal const string LocationNamePrefix="Bifrost_TarPit_";
     static readonly string[] SourceLocationNames=new[]{"TarPit1","TarPit2","TarPit3"};
