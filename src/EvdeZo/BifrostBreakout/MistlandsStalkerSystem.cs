@@ -142,9 +142,9 @@ namespace EvdeZo.BifrostBreakout
             foreach (Demister candidate in Demister.GetDemisters())
             {
                 if (candidate==null||candidate.m_forceField==null||!candidate.m_forceField.enabled||!candidate.gameObject.activeInHierarchy)continue;
-                float dd=Vector3.Distance(candidate.transform.position,player.transform.position);
+                float demisterDistance=Vector3.Distance(candidate.transform.position,player.transform.position);
                 // Only a demister within 10 m counts; of those, the closest wins.
-                if(dd<10f&&dd<bestDemisterDistance){bestDemister=candidate;bestDemisterDistance=dd;}
+                if(demisterDistance<10f&&demisterDistance<bestDemisterDistance){bestDemister=candidate;bestDemisterDistance=demisterDistance;}
             }
             Vector3 anchor = bestDemister!=null ? bestDemister.transform.position : player.transform.position;
             // Places the figure just inside the clearing's edge. For example, an endRange of 10

@@ -115,15 +115,15 @@ internal static class NativeWorldSpawnerSystem
     NativeSpawnDefinition definition;
     if (spawnData == null || instance == null ||
         !DefinitionsBySpawnData.TryGetValue(spawnData, out definition)) return;
-    var zn = instance.GetComponent<ZNetView>();
+    var view = instance.GetComponent<ZNetView>();
     // Only the owner may write to the ZDO. A spawn on a non-owner peer is logged and left
     // untagged, so TryFinalizeSpawn never rolls a level for it.
-    if (zn == null || !zn.IsValid() || !zn.IsOwner())
+    if (view == null || !view.IsValid() || !view.IsOwner())
     {
       _log?.LogWarning($"Native Bifrost spawn {definition.TemplateId} could not be tagged because its ZDO was not owner-valid.");
       return;
     }
-    var zdo = zn.GetZDO();
+    var zdo = view.GetZDO();
     if (zdo == null) return;
     // The template id is written before the marker flag. TryFinalizeSpawn requires the flag and
     // then looks up the id, so both must be present.
@@ -169,9 +169,9 @@ internal static class NativeWorldSpawnerSystem
   internal static void TryFinalizeSpawn(Character character)
   {
     if (character == null) return;
-    var zn = character.GetComponent<ZNetView>();
-    if (zn == null || !zn.IsValid() || !zn.IsOwner()) return;
-    var zdo = zn.GetZDO();
+    var view = character.GetComponent<ZNetView>();
+    if (view == null || !view.IsValid() || !view.IsOwner()) return;
+    var zdo = view.GetZDO();
     // The creature must carry the spawn flag and must not yet carry the level flag. This makes the
     // roll happen at most once per creature, even across repeated calls.
     if (zdo == null || !zdo.GetBool(NativeSpawnMarkerKey, false) ||
