@@ -354,7 +354,7 @@ namespace EvdeZo.BifrostBreakout
             // the space. Entries are sorted so the same set of origins always produces the same
             // string.
             ZoneSystem.instance.SetGlobalKey(
-                "bifrost_skygrave_origins " +
+                OriginsKey + " " +
                     string.Join(";", entries.OrderBy(value => value).ToArray()));
         }
 

@@ -202,7 +202,7 @@ internal static class TarPitGuardianSystem {
         foreach(var instance in _world.GetLocationList()) if(IsAnomaly(instance.m_location)) zones.Add(ZoneToken(instance.m_position));
         // Tokens are sorted so the same set of zones always writes the same string. Nothing is
         // written when the set is empty, which leaves any existing key untouched.
-        if(zones.Count>0) _world.SetGlobalKey("bifrost_tar_pit_origins "+string.Join(";",zones.OrderBy(value=>value).ToArray()));
+        if(zones.Count>0) _world.SetGlobalKey(OriginsKey+" "+string.Join(";",zones.OrderBy(value=>value).ToArray()));
         _log?.LogInfo("Recorded "+zones.Count+" Bifrost tar-pit origins for reload-safe guardians.");
     }
     internal static void SpawnGuardian(ZoneSystem world,ZoneSystem.ZoneLocation location,Vector3 center,Quaternion rotation,ZoneSystem.SpawnMode mode,List<GameObject> ghostObjects) {
